@@ -7,7 +7,6 @@ using Haukcode.ArtNet.Packets;
 using Haukcode.ArtNet.Sockets;
 using Haukcode.Sockets;
 using ZenriVel.DotNetShared;
-using ZenriVel.DotNetShared.Extensions;
 using ZenriVel.DotNetShared.OS.Interfaces;
 using ZenriVel.PlayerLib.Timecode;
 using Microsoft.Extensions.Logging;

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Reflection;
 using ZenriVel.DotNetShared;
 using ZenriVel.PlayerLib.Comm;
-using ZenriVel.PlayerLib.Playback.Output;
 using Microsoft.Extensions.Logging;
 using ZenriVel.DotNetShared.PlaybackFile;
 using ZenriVel.DotNetShared.OS.Interfaces;

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using PortAudioSharp;
+using Stream = PortAudioSharp.Stream;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

@@ -1,0 +1,59 @@
+// The start of the display service: loads the data folder's settings, runs the outputs and the control
+// listener until Ctrl+C, then stops them in reverse order.
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+using Stubs.Activation;
+using ZenriVel.DotNetShared;
+using ZenriVel.PlayerLib.Comm;
+
+if (args.Length != 1)
+{
+    Console.Error.WriteLine("Usage: DisplayService <data folder>");
+    return 2;
+}
+
+const string SettingsFilename = "settings.json";
+var settingsPath = Path.Combine(args[0], SettingsFilename);
+
+using var loggerFactory = LoggerFactory.Create(builder => builder.AddSimpleConsole(options =>
+{
+    options.SingleLine = true;
+    options.TimestampFormat = "HH:mm:ss.fff ";
+}));
+Global.LogFactory = loggerFactory;
+var logger = loggerFactory.CreateLogger("DisplayService");
+
+try
+{
+    NetworkPreferences.Instance.Load(settingsPath);
+}
+catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+{
+    Console.Error.WriteLine($"Cannot read the settings file {settingsPath}: {ex.Message}");
+    return 1;
+}
+
+using var stop = new CancellationTokenSource();
+Console.CancelKeyPress += (_, e) =>
+{
+    e.Cancel = true;
+    stop.Cancel();
+};
+
+var activation = new ActivationStandIn();
+var commLog = new Log(loggerFactory.CreateLogger("Comm"));
+var outputs = new Outputs(commLog, activation);
+outputs.CreateOutputThreads();
+
+var listenerEnded = new TaskCompletionSource();
+var listener = new Listener(outputs, 10, stop.Token);
+listener.ConnectionEnded += (_, _) => listenerEnded.TrySetResult();
+
+logger.LogInformation("Running; Ctrl+C stops");
+await Task.Delay(Timeout.Infinite, stop.Token).ContinueWith(_ => { });
+
+logger.LogInformation("Stopping");
+await Task.WhenAny(listenerEnded.Task, Task.Delay(2000));
+outputs.Dispose();
+logger.LogInformation("Stopped");
+return 0;
