@@ -159,9 +159,9 @@ public class LightOutputDMX : IDisposable
                     }
                 }
 
-                // After 10 passes with no SendFrame signal the loop drops to 200 ms waits; a
-                // signal resets the count so frames go out every 30 ms again. Sending happens
-                // either way, so controllers keep getting data while idle.
+                // A SendFrame signal ends the wait at once and resets the count, so waits are
+                // 200 ms; after 10 passes with no signal the loop runs on its own every 30 ms.
+                // Sending happens either way, so controllers keep getting data while idle.
                 var wait = updated < 10 ? 200 : 30;
                 if (autoReset.WaitOne(wait))
                 {
@@ -655,7 +655,6 @@ public class LightOutputDMX : IDisposable
 
         if (this.socketE131 is not null)
         {
-            this.socketE131.Shutdown(SocketShutdown.Both);
             this.socketE131.Close();
             this.socketE131 = null;
         }
@@ -665,7 +664,6 @@ public class LightOutputDMX : IDisposable
         if (this.socketArtNet is not null)
         {
             this.socketArtNet.NewPacket -= SocketArtNet_NewPacket;
-            this.socketArtNet.Shutdown(SocketShutdown.Both);
             this.socketArtNet.Close();
             this.socketArtNet = null;
         }
