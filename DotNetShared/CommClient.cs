@@ -29,7 +29,8 @@ public enum RALLEREXMessageTypes : byte
     LightingCommand = 0x03,
     /// <summary>Payload: one byte, non-zero to drive the physical lights.</summary>
     PhysicalLightsControlCommand = 0x04,
-    /// <summary>Payload: port number, then non-zero to release the port to the client or zero to take it back.</summary>
+    /// <summary>Payload: port number, then zero when the client takes the port (it shows as in use by the client)
+    /// or non-zero when the client releases it back to the player.</summary>
     PortControlCommand = 0x05,
 }
 
