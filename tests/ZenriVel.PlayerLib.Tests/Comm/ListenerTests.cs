@@ -21,14 +21,6 @@ public sealed class ListenerTests : IDisposable
     private readonly Listener listener;
     private readonly TcpClient client = new();
 
-    static ListenerTests()
-    {
-        // Until issue 3 mends it, the DMX output thread ends with an unhandled throw from Socket.Shutdown on
-        // its unconnected E1.31 socket (Linux); only that one is let pass, so that the outputs can be disposed.
-        ExceptionHandling.SetUnhandledExceptionHandler(e =>
-            e is SocketException && e.StackTrace?.Contains(nameof(LightOutputDMX) + ".ClosePorts") == true);
-    }
-
     public ListenerTests()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -57,14 +49,7 @@ public sealed class ListenerTests : IDisposable
         {
             Thread.Sleep(20);
         }
-        try
-        {
-            outputs.Dispose();
-        }
-        catch (SocketException)
-        {
-            // Issue 3: the DMX output (disposed last) throws the same on closing its E1.31 socket.
-        }
+        outputs.Dispose();
         universe.Dispose();
         stop.Dispose();
     }
