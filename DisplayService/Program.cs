@@ -21,6 +21,7 @@ using var loggerFactory = LoggerFactory.Create(builder => builder.AddSimpleConso
     options.TimestampFormat = "HH:mm:ss.fff ";
 }));
 Global.LogFactory = loggerFactory;
+Global.RALLEREXPath.DataFolder = args[0];
 var logger = loggerFactory.CreateLogger("DisplayService");
 
 try

@@ -9,4 +9,6 @@ namespace ZenriVel.DotNetShared;
 public static class Global
 {
     public static ILoggerFactory LogFactory { get; set; } = NullLoggerFactory.Instance;
+
+    public static RALLEREXPath RALLEREXPath => RALLEREXPath.Instance;
 }

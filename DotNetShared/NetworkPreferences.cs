@@ -45,6 +45,11 @@ public class NetworkPreferences
         Updated?.Invoke(this, EventArgs.Empty);
     }
 
+    /// <summary>
+    /// Which RALLEREX network numbers are enhanced (bit N for network N).
+    /// </summary>
+    public Flags32 EnhancedRallerexFlags => Flags32.FromBits(data.RallerexNetworks.Where(n => n.Enhanced).Select(n => n.Network));
+
     public bool IsEnhanced(int networkNumber) => GetRallerexNetworkInfo(networkNumber)?.Enhanced ?? false;
 
     public RallerexNetworkInfo? GetRallerexNetworkInfo(int networkNumber) => data.RallerexNetworks.FirstOrDefault(n => n.Network == networkNumber);

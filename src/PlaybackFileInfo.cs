@@ -1,9 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using ZenriVel.DotNetShared;
-using ZenriVel.DotNetShared.Extensions;
-using ZenriVel.DotNetShared.FastTime;
-using ZenriVel.DotNetShared.Global;
 using ZenriVel.DotNetShared.OS.Interfaces;
 using ZenriVel.DotNetShared.PlaybackFile;
 using ZenriVel.DotNetShared.Threading;
