@@ -103,7 +103,7 @@ public sealed class PlaybackFileServiceTests : IDisposable
         {
             case "touched": File.SetLastWriteTimeUtc(sequencePath, DateTime.UtcNow.AddMinutes(1)); break;
             case "preview": WritePreview(revision: 2); break;
-            case "enhanced": LoadSettings(enhanced: false); break;
+            case "enhanced": Directory.Delete(LoadSettings(enhanced: false), true); break;
             case "unreadable": File.WriteAllText(created.PlaybackFilepath!, "not a playback file"); break;
         }
 
