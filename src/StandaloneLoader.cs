@@ -104,7 +104,7 @@ namespace ZenriVel.PlayerLib
 
                 while (playbackTime < startTime.AddMilliseconds(bufferedDataSize))
                 {
-                    pixelState.UpdateIntensitiesAndStates(playbackTime, PlaybackLightsAreLive: false, PreviewModifiesIntensities: false, dmxBuffer, out _);
+                    pixelState.UpdateIntensitiesAndStates(playbackTime, encodeIntensities: false, suppressOutputIntensities: false, dmxBuffer, out _);
                     await fileStream.WriteAsync(dmxBuffer);
                     playbackPosition += ProtocolConstants.DMXNATIVE_INTERVAL_MS;
                     playbackTime = startTime.AddMilliseconds(playbackPosition);
@@ -117,14 +117,14 @@ namespace ZenriVel.PlayerLib
                                                    dmxCommand.StartIntensity,
                                                    dmxCommand.EndIntensity,
                                                    (uint)dmxCommand.Duration,
-                                                   eventTime: playbackTime);
+                                                   startTime: playbackTime);
                         break;
                     case DMXIntensitiesCommand intensitiesCommand:
                         pixelState.SetIntensities(intensitiesCommand.IntensityData,
                                                   0,
                                                   intensitiesCommand.FirstChannel,
                                                   intensitiesCommand.IntensityData.Length,
-                                                  eventTime: playbackTime);
+                                                  startTime: playbackTime);
                         break;
                 }
             }
@@ -134,7 +134,7 @@ namespace ZenriVel.PlayerLib
 
             while (bufferedDataSize > playbackPosition)
             {
-                pixelState.UpdateIntensitiesAndStates(playbackTime, PlaybackLightsAreLive: false, PreviewModifiesIntensities: false, dmxBuffer, out _);
+                pixelState.UpdateIntensitiesAndStates(playbackTime, encodeIntensities: false, suppressOutputIntensities: false, dmxBuffer, out _);
                 fileStream.Write(dmxBuffer);
                 playbackPosition += ProtocolConstants.DMXNATIVE_INTERVAL_MS;
                 playbackTime = startTime.AddMilliseconds(playbackPosition);
@@ -515,14 +515,14 @@ namespace ZenriVel.PlayerLib
                                           rallerexCommand.StartIntensity,
                                           rallerexCommand.EndIntensity,
                                           (uint)rallerexCommand.Duration,
-                                          eventTime: playbackTime);
+                                          startTime: playbackTime);
                     break;
                 case RALLEREXIntensitiesCommand intensitiesCommand:
                     state.SetIntensities(intensitiesCommand.IntensityData,
                                          0,
                                          intensitiesCommand.FirstCircuit,
                                          intensitiesCommand.IntensityData.Length,
-                                         eventTime: playbackTime);
+                                         startTime: playbackTime);
                     break;
             }
         }
