@@ -10,9 +10,6 @@ public class RALLEREXPixelBlockState(ushort numAddresses) : PixelBlockState(numA
     {
         // Shifts intensities up by one and caps at 254, e.g. 0 becomes 1 and 254 or 255 stay 254,
         // so 0 and 255 are never sent as intensity.
-        if (intensity < 254)
-        {
-            intensity++;
-        }
+        intensity = intensity < 254 ? (byte)(intensity + 1) : (byte)254;
     }
 }

@@ -137,7 +137,7 @@ public class RALLEREXSerialBase : IDisposable
             if ((result[0] == unitId && result[1] == 0x88) || (result[0] == 0xff && result[1] == 0x81))
             {
               // protection for echo, or heartbeat responses
-              this.serialPort.RtsEnable = false;
+              this.SetRts(false);
               result.Clear();
               continue;
             }
@@ -168,7 +168,7 @@ public class RALLEREXSerialBase : IDisposable
     }
 
     // Runs on success, timeout and serial error alike. It turns RTS back on and stops capture.
-    this.serialPort.RtsEnable = true;
+    this.SetRts(true);
     this.receiveCapture = false;
     this.receiveBuffer.Clear();
     // After a good reply to poll type 0x64, a 0x69 command is sent to the same unit with no wait
@@ -516,7 +516,22 @@ public class RALLEREXSerialBase : IDisposable
     // Statistics are replaced on each reconnect. Disconnect hands back the old set and clears it.
     this.ErrorStats = new ErrorStatistics();
     // DoPoll turns RTS off when it sees an echo or heartbeat frame, and back on when it ends.
-    this.serialPort.RtsEnable = true;
+    this.SetRts(true);
+  }
+
+  /// <summary>
+  /// RTS only serves the RS-485 echo. A port without modem lines (a pseudo-terminal) refuses it with an
+  /// IOException, and runs without it.
+  /// </summary>
+  private void SetRts(bool enable)
+  {
+    try
+    {
+      this.serialPort!.RtsEnable = enable;
+    }
+    catch (IOException)
+    {
+    }
   }
 
   protected virtual void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
