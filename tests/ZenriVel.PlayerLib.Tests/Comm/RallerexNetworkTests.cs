@@ -68,14 +68,18 @@ public sealed class RallerexNetworkTests : IDisposable
         }
 
         // A level already sent is not sent again until its cached level is reset.
-        outputs.SetIntensity(RALLEREXDeviceType.RALLEREX, 0, 1, 1, 0, ChannelEffectEnum.On);
-        outputs.SendFrame();
-        Assert.False(Arrives(std, "000103F0800000", 500));
-        rallerex.ResetCachedIntensity([new RALLEREXCircuitCommand(0, 0, 1, 1, ChannelEffectEnum.On, 0, 0, 0, false)]);
-        rallerex.UpdateAddress(0, 1, 1, ChannelEffectEnum.On, 50, 50, 0);
-        rallerex.UpdateAddress(0, 1, 1, ChannelEffectEnum.On, 0, 0, 0);
-        outputs.SendFrame();
-        Assert.True(Arrives(std, "000103F0800000"));
+        void SetHalf()
+        {
+            outputs.SetIntensity(RALLEREXDeviceType.RALLEREX, 0, 1, 1, 50, ChannelEffectEnum.On);
+            outputs.SendFrame();
+        }
+        SetHalf();
+        Assert.True(Arrives(std, "00010380800000"));
+        SetHalf();
+        Assert.False(Arrives(std, "00010380800000", 500));
+        rallerex.ResetCachedIntensity([new RALLEREXCircuitCommand(0, 0, 1, 1, ChannelEffectEnum.On, 50, 50, 0, false)]);
+        SetHalf();
+        Assert.True(Arrives(std, "00010380800000"));
     }
 
     [Fact]
