@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.ExceptionServices;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using ZenriVel.DotNetShared;
@@ -9,12 +8,14 @@ using ZenriVel.PlayerLib.Comm;
 namespace ZenriVel.PlayerLib.Tests.Comm;
 
 /// <summary>
-/// The control listener as the start runs it: settings with an E1.31 universe on 127.0.0.1 and a RALLEREX
-/// network on a serial port that is not there, licensed outputs, the listener, and a TCP client.
+/// The control listener as the start runs it: settings with an E1.31 universe on 127.0.0.1, a standard and an
+/// enhanced RALLEREX network on pseudo-terminals (the test plays the controllers), licensed outputs, the
+/// listener, and a TCP client.
 /// </summary>
 public sealed class ListenerTests : IDisposable
 {
-    private const string SerialPortName = "/dev/ttyZV57"; // port number 57; never opens
+    private readonly PseudoTerminal standard = new();
+    private readonly PseudoTerminal enhanced = new();
     private readonly UdpClient universe = new(new IPEndPoint(IPAddress.Loopback, 0)) { Client = { ReceiveTimeout = 250 } };
     private readonly CancellationTokenSource stop = new();
     private readonly Outputs outputs;
@@ -31,7 +32,11 @@ public sealed class ListenerTests : IDisposable
         {
             commListenerPort = listenerPort,
             dmxNetworks = new[] { new { universe = 1, transport = "E131", ipAddress = "127.0.0.1", port = ((IPEndPoint)universe.Client.LocalEndPoint!).Port } },
-            rallerexNetworks = new[] { new { network = 0, name = "Regular", port = SerialPortName } },
+            rallerexNetworks = new[]
+            {
+                new { network = 0, name = "Regular", port = standard.SlavePath, enhanced = false },
+                new { network = 1, name = "Aux", port = enhanced.SlavePath, enhanced = true },
+            },
         });
         outputs = new Outputs(new Log(NullLogger.Instance), TestSetup.Licensed());
         outputs.CreateOutputThreads();
@@ -51,6 +56,8 @@ public sealed class ListenerTests : IDisposable
         }
         outputs.Dispose();
         universe.Dispose();
+        standard.Dispose();
+        enhanced.Dispose();
         stop.Dispose();
     }
 
@@ -62,6 +69,13 @@ public sealed class ListenerTests : IDisposable
         Assert.Equal("1", Request(RALLEREXMessageTypes.LightingCommand,
             [.. DmxChannel(1, 5, 200), .. DmxBlock(1, 10, 11, 22, 33)]));
         Assert.True(UniverseShows(p => p[5] == 200 && p[10] == 11 && p[11] == 22 && p[12] == 33), "DMX writes not sent");
+
+        // A RALLEREX channel at 100% (unit 1, circuit 1) and an enhanced block (unit 1, circuits 1-3) reach
+        // their controllers as the serial outputs build them, once the networks are open (heartbeats).
+        Assert.True(Received(standard, "00FF815600") && Received(enhanced, "00FF815600"), "networks not open");
+        Assert.Equal("1", Request(RALLEREXMessageTypes.LightingCommand, [.. RallerexChannel(0, 1, 1, 100), .. EnhancedBlock(1, 1, 1, 10, 20, 30)]));
+        Assert.True(Received(standard, "00010301800000"), "RALLEREX channel write not sent");
+        Assert.True(Received(enhanced, "00018E030B151F00"), "enhanced block not sent");
 
         // The client takes the serial port: the network shows it in use by the client's name until released.
         Assert.True(await InUseMessageBecomes("In use by Show Controller", take: true));
@@ -127,7 +141,7 @@ public sealed class ListenerTests : IDisposable
         while (DateTime.UtcNow < deadline)
         {
             // Repeated, because the output thread creates the network after the outputs start.
-            Assert.Equal("1", Request(RALLEREXMessageTypes.PortControlCommand, [57, (byte)(take ? 0 : 1)]));
+            Assert.Equal("1", Request(RALLEREXMessageTypes.PortControlCommand, [(byte)standard.PortNumber, (byte)(take ? 0 : 1)]));
             await outputs.UpdateNetworkStatusAsync();
             if (NetworkPreferences.Instance.GetRallerexNetworkInfo(0)!.InUseMessage == message)
             {
@@ -161,6 +175,19 @@ public sealed class ListenerTests : IDisposable
         }
         return false;
     }
+
+    private static bool Received(PseudoTerminal controller, string hex)
+    {
+        var expected = Convert.FromHexString(hex);
+        var got = controller.ReadUntil(b => b.ToArray().AsSpan().IndexOf(expected) >= 0, TimeSpan.FromSeconds(5));
+        return got.AsSpan().IndexOf(expected) >= 0;
+    }
+
+    private static byte[] RallerexChannel(byte network, byte unit, ushort circuit, byte level) =>
+        SubCommand(LightingSubCommandTypes.IndividualChannelUpdate, [network, unit, .. BitConverter.GetBytes(circuit), (byte)ChannelEffectEnum.On, level, level, 0, 0, 0, 0, 0]);
+
+    private static byte[] EnhancedBlock(byte network, byte unit, ushort firstCircuit, params byte[] levels) =>
+        SubCommand(LightingSubCommandTypes.MultipleChannelUpdate, [network, unit, .. BitConverter.GetBytes(firstCircuit), .. BitConverter.GetBytes((ushort)levels.Length), .. levels]);
 
     private static byte[] DmxChannel(ushort universe, ushort address, byte level) =>
         SubCommand(LightingSubCommandTypes.IndividualDMXChannelUpdate, [.. BitConverter.GetBytes(universe), .. BitConverter.GetBytes(address), 0, level, level, 0, 0, 0, 0, 0]);
