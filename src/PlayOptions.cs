@@ -11,7 +11,7 @@ namespace ZenriVel.PlayerLib
         /// This builds one options entry per file, using the file name without its extension as the
         /// display name. Every entry shares the same source, run, repeat and lights-off settings.
         /// </summary>
-        public static IEnumerable<PlayOptions> Create(IEnumerable<DotNetShared.Shows.FilenameTimecode> filepaths, PlaySource sequenceSource, bool lightsOffAtEnd, int runTimes, int repeatTimes)
+        public static IEnumerable<PlayOptions> Create(IEnumerable<DotNetShared.Shows.FilenameTimecode> filepaths, PlaySource sequenceSource, bool lightsOffAtEnd, int runTimes, int repeat)
         {
             return filepaths.Select(filepathTimecode =>
             {
@@ -23,7 +23,7 @@ namespace ZenriVel.PlayerLib
                     null,
                     true),
                     new PlayStartOptions(PlayPauseMode.None),
-                    new PlayRunOptions(runTimes, repeatTimes),
+                    new PlayRunOptions(runTimes, repeat),
                     new PlayEndOptions(PlayPauseMode.None, lightsOffAtEnd));
             });
         }

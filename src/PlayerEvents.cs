@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using ZenriVel.DotNetShared.OS.Interfaces;
 using ZenriVel.DotNetShared.Shows;
 using ZenriVel.PlayerLib.Comm;

@@ -204,8 +204,8 @@ namespace ZenriVel.PlayerLib
 					PlayPauseMode.None
 				),
 				new PlayRunOptions(
-					runTimes: runTimes,
-					repeatTimes: repeatTimes,
+					QueueRunTimes: runTimes,
+					RepeatTimes: repeatTimes,
 					null,
 					null
 				),

@@ -98,7 +98,7 @@ namespace ZenriVel.PlayerLib
 			{
 				if (playlist.AnimationType == Playlist.ANIMATION_TYPE.Sequential)
 				{
-					var info = sequences.GetNextSequence(ref nextIndex, next: false);
+					var info = sequences.GetNextSequence(ref nextIndex, remove: false);
                     return info == null ? 
                         Enumerable.Empty<PlayerItem>() :
                         new[] { info };
