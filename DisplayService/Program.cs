@@ -1,9 +1,13 @@
-// The start of the display service: loads the data folder's settings, runs the outputs and the control
-// listener until Ctrl+C, then stops them in reverse order.
+// The start of the display service: loads the data folder's settings, runs the outputs, the control
+// listener and the player until Ctrl+C, then stops them in reverse order.
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using DisplayService;
 using Stubs.Activation;
+using Stubs.MediaPlayer;
 using ZenriVel.DotNetShared;
+using ZenriVel.DotNetShared.Threading;
+using ZenriVel.PlayerLib;
 using ZenriVel.PlayerLib.Comm;
 
 if (args.Length != 1)
@@ -50,10 +54,25 @@ var listenerEnded = new TaskCompletionSource();
 var listener = new Listener(outputs, 10, stop.Token);
 listener.ConnectionEnded += (_, _) => listenerEnded.TrySetResult();
 
+var playerLog = new PlayerLog();
+PlayerItem.PlayerLog = playerLog;
+var playbackFiles = new PlaybackFileService(playerLog, activation);
+var sendTimer = new HighResTimer(TimeSpan.FromMilliseconds(25));
+var playerEvents = new PlayerEvents(outputs.OutputRALLEREX, sendTimer);
+var mediaPlayer = new MediaPlayerStandIn();
+var player = new Player(playerLog, activation, playerEvents, mediaPlayer, playbackFiles,
+    new BackgroundTaskLog(loggerFactory.CreateLogger("BackgroundTasks")), outputs);
+player.Enable();
+
 logger.LogInformation("Running; Ctrl+C stops");
 await Task.Delay(Timeout.Infinite, stop.Token).ContinueWith(_ => { });
 
 logger.LogInformation("Stopping");
+player.Dispose();
+mediaPlayer.Dispose();
+playerEvents.Dispose();
+sendTimer.Dispose();
+playbackFiles.Dispose();
 await Task.WhenAny(listenerEnded.Task, Task.Delay(2000));
 outputs.Dispose();
 logger.LogInformation("Stopped");

@@ -299,6 +299,11 @@ public sealed class Player : IPlayer, ILightingTimer
         using (MonitorLock.CreateLock(playerLock, logger, nameof(Pause)))
         {
             PauseInternal(stopOption);
+            // With no show, the queues pause themselves (a show pauses them in PauseInternal).
+            if (activeShow is null)
+            {
+                playerQueues.Pause(stopOption);
+            }
         }
     }
 
@@ -328,6 +333,16 @@ public sealed class Player : IPlayer, ILightingTimer
         using (MonitorLock.CreateLock(playerLock, logger, nameof(Stop)))
         {
             StopInternal(stopOption);
+            // With no show, the queues stop as a show's shutdown stops them: at once all ends;
+            // gracefully what plays finishes and nothing queued follows.
+            if (activeShow is null && stopOption == StopOption.Immediate)
+            {
+                playerQueues.Blank();
+            }
+            else if (activeShow is null)
+            {
+                playerQueues.Clear();
+            }
         }
     }
 

@@ -121,8 +121,8 @@ namespace ZenriVel.PlayerLib
         }
 
         /// <summary>
-        /// Puts the last queued item at the head, then the playing items after it; they are
-        /// reinserted before EndPlayItems disposes them, so the same instances are queued again.
+        /// Moves the last queued item to the head, then the playing items after it; they are
+        /// stopped, not disposed, so the same instances play again.
         /// </summary>
         public void Previous()
         {
@@ -130,6 +130,7 @@ namespace ZenriVel.PlayerLib
             var lastItem = queued.LastOrDefault();
             if (lastItem != null)
             {
+                queued.RemoveAt(queued.Count - 1);
                 queued.Insert(location++, lastItem);
             }
 
@@ -138,12 +139,13 @@ namespace ZenriVel.PlayerLib
                 queued.Insert(location++, item);
             }
 
-            EndPlayItems(playing, null);
+            StopPlayItems(playing);
+            playing.Clear();
         }
 
         /// <summary>
-        /// With playingStartsNext the current items are not ended but queued right after the
-        /// interrupting items, e.g. [I1, I2] then [P], ahead of the old queue.
+        /// With playingStartsNext the current items are stopped, not ended, and queued right after
+        /// the interrupting items, e.g. [I1, I2] then [P], ahead of the old queue.
         /// </summary>
         public void Interrupt(IReadOnlyCollection<PlayerItem> playItems, bool playingStartsNext)
         {
@@ -151,6 +153,8 @@ namespace ZenriVel.PlayerLib
             if (playingStartsNext)
             {
                 itemsToQueue = [.. playItems.Concat(playing)];
+                StopPlayItems(playing);
+                playing.Clear();
             }
             else
             {
@@ -225,7 +229,7 @@ namespace ZenriVel.PlayerLib
             RemovePlayItems(queuedItemsToRemove, null);
             var playItemsToEnd = playing.Where(p => playbackIds.Contains(p.Id)).ToList();
             EndPlayItems(playItemsToEnd, null);
-            if ((originalPlayItemToPauseQueue != null) && playItemsToEnd.Contains(originalPlayItemToPauseQueue))
+            if ((originalPlayItemToPauseQueue != null) && queuedItemsToRemove.Contains(originalPlayItemToPauseQueue))
             {
                 PlayItemToPauseQueue = queued.FirstOrDefault(); 
             }

@@ -288,6 +288,12 @@ internal sealed class PlayerSequence : PlayerItem, IPlayerSequence
             {
                 SetPlaybackFile(o.PlaybackFilepath);
             }
+            else
+            {
+                // The item carries the build's error, so the queue skips it rather than wait.
+                ErrorText = o.AllErrors;
+                IsInitialized = true;
+            }
         }
     }
 

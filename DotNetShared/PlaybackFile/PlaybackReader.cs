@@ -31,9 +31,10 @@ internal sealed class PlaybackHeader
 
 /// <summary>
 /// Reads a playback file: the header at once (throws when it is not a playback file of this version), the
-/// seconds when loaded. The file stays open until <see cref="Dispose"/>.
+/// seconds when loaded. The file stays open until <see cref="Dispose"/>. Its <see cref="CommandKey"/> names the
+/// shell command that playing it asks for.
 /// </summary>
-public class PlaybackReader : IDisposable
+public class PlaybackReader : IDisposable, OS.Interfaces.IShellCommandInfo
 {
     private readonly FileStream stream;
     private readonly PlaybackHeader header;
