@@ -35,6 +35,7 @@ namespace ZenriVel.PlayerLib.Timecode
 
             secondsPerFrame = 1.0 / frameRate.ToDouble();
             timerCorrection = 0;
+            artnetStopwatch.Restart();
 
             artnetTimer = new System.Threading.Timer(
                 ArtnetTimerCallback,
