@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using ZenriVel.DotNetShared;
@@ -68,7 +67,7 @@ public class ArtNetTimecodeTests
         }
         finally
         {
-            Stop(outputs);
+            outputs.Dispose();
         }
     }
 
@@ -105,7 +104,7 @@ public class ArtNetTimecodeTests
         }
         finally
         {
-            Stop(outputs);
+            outputs.Dispose();
         }
     }
 
@@ -124,17 +123,6 @@ public class ArtNetTimecodeTests
 
         outputs.OutputDMX.SetTimecodeMode(mode, IPAddress.Loopback);
         return outputs;
-    }
-
-    /// <summary>
-    /// ClosePorts shuts the Art-Net socket down, which throws for an unconnected UDP socket (issue 3) and would end
-    /// the output thread with an unhandled exception; connected (nothing is sent), it closes cleanly.
-    /// </summary>
-    private static void Stop(Outputs outputs)
-    {
-        var field = typeof(LightOutputDMX).GetField("socketArtNet", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        (field.GetValue(outputs.OutputDMX) as Socket)?.Connect(IPAddress.Loopback, 9);
-        outputs.Dispose();
     }
 
     private static byte[] Receive(UdpClient listener)
