@@ -1,11 +1,12 @@
 // The start of the display service: loads the data folder's settings, runs the outputs, the control
-// listener and the player until Ctrl+C, then stops them in reverse order.
+// listener, the player and the show scheduler until Ctrl+C, then stops them in reverse order.
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using DisplayService;
 using Stubs.Activation;
 using Stubs.MediaPlayer;
 using ZenriVel.DotNetShared;
+using ZenriVel.DotNetShared.Shows;
 using ZenriVel.DotNetShared.Threading;
 using ZenriVel.PlayerLib;
 using ZenriVel.PlayerLib.Comm;
@@ -28,9 +29,14 @@ Global.LogFactory = loggerFactory;
 Global.RALLEREXPath.DataFolder = args[0];
 var logger = loggerFactory.CreateLogger("DisplayService");
 
+ILatLon location;
 try
 {
     NetworkPreferences.Instance.Load(settingsPath);
+    // The display's place, for schedule times relative to sunrise and sunset:
+    // "location": { "latitude": 51.5074, "longitude": -0.1278 } (decimal degrees, north and east positive).
+    using var settings = JsonDocument.Parse(File.ReadAllText(settingsPath), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
+    location = (settings.RootElement.TryGetProperty("location", out var place) ? place.Deserialize<LatLon>(JsonSerializerOptions.Web) : null) ?? new LatLon(null, null);
 }
 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
 {
@@ -64,11 +70,15 @@ var player = new Player(playerLog, activation, playerEvents, mediaPlayer, playba
     new BackgroundTaskLog(loggerFactory.CreateLogger("BackgroundTasks")), outputs);
 player.Enable();
 
+var schedule = new ScheduleFileRepository(Path.Combine(args[0], ScheduleFileRepository.DefaultFilename));
+var scheduler = new ShowScheduler(activation, player, schedule, location);
+scheduler.EnableSchedule();
+
 logger.LogInformation("Running; Ctrl+C stops");
 await Task.Delay(Timeout.Infinite, stop.Token).ContinueWith(_ => { });
 
 logger.LogInformation("Stopping");
-player.Dispose();
+scheduler.Dispose(); // disposes the player too
 mediaPlayer.Dispose();
 playerEvents.Dispose();
 sendTimer.Dispose();

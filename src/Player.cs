@@ -18,7 +18,7 @@ namespace ZenriVel.PlayerLib;
 /// every public member takes playerLock, so commands from callers and the timer tick never
 /// interleave.
 /// </summary>
-public sealed class Player : IPlayer, ILightingTimer
+public sealed class Player : IPlayer, ILightingTimer, IDisposable
 {
     private readonly IRallerexMediaPlayer mediaPlayer;
     private readonly PlayerSequenceFactory sequencePlayInfoFactory;

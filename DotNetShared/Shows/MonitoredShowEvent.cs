@@ -5,6 +5,15 @@ namespace ZenriVel.DotNetShared.Shows;
 /// </summary>
 public class MonitoredShowEvent(string filepath, ScheduleType scheduleType, TimeRange range, Guid[] scheduleEntryIds)
 {
+    public MonitoredShowEvent(ScheduledShowTimeEntry entry) : this(entry, [entry.ScheduleEntry.Id])
+    {
+    }
+
+    public MonitoredShowEvent(ScheduledShowTimeEntry entry, Guid[] scheduleEntryIds)
+        : this(entry.Show.Filepath, entry.ScheduleEntry.Type, new TimeRange(entry.ReferenceStart, entry.ReferenceEnd), scheduleEntryIds)
+    {
+    }
+
     public string Filepath { get; } = filepath;
     public string Name => Path.GetFileNameWithoutExtension(Filepath);
     public ScheduleType ScheduleType { get; } = scheduleType;

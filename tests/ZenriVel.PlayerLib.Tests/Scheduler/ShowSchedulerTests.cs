@@ -1,0 +1,169 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
+using Stubs.MediaPlayer;
+using ZenriVel.DotNetShared;
+using ZenriVel.DotNetShared.Shows;
+using ZenriVel.DotNetShared.Threading;
+using ZenriVel.PlayerLib.Comm;
+
+namespace ZenriVel.PlayerLib.Tests.Scheduler;
+
+/// <summary>
+/// The scheduler as the start runs it: the schedule file in the data folder, a player on an E1.31 universe at
+/// 127.0.0.1; the test drives the scheduler's clock and its check ticks.
+/// </summary>
+public sealed class ShowSchedulerTests : IDisposable
+{
+    private readonly UdpClient universe = new(new IPEndPoint(IPAddress.Loopback, 0));
+    private readonly ConcurrentQueue<byte> channel1 = new();
+    private readonly string dataFolder;
+    private readonly Outputs outputs;
+    private readonly PlaybackFileService playbackFiles;
+    private readonly HighResTimer timer = new(TimeSpan.FromMilliseconds(20));
+    private readonly PlayerEvents events;
+    private readonly MediaPlayerStandIn media = new();
+    private readonly ZenriVel.PlayerLib.Player player;
+    private readonly Ticks ticks = new();
+    private readonly ShowScheduler scheduler;
+    private readonly ConcurrentQueue<string> shows = new();
+    private DateTime now = new(2026, 12, 14, 17, 59, 0, DateTimeKind.Local);
+
+    public ShowSchedulerTests()
+    {
+        var port = ((IPEndPoint)universe.Client.LocalEndPoint!).Port;
+        dataFolder = TestSetup.LoadSettings(new { dmxNetworks = new[] { new { universe = 1, transport = "E131", ipAddress = "127.0.0.1", port } } });
+        RALLEREXPath.Instance.DataFolder = dataFolder;
+        new Thread(Receive) { IsBackground = true }.Start();
+        var activation = TestSetup.Licensed();
+        var playerLog = new PlayerLog();
+        outputs = new Outputs(new Log(NullLogger.Instance), activation);
+        outputs.CreateOutputThreads();
+        playbackFiles = new PlaybackFileService(playerLog, activation);
+        events = new PlayerEvents(outputs.OutputRALLEREX, timer);
+        PlayerItem.PlayerLog = playerLog;
+        player = new ZenriVel.PlayerLib.Player(playerLog, activation, events, media, playbackFiles, new Tasks(), outputs);
+        player.ShowStarted += (_, e) => shows.Enqueue("started " + e.Show.Name);
+        player.ShowEnded += (_, e) => shows.Enqueue("ended " + e.Show.Name);
+        player.Enable();
+        var repository = new ScheduleFileRepository(Path.Combine(dataFolder, ScheduleFileRepository.DefaultFilename));
+        scheduler = new ShowScheduler(activation, player, repository, new LatLon(51.5m, 0m), ticks, () => now);
+    }
+
+    public void Dispose()
+    {
+        scheduler.Dispose();
+        events.Dispose();
+        timer.Dispose();
+        media.Dispose();
+        playbackFiles.Dispose();
+        outputs.Dispose();
+        universe.Dispose();
+        RALLEREXPath.Instance.DataFolder = null;
+        Directory.Delete(dataFolder, true);
+    }
+
+    [Fact]
+    public void A_scheduled_show_starts_at_its_time_through_the_player_and_stops_at_its_end()
+    {
+        var show = Path.Combine(dataFolder, "evening.zvlshow");
+        File.WriteAllText(show, JsonSerializer.Serialize(new { main = new { filenames = new[] { new { filename = Sequence("lit") } } } }));
+        File.WriteAllText(Path.Combine(dataFolder, ScheduleFileRepository.DefaultFilename), JsonSerializer.Serialize(new[]
+        {
+            new { filepath = show, scheduleEntries = new[] { new { id = Guid.NewGuid(), startDate = "2026-12-14", endDate = "2026-12-14",
+                                                                  start = new { time = "18:00:00" }, end = new { time = "18:10:00" } } } },
+            new { filepath = Path.Combine(dataFolder, "missing.zvlshow"), scheduleEntries = new[] { new { id = Guid.NewGuid(), startDate = "2026-12-14",
+                  endDate = "2026-12-14", start = new { time = "19:00:00" }, end = new { time = "19:10:00" } } } },
+        }));
+        scheduler.EnableSchedule();
+
+        ticks.Tick();
+        Assert.Equal(["evening 14 18:00-14 18:10"], scheduler.GetUpcomingShows(now, now.AddDays(1)).Select(s => $"{s.Name} {s.Range.StartTime:dd HH:mm}-{s.Range.EndTime:dd HH:mm}"));
+        Assert.Null(player.NextShow);
+
+        now = now.AddMinutes(1);
+        ticks.Tick();
+        Assert.True(WaitFor(() => shows.Contains("started evening") && channel1.Contains((byte)200)), string.Join(", ", shows));
+
+        now = now.AddMinutes(10);
+        ticks.Tick();
+        Assert.True(WaitFor(() => shows.Contains("ended evening")), string.Join(", ", shows));
+        ticks.Tick();
+        Thread.Sleep(300);
+        Assert.Equal(["started evening", "ended evening"], shows);
+        Assert.Null(player.ActiveShow);
+    }
+
+    /// <summary>A legacy sequence that holds DMX channel 1 of universe 1 at 200 for 500 ms.</summary>
+    private string Sequence(string name)
+    {
+        var path = Path.Combine(dataFolder, name + FileUtils.LegacySequenceExtension);
+        File.WriteAllText(path, JsonSerializer.Serialize(new
+        {
+            length = 500,
+            channels = new[]
+            {
+                new
+                {
+                    address = new { deviceType = "DMX", networkNumber = 1, unitNumber = 0, circuit = 1 },
+                    effects = new[] { new { startMs = 0, endMs = 500, effect = "Off", startIntensity = 200, endIntensity = 200 } },
+                },
+            },
+        }, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        return path;
+    }
+
+    private static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
+    {
+        var deadline = Stopwatch.StartNew();
+        while (!condition() && deadline.ElapsedMilliseconds < timeoutMs)
+        {
+            Thread.Sleep(10);
+        }
+        return condition();
+    }
+
+    private void Receive()
+    {
+        try
+        {
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            while (true)
+            {
+                var packet = universe.Receive(ref from);
+                if (packet.Length == 638)
+                {
+                    channel1.Enqueue(packet[126]);
+                }
+            }
+        }
+        catch (Exception ex) when (ex is ObjectDisposedException or SocketException)
+        {
+        }
+    }
+
+    private sealed class Ticks : IShowSchedulerEvents
+    {
+        public event EventHandler? CheckSchedule;
+
+        public void Enable()
+        {
+        }
+
+        public void Disable()
+        {
+        }
+
+        public void Tick() => CheckSchedule?.Invoke(this, EventArgs.Empty);
+    }
+
+    private sealed class Tasks : IBackgroundTaskManager
+    {
+        public void Add(BackgroundTask task)
+        {
+        }
+    }
+}
