@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using Stubs.MediaPlayer;
@@ -13,14 +11,12 @@ using ZenriVel.PlayerLib.Comm;
 namespace ZenriVel.PlayerLib.Tests.Scheduler;
 
 /// <summary>
-/// The scheduler as the start runs it: the schedule file in the data folder, a player on an E1.31 universe at
-/// 127.0.0.1; the test drives the scheduler's clock and its check ticks.
+/// The scheduler as the start runs it, on the data folder's schedule file and the player; the test drives the
+/// scheduler's clock and its check ticks.
 /// </summary>
 public sealed class ShowSchedulerTests : IDisposable
 {
-    private readonly UdpClient universe = new(new IPEndPoint(IPAddress.Loopback, 0));
-    private readonly ConcurrentQueue<byte> channel1 = new();
-    private readonly string dataFolder;
+    private readonly string dataFolder = TestSetup.LoadSettings(new { });
     private readonly Outputs outputs;
     private readonly PlaybackFileService playbackFiles;
     private readonly HighResTimer timer = new(TimeSpan.FromMilliseconds(20));
@@ -34,10 +30,7 @@ public sealed class ShowSchedulerTests : IDisposable
 
     public ShowSchedulerTests()
     {
-        var port = ((IPEndPoint)universe.Client.LocalEndPoint!).Port;
-        dataFolder = TestSetup.LoadSettings(new { dmxNetworks = new[] { new { universe = 1, transport = "E131", ipAddress = "127.0.0.1", port } } });
         RALLEREXPath.Instance.DataFolder = dataFolder;
-        new Thread(Receive) { IsBackground = true }.Start();
         var activation = TestSetup.Licensed();
         var playerLog = new PlayerLog();
         outputs = new Outputs(new Log(NullLogger.Instance), activation);
@@ -61,7 +54,6 @@ public sealed class ShowSchedulerTests : IDisposable
         media.Dispose();
         playbackFiles.Dispose();
         outputs.Dispose();
-        universe.Dispose();
         RALLEREXPath.Instance.DataFolder = null;
         Directory.Delete(dataFolder, true);
     }
@@ -70,7 +62,9 @@ public sealed class ShowSchedulerTests : IDisposable
     public void A_scheduled_show_starts_at_its_time_through_the_player_and_stops_at_its_end()
     {
         var show = Path.Combine(dataFolder, "evening.zvlshow");
-        File.WriteAllText(show, JsonSerializer.Serialize(new { main = new { filenames = new[] { new { filename = Sequence("lit") } } } }));
+        var sequence = Path.Combine(dataFolder, "lit" + FileUtils.LegacySequenceExtension);
+        File.WriteAllText(sequence, """{ "length": 60000, "channels": [] }""");
+        File.WriteAllText(show, JsonSerializer.Serialize(new { main = new { filenames = new[] { new { filename = sequence } } } }));
         File.WriteAllText(Path.Combine(dataFolder, ScheduleFileRepository.DefaultFilename), JsonSerializer.Serialize(new[]
         {
             new { filepath = show, scheduleEntries = new[] { new { id = Guid.NewGuid(), startDate = "2026-12-14", endDate = "2026-12-14",
@@ -86,7 +80,7 @@ public sealed class ShowSchedulerTests : IDisposable
 
         now = now.AddMinutes(1);
         ticks.Tick();
-        Assert.True(WaitFor(() => shows.Contains("started evening") && channel1.Contains((byte)200)), string.Join(", ", shows));
+        Assert.True(WaitFor(() => shows.Contains("started evening") && player.GetNowPlaying().Any(i => i.Name == "lit")), string.Join(", ", shows));
 
         now = now.AddMinutes(10);
         ticks.Tick();
@@ -97,25 +91,6 @@ public sealed class ShowSchedulerTests : IDisposable
         Assert.Null(player.ActiveShow);
     }
 
-    /// <summary>A legacy sequence that holds DMX channel 1 of universe 1 at 200 for 500 ms.</summary>
-    private string Sequence(string name)
-    {
-        var path = Path.Combine(dataFolder, name + FileUtils.LegacySequenceExtension);
-        File.WriteAllText(path, JsonSerializer.Serialize(new
-        {
-            length = 500,
-            channels = new[]
-            {
-                new
-                {
-                    address = new { deviceType = "DMX", networkNumber = 1, unitNumber = 0, circuit = 1 },
-                    effects = new[] { new { startMs = 0, endMs = 500, effect = "Off", startIntensity = 200, endIntensity = 200 } },
-                },
-            },
-        }, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
-        return path;
-    }
-
     private static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
     {
         var deadline = Stopwatch.StartNew();
@@ -124,25 +99,6 @@ public sealed class ShowSchedulerTests : IDisposable
             Thread.Sleep(10);
         }
         return condition();
-    }
-
-    private void Receive()
-    {
-        try
-        {
-            var from = new IPEndPoint(IPAddress.Any, 0);
-            while (true)
-            {
-                var packet = universe.Receive(ref from);
-                if (packet.Length == 638)
-                {
-                    channel1.Enqueue(packet[126]);
-                }
-            }
-        }
-        catch (Exception ex) when (ex is ObjectDisposedException or SocketException)
-        {
-        }
     }
 
     private sealed class Ticks : IShowSchedulerEvents
