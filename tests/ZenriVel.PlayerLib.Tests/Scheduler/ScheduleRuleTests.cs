@@ -62,7 +62,7 @@ public class ScheduleRuleTests
     /// <summary>
     /// Shows: "season" all December 18:00-22:00, "week" this week 19:00-21:00, "override" today only
     /// 20:30-21:30 (an override), "far" a single day some days ahead 18:00-19:00; an on-demand show
-    /// 19:15-21:15. Expected: the name of the event the schedule gives, or none.
+    /// 19:15-21:15 (or to 19:45). Expected: the name of the event the schedule gives, or none.
     /// </summary>
     [Theory]
     [InlineData("at 18:30", "season")]
@@ -72,6 +72,7 @@ public class ScheduleRuleTests
     [InlineData("at 19:30, on demand, schedule disabled", "ondemand")]
     [InlineData("at 19:30, schedule disabled", null)]
     [InlineData("after week running at 20:00, on demand", "ondemand")]
+    [InlineData("after week running at 20:00, on demand over by 19:45", "override")]
     [InlineData("after override running at 20:45, on demand", "season")]
     [InlineData("next after 2026-12-21 at 23:00, far in 7 days", "far")]
     [InlineData("next after 2026-12-21 at 23:00, far in 8 days", null)]
@@ -97,7 +98,7 @@ public class ScheduleRuleTests
             played[week.Id] = Monday.ToDateTime(new TimeOnly(19, 0), DateTimeKind.Local);
         }
         var onDemand = situation.Contains("on demand")
-            ? new MonitoredShowEvent("/shows/ondemand.zvlshow", ScheduleType.OnDemand, new TimeRange(now.Date.AddHours(19.25), now.Date.AddHours(21.25)), [])
+            ? new MonitoredShowEvent("/shows/ondemand.zvlshow", ScheduleType.OnDemand, new TimeRange(now.Date.AddHours(19.25), now.Date.AddHours(situation.Contains("19:45") ? 19.75 : 21.25)), [])
             : null;
         var schedule = new AtomicSchedule(!situation.Contains("disabled"), onDemand, shows, played, null, null);
 
