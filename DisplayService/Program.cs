@@ -1,5 +1,5 @@
 // The start of the display service: loads the data folder's settings, runs the outputs, the control
-// listener and the player until Ctrl+C, then stops them in reverse order.
+// listener, the player and the timecode leader until Ctrl+C, then stops them in reverse order.
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using DisplayService;
@@ -63,11 +63,13 @@ var mediaPlayer = new MediaPlayerStandIn();
 var player = new Player(playerLog, activation, playerEvents, mediaPlayer, playbackFiles,
     new BackgroundTaskLog(loggerFactory.CreateLogger("BackgroundTasks")), outputs);
 player.Enable();
+var timecodeLeader = TimecodeLeader.Start(settingsPath, outputs, playerEvents, loggerFactory);
 
 logger.LogInformation("Running; Ctrl+C stops");
 await Task.Delay(Timeout.Infinite, stop.Token).ContinueWith(_ => { });
 
 logger.LogInformation("Stopping");
+timecodeLeader?.Dispose();
 player.Dispose();
 mediaPlayer.Dispose();
 playerEvents.Dispose();
