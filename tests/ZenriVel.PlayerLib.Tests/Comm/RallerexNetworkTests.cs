@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using ZenriVel.DotNetShared;
 using ZenriVel.DotNetShared.PlaybackFile;
 using ZenriVel.DotNetShared.Shows;
+using ZenriVel.DotNetShared.Threading;
 using ZenriVel.PlayerLib.Comm;
 
 namespace ZenriVel.PlayerLib.Tests.Comm;
@@ -105,8 +106,11 @@ public sealed class RallerexNetworkTests : IDisposable
     [InlineData("FE661210", 0)] // says two input bytes, carries one: dropped
     public void AnsweredPollRaisesInputTrigger(string replyHex, short expectedInput)
     {
+        // Heard as the player hears it: through PlayerEvents on the RALLEREX output.
         var fired = new ConcurrentQueue<Trigger>();
-        outputs.OutputRALLEREX.InputTrigger += (_, trigger) => fired.Enqueue(trigger);
+        using var timer = new HighResTimer(TimeSpan.FromMilliseconds(25));
+        var events = new PlayerEvents(outputs.OutputRALLEREX, timer);
+        events.InputTrigger += (_, trigger) => fired.Enqueue(trigger);
         outputs.OutputRALLEREX.RegisterTrigger(new Trigger(0, 5, 3, "Door"));
         outputs.OutputRALLEREX.RegisterTrigger(new Trigger(0, 5, 9, "Gate"));
 
@@ -139,6 +143,7 @@ public sealed class RallerexNetworkTests : IDisposable
         outputs.ClearTriggers();
         std.ReadUntil(_ => false, TimeSpan.FromMilliseconds(100));
         Assert.False(Arrives(std, poll, 600));
+        events.Dispose();
     }
 
     [Fact]
