@@ -1,5 +1,6 @@
 // The start of the display service: loads the data folder's settings, runs the outputs, the control
-// listener, the player and the show scheduler until Ctrl+C, then stops them in reverse order.
+// listener, the player, the timecode leader and the show scheduler until Ctrl+C, then stops them in
+// reverse order.
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using DisplayService;
@@ -69,6 +70,7 @@ var mediaPlayer = new MediaPlayerStandIn();
 var player = new Player(playerLog, activation, playerEvents, mediaPlayer, playbackFiles,
     new BackgroundTaskLog(loggerFactory.CreateLogger("BackgroundTasks")), outputs);
 player.Enable();
+var timecodeLeader = TimecodeLeader.Start(settingsPath, outputs, playerEvents, loggerFactory);
 
 var schedule = new ScheduleFileRepository(Path.Combine(args[0], ScheduleFileRepository.DefaultFilename));
 var scheduler = new ShowScheduler(activation, player, schedule, location);
@@ -78,6 +80,7 @@ logger.LogInformation("Running; Ctrl+C stops");
 await Task.Delay(Timeout.Infinite, stop.Token).ContinueWith(_ => { });
 
 logger.LogInformation("Stopping");
+timecodeLeader?.Dispose();
 scheduler.Dispose(); // disposes the player too
 mediaPlayer.Dispose();
 playerEvents.Dispose();
