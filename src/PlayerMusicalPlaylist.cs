@@ -50,7 +50,10 @@ namespace ZenriVel.PlayerLib
 			}
 		}
 
-		public int PlaybackFileCount => musicalPlayInfo.Count;
+		/// <summary>
+		/// Counts the cleanup item too, as FilenameCount counts its file.
+		/// </summary>
+		public int PlaybackFileCount => musicalPlayInfo.Count + musicalCleanupAndDelayPlayInfo.Count(i => i.Source == PlaySource.ShowMusicalCleanup);
 
 		public IEnumerable<string> GetSequenceFilepaths()
 		{

@@ -543,7 +543,7 @@ namespace ZenriVel.PlayerLib
             {
                 // With nothing left that could play (for example after sequences were removed for
                 // errors), the show moves to shutdown rather than idling.
-                if (Musical.PlaybackFileCount == 0 && animation.PlaybackFileCount == 0 && background.PlaybackFileCount == 0 && interactivePlayInfo.PlaybackFileCount == 0)
+                if (Musical.Sequences.Count == 0 && animation.PlaybackFileCount == 0 && background.PlaybackFileCount == 0 && interactivePlayInfo.PlaybackFileCount == 0)
                 {
                     IsShuttingDown = true;
                     playerLog.LogInfo("Shutting down show because there are no sequences to play");
