@@ -519,6 +519,9 @@ namespace ZenriVel.PlayerLib
 
             if (!CanStartNonBackground)
             {
+                // A pause or stop took the startup trigger away; it is registered again while the
+                // show still waits for it.
+                TryAddStartupTrigger(playerEvents);
                 return;
             }
 
@@ -715,6 +718,7 @@ namespace ZenriVel.PlayerLib
             {
                 playerLog.LogInfo("Clearing startup trigger for " + Filepath);
                 playerEvents.RemoveTriggers([StartupTrigger]);
+                startupTriggerRegistered = false;
             }
         }
 

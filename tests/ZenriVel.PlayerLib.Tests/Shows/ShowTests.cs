@@ -19,6 +19,7 @@ public sealed class ShowTests : IDisposable
     private readonly PlayerHost host;
     private readonly ZenriVel.PlayerLib.Player player;
     private readonly ConcurrentQueue<string> showEvents = new();
+    private int sequenceLength = 300;
 
     public ShowTests()
     {
@@ -91,6 +92,211 @@ public sealed class ShowTests : IDisposable
         Assert.Null(player.ActiveShow);
     }
 
+    /// <summary>
+    /// A show with background (1), musical (7) and a startup trigger. Expected: the channels lit before
+    /// the show is let go and after it ("press" the startup trigger, "resume" the player, or nothing);
+    /// a show paused and resumed while it waits still hears its trigger.
+    /// </summary>
+    [Theory]
+    [InlineData("BlackOut", false, "", "press", "1 7")]
+    [InlineData("NoLeadIn", false, "1", "press", "1 7")]
+    [InlineData("LowerCurtain", false, "", "resume", "1 7")]
+    [InlineData("NotSpecified", false, "1 7", "", "1 7")]
+    [InlineData("BlackOut", true, "", "press", "1 7")]
+    public void The_startup_type_decides_what_plays_before_the_startup_trigger(string startupType, bool pauseWhileWaiting, string litBefore, string action, string litAfter)
+    {
+        Run("trigger", new { background = List(("bg1", 1)), musical = List(("m1", 7)), startupType, startupTrigger = Start });
+        if (pauseWhileWaiting)
+        {
+            player.Pause(StopOption.Immediate);
+            Thread.Sleep(100);
+            player.Resume();
+        }
+        Thread.Sleep(400);
+        Assert.Equal(litBefore, LitChannels());
+
+        if (action == "press")
+        {
+            Assert.True(controller.Press(1));
+        }
+        else if (action == "resume")
+        {
+            player.Resume();
+        }
+        Assert.True(PlayerHost.WaitFor(() => LitChannels() == litAfter, 2000), LitChannels());
+    }
+
+    /// <summary>
+    /// Each show flag of the activation, turned off by the test, leaves its section out: the show (no
+    /// startup trigger) runs until its musical sequence plays, the button is pressed, then it stops
+    /// gracefully and ends.
+    /// </summary>
+    [Theory]
+    [InlineData("", "1 3 7 11 13")]
+    [InlineData("Background", "3 7 11 13")]
+    [InlineData("Startup", "1 7 11 13")]
+    [InlineData("Shutdown", "1 3 7 11")]
+    [InlineData("Interactive", "1 3 7 13")]
+    public void The_activation_show_flags_gate_their_sections(string off, string lit)
+    {
+        host.Activation.SupportsShowBackgroundSequences = off != "Background";
+        host.Activation.SupportsShowStartSequences = off != "Startup";
+        host.Activation.SupportsShowEndSequences = off != "Shutdown";
+        host.Activation.SupportsShowInteractiveGroups = off != "Interactive";
+        Run("flags", new
+        {
+            background = List(("bg1", 1)),
+            startup = List(("st1", 3)),
+            musical = List(("m1", 7)),
+            shutdown = List(("sd1", 13)),
+            interactiveGroups = new[] { Group(false, false, ("i1", 11)) },
+        });
+        Assert.True(PlayerHost.WaitFor(() => Lit(7) > 0, 2000));
+        host.Events.RaiseTriggerEvent(Button);
+        Thread.Sleep(100);
+
+        player.Stop(StopOption.Normal);
+
+        Assert.True(PlayerHost.WaitFor(() => showEvents.Contains("ended flags"), 3000));
+        Assert.Equal(lit, LitChannels());
+    }
+
+    /// <summary>
+    /// The button pressed at 0, 100 and 550 ms, the group's sequences (300 ms each) lighting only the
+    /// background queue. Expected: the group's sequences playing just after each press.
+    /// </summary>
+    [Theory]
+    [InlineData(false, false, "i1|i1|i2")]
+    [InlineData(false, true, "i1|i2|i1")]
+    [InlineData(true, false, "i1 i2|i1 i2|i1 i2")]
+    public void A_trigger_plays_its_groups_next_sequence_as_the_group_allows(bool independent, bool interruptible, string playing)
+    {
+        Run("group", new { musical = List(("m1", 7)), interactiveGroups = new[] { Group(independent, interruptible, ("i1", 11), ("i2", 12)) } });
+        var seen = new List<string>();
+
+        foreach (var wait in new[] { 0, 100, 450 })
+        {
+            Thread.Sleep(wait);
+            host.Events.RaiseTriggerEvent(Button);
+            Thread.Sleep(50);
+            seen.Add(string.Join(" ", player.GetNowPlaying().Concat(player.GetQueuedToPlay()).Where(i => i.Source == PlaySource.ShowInteractive).Select(i => i.Name).Order()));
+        }
+
+        Assert.Equal(playing, string.Join("|", seen));
+    }
+
+    /// <summary>
+    /// A show playing musical m1 (channel 7) then m2 (8), with a shutdown sequence (13); the command at
+    /// 100 ms into m1. Expected after 600 ms: the player's state, m1's light (cut short, held, or lit for
+    /// the whole of m1), whether the show has ended, and m2 not yet lit; Resume then plays m2 unless the
+    /// show has ended. The shutdown sequence never plays.
+    /// </summary>
+    [Theory]
+    [InlineData("Stop", StopOption.Immediate, PlaybackState.Stopped, "cut", true)]
+    [InlineData("Pause", StopOption.Immediate, PlaybackState.Paused, "held", false)]
+    [InlineData("Pause", StopOption.Normal, PlaybackState.Paused, "whole", false)]
+    public void Stop_and_pause_halt_a_show_as_their_option_says(string command, StopOption option, PlaybackState settled, string m1, bool ended)
+    {
+        Run("halt", new { musical = List(("m1", 7), ("m2", 8)), shutdown = List(("sd1", 13)) });
+        Assert.True(PlayerHost.WaitFor(() => player.GetNowPlaying().Any(i => i is { Name: "m1", PlaybackPosition.TotalMilliseconds: >= 100 }), 2000));
+
+        if (command == "Stop")
+        {
+            player.Stop(option);
+        }
+        else
+        {
+            player.Pause(option);
+        }
+        Thread.Sleep(600);
+
+        var ch7 = host.Changes(7);
+        var light = ch7.Count == 1 ? "held" : ch7[1].Ms - ch7[0].Ms < 200 ? "cut" : "whole";
+        Assert.Equal((settled, m1, ended, false), (player.PlaybackState, light, showEvents.Contains("ended halt"), Lit(8) > 0));
+        player.Resume();
+        Assert.Equal(!ended, PlayerHost.WaitFor(() => Lit(8) > 0, 1000));
+        Assert.Empty(host.Changes(13));
+    }
+
+    [Fact]
+    public void Musical_commands_reorder_the_shows_musical_queue()
+    {
+        sequenceLength = 1500;
+        Run("songs", new { musical = new { filenames = Files(("m1", 7), ("m2", 8), ("m3", 9)), cleanup = new { filename = Paths(("cl", 10))[0] } } });
+        Assert.True(PlayerHost.WaitFor(() => player.GetNowPlaying().Any(i => i.Name == "m1"), 2000));
+        Assert.Equal("cl m2 cl m3 cl", Queued());
+        var ids = player.ActiveShow.MusicalSequences.ToDictionary(s => s.Name, s => s.ItemId);
+
+        player.RepeatMusical();
+        Assert.Equal("m1 cl m2 cl m3 cl", Queued());
+        player.PlayNext(ids["m3"]);
+        Assert.Equal("m3 m1 cl m2 cl cl", Queued());
+        player.ResetQueue([ids["m2"], ids["m1"]]);
+        Assert.Equal("m2 m1", Queued());
+    }
+
+    /// <summary>
+    /// Harmless mistakes while show "a" runs: a show file that is missing or does not parse changes
+    /// nothing; a show with no sequences, or none playable, carries its error text and ends.
+    /// </summary>
+    [Theory]
+    [InlineData("missing", null)]
+    [InlineData("{ not json", null)]
+    [InlineData("{}", "No sequences within show.")]
+    [InlineData("{ \"musical\": { \"filenames\": [ { \"filename\": \"/nowhere/x.zvlseq\" } ] } }", "No playable sequences within show. Check player log for errors.")]
+    public void A_show_that_cannot_run_is_refused_or_ends_with_its_error(string contents, string? errorText)
+    {
+        Run("a", new { musical = List(("m1", 7)) });
+        var path = Path.Combine(host.DataFolder, "b.json");
+        if (contents != "missing")
+        {
+            File.WriteAllText(path, contents);
+        }
+
+        player.SetNextShow(Event(path));
+
+        if (errorText is null)
+        {
+            Assert.Null(player.NextShow);
+            Assert.Equal("a", player.ActiveShow.Name);
+            return;
+        }
+        IPlayerShow? next = null;
+        Assert.True(PlayerHost.WaitFor(() => (next ??= player.NextShow) is { IsInitialized: true }, 2000));
+        Assert.Equal(errorText, next!.ErrorText);
+        player.Stop(StopOption.Immediate);
+        Assert.True(PlayerHost.WaitFor(() => showEvents.Contains("ended b"), 2000));
+        Assert.Equal(["started a", "ended a", "started b", "ended b"], showEvents);
+    }
+
+    /// <summary>
+    /// A musical sequence whose media is gone fails each time it starts; the fifth failure in a row takes it
+    /// out of the show, which, with only its cleanup sequence left, shuts down and ends.
+    /// </summary>
+    [Fact]
+    public void A_sequence_failing_five_times_in_a_row_leaves_the_show()
+    {
+        var bad = host.Sequence("bad", 200, "gone.wav", (7, 0, 150, 50));
+        Run("failing", new { musical = new { filenames = new[] { new { filename = bad } }, cleanup = new { filename = host.Sequence("cl", 100, null, (10, 0, 50, 50)) } } });
+        File.Delete(Path.Combine(host.DataFolder, "gone.wav"));
+
+        Assert.True(PlayerHost.WaitFor(() => showEvents.Contains("ended failing"), 4000));
+        Assert.InRange(host.Changes(10).Count(c => c.Level > 0), 4, 6);
+    }
+
+    private string Queued() =>
+        string.Join(" ", player.GetQueuedToPlay().Where(i => i.Source is PlaySource.ShowMusical or PlaySource.ShowMusicalCleanup).Select(i => i.Name));
+
+    /// <summary>Writes the show file, sets it next and waits until it has started.</summary>
+    private void Run(string name, object show)
+    {
+        player.SetNextShow(Event(ShowFile(name, show)));
+        Assert.True(PlayerHost.WaitFor(() => showEvents.Contains("started " + name), 3000));
+    }
+
+    /// <summary>The channels (1-14) that have been lit, in order.</summary>
+    private string LitChannels() => string.Join(" ", Enumerable.Range(1, 14).Where(ch => Lit(ch) >= 0));
+
     private int Lit(int channel) => host.Changes(channel).Select(c => (int)c.Ms).FirstOrDefault(-1);
 
     private MonitoredShowEvent Event(string path) => new(path, ScheduleType.OnDemand, new TimeRange(), []);
@@ -106,9 +312,9 @@ public sealed class ShowTests : IDisposable
 
     private object[] Files(params (string Name, int Channel)[] sequences) => [.. Paths(sequences).Select(p => new { filename = p })];
 
-    /// <summary>Sequences of 300 ms, each lighting its channel from 0 to 250 ms.</summary>
+    /// <summary>Sequences (300 ms unless the test says), each lighting its channel until 50 ms before its end.</summary>
     private string[] Paths(params (string Name, int Channel)[] sequences) =>
-        [.. sequences.Select(s => host.Sequence(s.Name, 300, null, (s.Channel, 0, 250, 50)))];
+        [.. sequences.Select(s => host.Sequence(s.Name, sequenceLength, null, (s.Channel, 0, sequenceLength - 50, 50)))];
 
     private object Group(bool independent, bool interruptible, params (string Name, int Channel)[] sequences) => new
     {
