@@ -51,6 +51,7 @@ public sealed class ShowTests : IDisposable
             stopOption = "Normal",
         });
         var late = ShowFile("late", new { musical = List(("m3", 9)) });
+        AssertNetworkOpen();
 
         player.SetNextShow(Event(evening));
 
@@ -105,6 +106,7 @@ public sealed class ShowTests : IDisposable
     [InlineData("BlackOut", true, "", "press", "1 7")]
     public void The_startup_type_decides_what_plays_before_the_startup_trigger(string startupType, bool pauseWhileWaiting, string litBefore, string action, string litAfter)
     {
+        AssertNetworkOpen();
         Run("trigger", new { background = List(("bg1", 1)), musical = List(("m1", 7)), startupType, startupTrigger = Start });
         if (pauseWhileWaiting)
         {
@@ -284,6 +286,9 @@ public sealed class ShowTests : IDisposable
         Assert.InRange(host.Changes(10).Count(c => c.Level > 0), 4, 6);
     }
 
+    /// <summary>Triggers register only on an open network: its first heartbeat shows it open.</summary>
+    private void AssertNetworkOpen() => Assert.True(PlayerHost.WaitFor(() => controller.Opened, 3000));
+
     private string Queued() =>
         string.Join(" ", player.GetQueuedToPlay().Where(i => i.Source is PlaySource.ShowMusical or PlaySource.ShowMusicalCleanup).Select(i => i.Name));
 
@@ -333,6 +338,7 @@ public sealed class ShowTests : IDisposable
         private readonly PseudoTerminal pty = new();
         private readonly Thread thread;
         private volatile bool stopping;
+        private volatile bool opened;
         private volatile int inputs;
         private int polls;
 
@@ -343,6 +349,8 @@ public sealed class ShowTests : IDisposable
         }
 
         public string Port => pty.SlavePath;
+
+        public bool Opened => opened;
 
         /// <summary>
         /// Closes the input until two polls have read it, then opens it again. False when the unit is
@@ -370,6 +378,7 @@ public sealed class ShowTests : IDisposable
             while (!stopping)
             {
                 got.AddRange(pty.Read(TimeSpan.FromMilliseconds(50)));
+                opened |= got.Count > 0;
                 int at;
                 while ((at = CollectionsMarshal.AsSpan(got).IndexOf(Poll)) >= 0)
                 {
