@@ -220,6 +220,45 @@ public sealed class ShowTests : IDisposable
         Assert.Empty(host.Changes(13));
     }
 
+    /// <summary>
+    /// An animation list of an1 and an2 (300 ms each, channels 5 and 6): in turn or together, then again.
+    /// </summary>
+    [Theory]
+    [InlineData("Sequential", 300)]
+    [InlineData("Concurrent", 0)]
+    public void The_animation_list_plays_in_turn_or_together_and_loops(string animationType, int secondAfterMs)
+    {
+        Run("animation", new { main = new { filenames = Files(("an1", 5), ("an2", 6)), animationType } });
+
+        Assert.True(PlayerHost.WaitFor(() => Lit(5) >= 0 && Lit(6) >= 0, 2000));
+        Assert.InRange(Lit(6) - Lit(5), secondAfterMs - 60, secondAfterMs + 100);
+        Assert.True(PlayerHost.WaitFor(() => host.Changes(5).Count(c => c.Level > 0) >= 2, 2000));
+    }
+
+    /// <summary>
+    /// A musical list of m1-m3 (200 ms each, channels 7-9) with a cleanup sequence (100 ms) and a delay.
+    /// Expected: what follows each sequence in the main queue ("m" a musical sequence, "d" the delay),
+    /// and the time from the first sequence lighting to the third.
+    /// </summary>
+    [Theory]
+    [InlineData("Musical", "0", "m cl m cl m cl", 600)]
+    [InlineData("ShuffleMusical", "0", "m cl m cl m cl", 600)]
+    [InlineData("Musical", "00:00:00.3", "m cl d m cl d m cl d", 1200)]
+    public void The_musical_list_plays_each_sequence_then_its_cleanup_and_delay(string musicalType, string delay, string pattern, int firstToThirdMs)
+    {
+        sequenceLength = 200;
+        var cleanup = host.Sequence("cl", 100, null, (10, 0, 50, 50));
+        Run("songs", new { musical = new { filenames = Files(("m1", 7), ("m2", 8), ("m3", 9)), musicalType, cleanup = new { filename = cleanup }, delay } });
+        Assert.True(PlayerHost.WaitFor(() => player.GetNowPlaying().Any(i => i.Source == PlaySource.ShowMusical), 2000));
+
+        var round = player.GetNowPlaying().Concat(player.GetQueuedToPlay()).Where(i => i.Source is PlaySource.ShowMusical or PlaySource.ShowMusicalCleanup or PlaySource.ShowMusicalDelay).ToList();
+        Assert.Equal(pattern, string.Join(" ", round.Select(i => i.Source switch { PlaySource.ShowMusical => "m", PlaySource.ShowMusicalCleanup => "cl", _ => "d" })));
+        Assert.Equal(3, round.Where(i => i.Source == PlaySource.ShowMusical).Select(i => i.Name).Distinct().Count());
+        Assert.True(PlayerHost.WaitFor(() => new[] { 7, 8, 9 }.All(ch => Lit(ch) >= 0), 3000));
+        var lit = new[] { 7, 8, 9 }.Select(Lit).Order().ToList();
+        Assert.InRange(lit[2] - lit[0], firstToThirdMs - 60, firstToThirdMs + 250);
+    }
+
     [Fact]
     public void Musical_commands_reorder_the_shows_musical_queue()
     {
