@@ -20,6 +20,7 @@ public sealed class ShowTests : IDisposable
     private readonly ZenriVel.PlayerLib.Player player;
     private readonly ConcurrentQueue<string> showEvents = new();
     private int sequenceLength = 300;
+    private volatile SequencePlayerStatusUpdatedEventArgs? status;
 
     public ShowTests()
     {
@@ -27,6 +28,7 @@ public sealed class ShowTests : IDisposable
         player = host.Player;
         player.ShowStarted += (_, e) => showEvents.Enqueue("started " + e.Show.Name);
         player.ShowEnded += (_, e) => showEvents.Enqueue("ended " + e.Show.Name);
+        player.StatusUpdated += (_, e) => status = e;
     }
 
     public void Dispose()
@@ -70,6 +72,9 @@ public sealed class ShowTests : IDisposable
         Assert.True(Lit(1) > 0 && Lit(2) > 0);
         Assert.True(Lit(3) < Lit(4) && Lit(4) < Lit(5) && Lit(4) < Lit(7) && Lit(7) < Lit(10) && Lit(10) < Lit(8));
         Assert.True(PlayerHost.WaitFor(() => Lit(6) > 0, 2000));
+        Assert.False(show.IsWaitingForStartTrigger);
+        Assert.Equal(("evening", PlaybackState.Playing), (status!.ActiveShow?.Name, status.PlaybackState));
+        Assert.Subset(status.NowPlaying.Select(i => i.Name).ToHashSet(), new HashSet<string> { "bg1", "bg2" });
 
         // The button plays the group's sequences in turn, one per press.
         Assert.True(controller.Press(2));
@@ -83,6 +88,7 @@ public sealed class ShowTests : IDisposable
 
         var stopAt = host.Clock;
         player.Stop(StopOption.Normal);
+        Assert.Equal((PlaybackState.Stopping, true), (player.PlaybackState, show.IsShuttingDown));
         Assert.True(PlayerHost.WaitFor(() => showEvents.Contains("ended evening"), 4000));
         Assert.True(Lit(13) > stopAt && Lit(14) > Lit(13));
         Assert.True(PlayerHost.WaitFor(() => showEvents.Contains("started late") && Lit(9) > 0, 3000));
