@@ -170,7 +170,7 @@ public sealed class ShowTests : IDisposable
     }
 
     /// <summary>
-    /// The button pressed at 0, 100 and 550 ms, the group's sequences (300 ms each) lighting only the
+    /// The button pressed at 0, 150 and 650 ms, the group's sequences (300 ms each) lighting only the
     /// background queue. Expected: the group's sequences playing just after each press.
     /// </summary>
     [Theory]
