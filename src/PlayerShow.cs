@@ -519,6 +519,9 @@ namespace ZenriVel.PlayerLib
 
             if (!CanStartNonBackground)
             {
+                // A pause or stop took the startup trigger away; it is registered again while the
+                // show still waits for it.
+                TryAddStartupTrigger(playerEvents);
                 return;
             }
 
@@ -543,7 +546,7 @@ namespace ZenriVel.PlayerLib
             {
                 // With nothing left that could play (for example after sequences were removed for
                 // errors), the show moves to shutdown rather than idling.
-                if (Musical.PlaybackFileCount == 0 && animation.PlaybackFileCount == 0 && background.PlaybackFileCount == 0 && interactivePlayInfo.PlaybackFileCount == 0)
+                if (Musical.Sequences.Count == 0 && animation.PlaybackFileCount == 0 && background.PlaybackFileCount == 0 && interactivePlayInfo.PlaybackFileCount == 0)
                 {
                     IsShuttingDown = true;
                     playerLog.LogInfo("Shutting down show because there are no sequences to play");
@@ -715,6 +718,7 @@ namespace ZenriVel.PlayerLib
             {
                 playerLog.LogInfo("Clearing startup trigger for " + Filepath);
                 playerEvents.RemoveTriggers([StartupTrigger]);
+                startupTriggerRegistered = false;
             }
         }
 
