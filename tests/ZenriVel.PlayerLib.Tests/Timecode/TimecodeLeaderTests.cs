@@ -1,13 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text.Json;
+using System.Text.Json.Nodes;
 using DisplayService;
 using Microsoft.Extensions.Logging.Abstractions;
-using Stubs.MediaPlayer;
-using ZenriVel.DotNetShared;
 using ZenriVel.DotNetShared.Shows;
-using ZenriVel.DotNetShared.Threading;
-using ZenriVel.PlayerLib.Comm;
 
 namespace ZenriVel.PlayerLib.Tests.Timecode;
 
@@ -22,65 +18,36 @@ public class TimecodeLeaderTests
     {
         using var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 6454));
         receiver.Client.ReceiveTimeout = 2000;
-        var dataFolder = TestSetup.LoadSettings(new
+        using var host = new PlayerHost();
+        var settingsPath = Path.Combine(host.DataFolder, "settings.json");
+        var settings = JsonNode.Parse(File.ReadAllText(settingsPath))!;
+        settings["timecode"] = new JsonObject
         {
-            timecode = new { leaderFrameRate = "Fps25", leaderArtNetEnabled = true, leaderArtNetIpAddress = "127.0.0.1", leaderLtcEnabled = false },
-        });
-        RALLEREXPath.Instance.DataFolder = dataFolder;
-        var sequence = Path.Combine(dataFolder, "s" + FileUtils.LegacySequenceExtension);
-        File.WriteAllText(sequence, JsonSerializer.Serialize(new { length = 3000, channels = Array.Empty<object>() }));
-        var activation = TestSetup.Licensed();
-        var playerLog = new PlayerLog();
-        PlayerItem.PlayerLog = playerLog;
-        var outputs = new Outputs(new Log(NullLogger.Instance), activation);
-        outputs.CreateOutputThreads();
-        var playbackFiles = new PlaybackFileService(playerLog, activation);
-        var timer = new HighResTimer(TimeSpan.FromMilliseconds(20));
-        var events = new PlayerEvents(outputs.OutputRALLEREX, timer);
-        var media = new MediaPlayerStandIn();
-        var player = new ZenriVel.PlayerLib.Player(playerLog, activation, events, media, playbackFiles, new Tasks(), outputs);
-        player.Enable();
-        var leader = TimecodeLeader.Start(Path.Combine(dataFolder, "settings.json"), outputs, events, NullLoggerFactory.Instance);
-        try
-        {
-            player.Play(PlayOptions.Create([new FilenameTimecode(sequence) { Timecode = TimeSpan.FromHours(1) }], PlaySource.Unspecified, true, 1, 1).Single());
+            ["leaderFrameRate"] = "Fps25", ["leaderArtNetEnabled"] = true, ["leaderArtNetIpAddress"] = "127.0.0.1", ["leaderLtcEnabled"] = false,
+        };
+        File.WriteAllText(settingsPath, settings.ToJsonString());
+        using var leader = TimecodeLeader.Start(settingsPath, host.Outputs, host.Events, NullLoggerFactory.Instance);
+        var sequence = host.Sequence("s", 3000, null);
 
-            // From 01:00:00:xx on (the sequence's first second), the frames count up while the sequence plays.
-            var frames = new List<int>();
-            var from = new IPEndPoint(IPAddress.Any, 0);
-            var deadline = DateTime.UtcNow.AddSeconds(5);
-            while (frames.Count < 20 && DateTime.UtcNow < deadline)
+        host.Player.Play(PlayOptions.Create([new FilenameTimecode(sequence) { Timecode = TimeSpan.FromHours(1) }], PlaySource.Unspecified, true, 1, 1).Single());
+
+        // From 01:00:00:xx on (the sequence's first second), the frames count up while the sequence plays.
+        var frames = new List<int>();
+        var from = new IPEndPoint(IPAddress.Any, 0);
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (frames.Count < 20 && DateTime.UtcNow < deadline)
+        {
+            var packet = receiver.Receive(ref from);
+            Assert.Equal(19, packet.Length);
+            if (packet[17] == 1)
             {
-                var packet = receiver.Receive(ref from);
-                Assert.Equal(19, packet.Length);
-                if (packet[17] == 1)
-                {
-                    Assert.Equal(new byte[] { 0, 1, 1 }, packet[16..19]);
-                    frames.Add(packet[15] * 25 + packet[14]);
-                }
+                Assert.Equal(new byte[] { 0, 1, 1 }, packet[16..19]);
+                frames.Add(packet[15] * 25 + packet[14]);
             }
-            Assert.Equal(20, frames.Count);
-            Assert.InRange(frames[0], 0, 24);
-            Assert.True(frames[^1] > frames[0], string.Join(",", frames));
-            Assert.Equal(frames.Order(), frames);
         }
-        finally
-        {
-            leader?.Dispose();
-            player.Dispose();
-            events.Dispose();
-            timer.Dispose();
-            media.Dispose();
-            playbackFiles.Dispose();
-            outputs.Dispose();
-            RALLEREXPath.Instance.DataFolder = null;
-        }
-    }
-
-    private sealed class Tasks : IBackgroundTaskManager
-    {
-        public void Add(BackgroundTask task)
-        {
-        }
+        Assert.Equal(20, frames.Count);
+        Assert.InRange(frames[0], 0, 24);
+        Assert.True(frames[^1] > frames[0], string.Join(",", frames));
+        Assert.Equal(frames.Order(), frames);
     }
 }
