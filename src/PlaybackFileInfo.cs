@@ -264,10 +264,17 @@ public sealed class PlaybackFileService : IPlaybackFileService
             isDisposed = true;
 
             // Reading Value forces a Lazy that has not run yet, which builds and queues a job only
-            // to cancel it. A job whose entry was already removed is not cancelled.
+            // to cancel it. A job whose entry was already removed is not cancelled, nor one that ends
+            // meanwhile: its continuation has disposed the token source.
             foreach (var kvp in createPlaybackTasks)
             {
-                kvp.Value.Value.CancellationTokenSource.Cancel();
+                try
+                {
+                    kvp.Value.Value.CancellationTokenSource.Cancel();
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
 
             // Disposing the scheduler after cancelling; queued jobs still observe the cancelled

@@ -62,7 +62,9 @@ public sealed class ShowTests : IDisposable
         Assert.Equal(("evening", true, null, null), (show.Name, show.IsWaitingForStartTrigger, show.ErrorText, show.WarningText));
         var task = Assert.Single(host.Tasks.Added);
         Assert.True(task.Task.IsCompletedSuccessfully);
-        Assert.True(PlayerHost.WaitFor(() => Math.Round(show.InitializePercentComplete, 3) == 100, 1000), "at " + show.InitializePercentComplete);
+        // Progress reports reach the show through the thread pool, in no fixed order: the last of the 13
+        // sequences counts once the total passes the other twelve.
+        Assert.True(PlayerHost.WaitFor(() => show.InitializePercentComplete > 1200.0 / 13, 1000), "at " + show.InitializePercentComplete);
         // BlackOut: nothing plays until the startup trigger.
         Thread.Sleep(300);
         Assert.All(Enumerable.Range(1, 14), ch => Assert.Empty(host.Changes(ch)));
