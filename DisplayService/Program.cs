@@ -30,14 +30,15 @@ Global.LogFactory = loggerFactory;
 Global.RALLEREXPath.DataFolder = args[0];
 var logger = loggerFactory.CreateLogger("DisplayService");
 
+JsonElement settings;
 ILatLon location;
 try
 {
     NetworkPreferences.Instance.Load(settingsPath);
     // The display's place, for schedule times relative to sunrise and sunset:
     // "location": { "latitude": 51.5074, "longitude": -0.1278 } (decimal degrees, north and east positive).
-    using var settings = JsonDocument.Parse(File.ReadAllText(settingsPath), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
-    location = (settings.RootElement.TryGetProperty("location", out var place) ? place.Deserialize<LatLon>(JsonSerializerOptions.Web) : null) ?? new LatLon(null, null);
+    settings = JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(settingsPath), NetworkPreferences.JsonOptions);
+    location = (settings.TryGetProperty("location", out var place) ? place.Deserialize<LatLon>(NetworkPreferences.JsonOptions) : null) ?? new LatLon(null, null);
 }
 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
 {
@@ -70,7 +71,7 @@ var mediaPlayer = new MediaPlayerStandIn();
 var player = new Player(playerLog, activation, playerEvents, mediaPlayer, playbackFiles,
     new BackgroundTaskLog(loggerFactory.CreateLogger("BackgroundTasks")), outputs);
 player.Enable();
-var timecodeLeader = TimecodeLeader.Start(settingsPath, outputs, playerEvents, loggerFactory);
+var timecodeLeader = TimecodeLeader.Start(settings, outputs, playerEvents, loggerFactory);
 
 var schedule = new ScheduleFileRepository(Path.Combine(args[0], ScheduleFileRepository.DefaultFilename));
 var scheduler = new ShowScheduler(activation, player, schedule, location);

@@ -59,13 +59,12 @@ public sealed class TimecodeLeader : IDisposable
     }
 
     /// <summary>
-    /// Reads the "timecode" object of the settings file (the properties of <see cref="TimecodeSettings"/>) and
+    /// Reads the "timecode" object of the settings (the properties of <see cref="TimecodeSettings"/>) and
     /// starts the leader when it enables LTC or Art-Net; null when it enables neither.
     /// </summary>
-    public static TimecodeLeader? Start(string settingsPath, IOutputs outputs, IPlayerEvents playerEvents, ILoggerFactory loggerFactory)
+    public static TimecodeLeader? Start(JsonElement settingsJson, IOutputs outputs, IPlayerEvents playerEvents, ILoggerFactory loggerFactory)
     {
-        using var document = JsonDocument.Parse(File.ReadAllText(settingsPath), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
-        var settings = document.RootElement.TryGetProperty("timecode", out var section)
+        var settings = settingsJson.TryGetProperty("timecode", out var section)
                            ? section.Deserialize<TimecodeSettings>(NetworkPreferences.JsonOptions)
                            : null;
         return settings is { LeaderLtcEnabled: true } or { LeaderArtNetEnabled: true }

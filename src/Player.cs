@@ -335,13 +335,16 @@ public sealed class Player : IPlayer, ILightingTimer, IDisposable
             StopInternal(stopOption);
             // With no show, the queues stop as a show's shutdown stops them: at once all ends;
             // gracefully what plays finishes and nothing queued follows.
-            if (activeShow is null && stopOption == StopOption.Immediate)
+            if (activeShow is null)
             {
-                playerQueues.Blank();
-            }
-            else if (activeShow is null)
-            {
-                playerQueues.Clear();
+                if (stopOption == StopOption.Immediate)
+                {
+                    playerQueues.Blank();
+                }
+                else
+                {
+                    playerQueues.Clear();
+                }
             }
         }
     }

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 
 namespace ZenriVel.DotNetShared.Shows;
@@ -12,13 +11,6 @@ namespace ZenriVel.DotNetShared.Shows;
 public sealed class ScheduleFileRepository(string filepath) : IScheduleRepository
 {
     public const string DefaultFilename = "schedule.json";
-
-    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
-    {
-        Converters = { new JsonStringEnumConverter() },
-        ReadCommentHandling = JsonCommentHandling.Skip,
-        AllowTrailingCommas = true,
-    };
 
     private readonly object gate = new();
     private readonly ILogger logger = Global.LogFactory.CreateLogger<ScheduleFileRepository>();
@@ -56,7 +48,7 @@ public sealed class ScheduleFileRepository(string filepath) : IScheduleRepositor
             before = shows;
             try
             {
-                shows = writeTime == default ? [] : JsonSerializer.Deserialize<List<ScheduledShow>>(File.ReadAllText(filepath), Options) ?? [];
+                shows = writeTime == default ? [] : JsonSerializer.Deserialize<List<ScheduledShow>>(File.ReadAllText(filepath), NetworkPreferences.JsonOptions) ?? [];
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
             {

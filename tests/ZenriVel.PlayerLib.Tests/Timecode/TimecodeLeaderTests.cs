@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using DisplayService;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -25,8 +26,7 @@ public class TimecodeLeaderTests
         {
             ["leaderFrameRate"] = "Fps25", ["leaderArtNetEnabled"] = true, ["leaderArtNetIpAddress"] = "127.0.0.1", ["leaderLtcEnabled"] = false,
         };
-        File.WriteAllText(settingsPath, settings.ToJsonString());
-        using var leader = TimecodeLeader.Start(settingsPath, host.Outputs, host.Events, NullLoggerFactory.Instance);
+        using var leader = TimecodeLeader.Start(JsonSerializer.SerializeToElement(settings), host.Outputs, host.Events, NullLoggerFactory.Instance);
         var sequence = host.Sequence("s", 3000, null);
 
         host.Player.Play(PlayOptions.Create([new FilenameTimecode(sequence) { Timecode = TimeSpan.FromHours(1) }], PlaySource.Unspecified, true, 1, 1).Single());
