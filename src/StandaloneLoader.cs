@@ -639,11 +639,13 @@ namespace ZenriVel.PlayerLib
                     // The framework takes care of it, but that means subsequent writes are out-of-sync.
                     // Work around it by rolling up the write to end on a boundary.
                     int stRemaining = 512 - (int)(stream.Position & 0x1FF);
-                    // When 4 or fewer bytes remain before the boundary, no cap is applied.
-                    if (stRemaining > HeaderSize)
+                    // Where no record fits before the boundary, zeros fill up to it.
+                    if (stRemaining <= HeaderSize)
                     {
-                        packetSize = Math.Min(packetSize, stRemaining - HeaderSize);
+                        stream.Write(new byte[stRemaining]);
+                        stRemaining = 512;
                     }
+                    packetSize = Math.Min(packetSize, stRemaining - HeaderSize);
 
                     stream.WriteByte((byte)packetSize);
                     // The top byte of the time is dropped, so times must fit 24 bits.

@@ -153,7 +153,6 @@ public class EnhancedProtocolBuilder
             {
                 unitToForce = kr.Key;
                 searchState = SearchStatus.Continue;
-                continue;
             }
 
             if (searchState == SearchStatus.UseNext)

@@ -88,6 +88,9 @@ public class RallerexEncoderTests
         Assert.Equal("", Packets(100));
         // Heartbeat again, and the first unit's levels sent in full.
         Assert.Equal("00FF815600" + "00018E010B00", Packets(600));
+        // Then each unit in turn.
+        Assert.Equal("00FF815600" + "00028E010B00", Packets(1100));
+        Assert.Equal("00FF815600" + "00018E010B00", Packets(1600));
     }
 
     private static void SetLevels(RALLEREXPixelBlockState state, string spec, DateTime time)

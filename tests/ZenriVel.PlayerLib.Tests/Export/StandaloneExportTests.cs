@@ -171,14 +171,22 @@ public sealed class StandaloneExportTests : IDisposable
         Assert.InRange(enhRecords[0].Data.Length + 4, 32000, 32766);
         Assert.Equal(enhRecords.SelectMany(r => r.Data), exhRecords.SelectMany(r => r.Data));
         Assert.All(exhRecords, r => Assert.InRange(r.Data.Length, 1, 254));
-        // A record starting more than 4 bytes before a 512-byte boundary ends at or before it.
-        int position = 0;
-        foreach (var record in exhRecords)
-        {
-            int end = position + 4 + record.Data.Length;
-            Assert.True(512 - position % 512 <= 4 || end <= (position / 512 + 1) * 512, $"record at {position} crosses a boundary");
-            position = end;
-        }
+    }
+
+    [Fact]
+    public async Task EnhancedRecordsStartInTheNextBlockWhereNoRecordFitsBeforeABoundary()
+    {
+        // Eight circuits fading together: the records of 0.6 s end 2 bytes before the first boundary.
+        var writer = Load([.. Enumerable.Range(1, 8).Select(circuit => Channel("RALLEREX", 1, 3, circuit, Effect(0, 3000, "On", 0, 100)))]);
+        var enh = Path.Combine(dataFolder, "fade.enh");
+        var exh = Path.Combine(dataFolder, "fade.exh");
+
+        await new StandaloneLoader(writer) { ForDirector = true }.ExportAsRALLEREXEnhanced(enh, exh, 1, false);
+
+        var exhBytes = File.ReadAllBytes(exh);
+        Assert.Equal([0, 0], exhBytes[510..512]);
+        Assert.Equal(EnhRecords(File.ReadAllBytes(enh), out _).SelectMany(r => r.Data), ExhRecords(exhBytes, out var tail).SelectMany(r => r.Data));
+        Assert.Equal("FF FF FF FF", tail);
     }
 
     private PlaybackWriter Load(object[] channels, ILORActivation? activation = null)
@@ -233,14 +241,25 @@ public sealed class StandaloneExportTests : IDisposable
         return records;
     }
 
-    /// <summary>EXH records: 1-byte data length, 3-byte time in centiseconds, data.</summary>
+    /// <summary>
+    /// EXH records: 1-byte data length, 3-byte time in centiseconds, data; none crosses a 512-byte boundary, and
+    /// the 1-4 bytes before one where no record fits are filler.
+    /// </summary>
     private static List<(int TimeCSec, byte[] Data)> ExhRecords(byte[] file, out string tail)
     {
         List<(int, byte[])> records = [];
         int p = 0;
-        for (; file.Length - p > 4; p += 4 + file[p])
+        while (file.Length - p > 4)
         {
+            if (512 - p % 512 <= 4)
+            {
+                p += 512 - p % 512;
+                continue;
+            }
+
+            Assert.True(p % 512 + 4 + file[p] <= 512, $"the record at {p} crosses a 512-byte boundary");
             records.Add((file[p + 1] << 16 | file[p + 2] << 8 | file[p + 3], file[(p + 4)..(p + 4 + file[p])]));
+            p += 4 + file[p];
         }
 
         tail = Hex(file[p..]);
