@@ -13,7 +13,6 @@ public static class FileUtils
     /// <summary>Legacy generation: addresses network, unit and circuit (or universe and channel) directly.</summary>
     public const string LegacySequenceExtension = ".zvlseq";
     public const string PreviewExtension = ".zvpreview";
-    public const string PlaybackExtension = ".lorplay";
 
     private static readonly string[] VideoExtensions = [".mp4", ".m4v", ".mov", ".avi", ".wmv", ".mkv", ".mpg", ".mpeg", ".webm"];
 

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace ZenriVel.DotNetShared.PlaybackFile;
 
 /// <summary>
-/// A playback file (<see cref="FileUtils.PlaybackExtension"/>), UTF-8:
+/// A playback file (.lorplay), UTF-8:
 /// line 1, the header, one JSON object: <c>{"version":1, "sequenceFilepath", "sequenceWriteTimeUtc",
 /// "enhancedRallerexFlags":{"value":N}, "previewId", "previewRevision", "length" (ms), "mediaFilename"
 /// (full path or ""), "commandKey", "loops":[loop], "lightsOff":[command], "secondOffsets":[N+1 offsets]}</c>;

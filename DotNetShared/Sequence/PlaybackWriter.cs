@@ -100,20 +100,8 @@ public sealed class PlaybackWriter
 
         writer.previewId = preview.Id;
         writer.previewRevision = preview.Revision;
-        List<(ChannelStruct, List<SequenceEffect>)> channels = [];
-        foreach (var channel in writer.sequence.Channels)
-        {
-            if (channel.Name is not null && preview.Channels.TryGetValue(channel.Name, out var address))
-            {
-                channels.Add((address, channel.Effects));
-            }
-            else
-            {
-                result.AddWarning($"Channel '{channel.Name}' is not in the preview; its effects are left out");
-            }
-        }
-
-        writer.Build(channels, progress, cancellationToken);
+        writer.Build(writer.AddressedChannels(channel => channel.Name is not null && preview.Channels.TryGetValue(channel.Name, out var address) ? address : null,
+                                              "is not in the preview", result), progress, cancellationToken);
         return writer;
     }
 
@@ -130,20 +118,7 @@ public sealed class PlaybackWriter
             return null;
         }
 
-        List<(ChannelStruct, List<SequenceEffect>)> channels = [];
-        foreach (var channel in writer.sequence.Channels)
-        {
-            if (channel.Address is ChannelStruct address)
-            {
-                channels.Add((address, channel.Effects));
-            }
-            else
-            {
-                result.AddWarning($"Channel '{channel.Name}' has no address; its effects are left out");
-            }
-        }
-
-        writer.Build(channels, progress, cancellationToken);
+        writer.Build(writer.AddressedChannels(channel => channel.Address, "has no address", result), progress, cancellationToken);
         return writer;
     }
 
@@ -169,6 +144,25 @@ public sealed class PlaybackWriter
             result.AddError(TextUtils.GetExceptionMessage("Not a valid sequence file:", ex));
             return null;
         }
+    }
+
+    /// <summary>The channels with an address; each of the others is left out with a warning.</summary>
+    private List<(ChannelStruct, List<SequenceEffect>)> AddressedChannels(Func<SequenceChannel, ChannelStruct?> addressOf, string leftOutWhy, RALLEREXResult result)
+    {
+        List<(ChannelStruct, List<SequenceEffect>)> channels = [];
+        foreach (var channel in sequence.Channels)
+        {
+            if (addressOf(channel) is ChannelStruct address)
+            {
+                channels.Add((address, channel.Effects));
+            }
+            else
+            {
+                result.AddWarning($"Channel '{channel.Name}' {leftOutWhy}; its effects are left out");
+            }
+        }
+
+        return channels;
     }
 
     private bool IsEnhanced(ChannelStruct address) => address.DeviceType == RALLEREXDeviceType.RALLEREX && enhancedRallerexFlags[address.NetworkNumber];

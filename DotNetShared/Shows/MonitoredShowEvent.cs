@@ -17,6 +17,6 @@ public class MonitoredShowEvent(string filepath, ScheduleType scheduleType, Time
     public string Filepath { get; } = filepath;
     public string Name => Path.GetFileNameWithoutExtension(Filepath);
     public ScheduleType ScheduleType { get; } = scheduleType;
-    public TimeRange Range { get; set; } = range;
+    public TimeRange Range { get; } = range;
     public IReadOnlyList<Guid> ScheduleEntryIds { get; } = scheduleEntryIds;
 }

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace ZenriVel.DotNetShared.Shows;
 
@@ -8,8 +7,6 @@ namespace ZenriVel.DotNetShared.Shows;
 /// </summary>
 public sealed class ShowFile : IShow
 {
-    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } };
-
     public Playlist Background { get; init; } = new();
     public Playlist Startup { get; init; } = new();
     public Playlist Main { get; init; } = new();
@@ -27,22 +24,22 @@ public sealed class ShowFile : IShow
     IPlaylist IShow.Shutdown => Shutdown;
 
     public bool HasSameContents(IShow? other) =>
-        other is not null && JsonSerializer.Serialize(this, typeof(IShow), Options) == JsonSerializer.Serialize(other, typeof(IShow), Options);
+        other is not null && JsonSerializer.Serialize(this, typeof(IShow), NetworkPreferences.JsonOptions) == JsonSerializer.Serialize(other, typeof(IShow), NetworkPreferences.JsonOptions);
 
     /// <summary>
-    /// Reads a show file: JSON (camelCase names, enums by name), every part optional:
+    /// Reads a show file: JSON read as the settings file is (camelCase names, enums by name), every part optional:
     /// <code>
     /// {
-    ///   "background": { "filenames": [ { "filename": "/shows/bg.lms" } ], "lightsOffAtEnd": true },
+    ///   "background": { "filenames": [ { "filename": "/shows/bg.zvseq" } ], "lightsOffAtEnd": true },
     ///   "startup":    { "filenames": [ ... ] },
     ///   "main":       { "filenames": [ ... ], "animationType": "Sequential" | "Concurrent" },
-    ///   "musical":    { "filenames": [ { "filename": "/shows/song.lms", "timecode": "00:01:00" } ],
+    ///   "musical":    { "filenames": [ { "filename": "/shows/song.zvseq", "timecode": "00:01:00" } ],
     ///                   "musicalType": "Musical" | "ShuffleMusical", "cleanup": { "filename": "..." },
     ///                   "delay": "00:00:05", "shuffleWithReplacement": false, "shuffleAllowsBackToBack": false },
     ///   "shutdown":   { "filenames": [ ... ] },
     ///   "interactiveGroups": [ { "independent": false, "interruptible": true, "lightsOffAtEnd": true,
     ///       "triggeredSequences": [ { "trigger": { "network": 0, "unitId": 1, "inputNumber": 2, "name": "Button" },
-    ///                                 "sequences": [ "/shows/a.lms", "/shows/b.lms" ] } ] } ],
+    ///                                 "sequences": [ "/shows/a.zvseq", "/shows/b.zvlseq" ] } ] } ],
     ///   "startupType": "NotSpecified" | "LowerCurtain" | "BlackOut" | "NoLeadIn",
     ///   "startupTrigger": { "network": 0, "unitId": 1, "inputNumber": 1, "name": "Start" },
     ///   "stopOption": "Immediate" | "Normal"
@@ -51,5 +48,5 @@ public sealed class ShowFile : IShow
     /// Sequence paths are used as written.
     /// </summary>
     public static IShow FromFile(string filepath) =>
-        JsonSerializer.Deserialize<ShowFile>(File.ReadAllText(filepath), Options) ?? throw new InvalidDataException("Empty show file: " + filepath);
+        JsonSerializer.Deserialize<ShowFile>(File.ReadAllText(filepath), NetworkPreferences.JsonOptions) ?? throw new InvalidDataException("Empty show file: " + filepath);
 }

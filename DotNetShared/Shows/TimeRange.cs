@@ -20,7 +20,7 @@ public class TimeRange
         end = endTime;
     }
 
-    public DateTime StartTime { get => start ?? DateTime.MinValue; set => start = value; }
+    public DateTime StartTime => start ?? DateTime.MinValue;
     public DateTime EndTime { get => end ?? DateTime.MaxValue; set => end = value; }
     public bool HasStart => start.HasValue;
     public bool HasEnd => end.HasValue;

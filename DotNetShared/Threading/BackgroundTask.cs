@@ -10,7 +10,6 @@ public class BackgroundTask(string name, string description, Task task, Progress
     public string Description { get; } = description;
     public Task Task { get; } = task;
     public Progress<BackgroundTaskProgress>? Progress { get; } = progress;
-    public CancellationTokenSource? CancellationTokenSource { get; } = cancellationTokenSource;
 }
 
 /// <summary>

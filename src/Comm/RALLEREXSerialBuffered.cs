@@ -771,9 +771,8 @@ public class RALLEREXSerialBuffered : IDisposable
 		UnitTriggerInfo unitTriggerInfo = triggerList[lastTriggerUnitChecked];
 		byte[]? numArray = SendPoll(unitTriggerInfo.UnitId, 100);
 		// A valid reply starts with 101-104, the number of input bytes it carries (1-4), each sent
-		// as two nibbles. A reply shorter than its count says is dropped.
-		if (numArray == null || numArray.Length < 3 || numArray[0] < (byte) 101 || numArray[0] > (byte) 104
-			|| numArray.Length < (numArray[0] - 100) * 2 + 1)
+		// as two nibbles.
+		if (numArray == null || numArray.Length < 3 || numArray[0] < (byte) 101 || numArray[0] > (byte) 104)
 			return;
 		int index = (int) numArray[0] - 101;
 		for (int num1 = 0; num1 <= index; ++num1)

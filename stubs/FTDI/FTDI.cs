@@ -12,9 +12,6 @@ public class FTDI
         FT_OK = 0,
         FT_DEVICE_NOT_FOUND,
         FT_DEVICE_NOT_OPENED,
-        FT_IO_ERROR,
-        FT_INVALID_PARAMETER,
-        FT_OTHER_ERROR,
     }
 
     public enum FT_PURGE : uint
@@ -46,18 +43,6 @@ public class FTDI
         }
     }
 
-    /// <summary>Test hook: the device with that serial number, or null.</summary>
-    public static FtdiDevice? GetDevice(string serialNumber)
-    {
-        lock (Devices) return Devices.GetValueOrDefault(serialNumber);
-    }
-
-    /// <summary>Test hook: unplugs a device; later opens of it fail, handles already open keep working.</summary>
-    public static bool RemoveDevice(string serialNumber)
-    {
-        lock (Devices) return Devices.Remove(serialNumber);
-    }
-
     /// <summary>Test hook: unplugs every device.</summary>
     public static void ClearDevices()
     {
@@ -74,7 +59,8 @@ public class FTDI
             return FT_STATUS.FT_DEVICE_NOT_OPENED;
         }
 
-        var found = GetDevice(serialNumber);
+        FtdiDevice? found;
+        lock (Devices) found = Devices.GetValueOrDefault(serialNumber);
         if (found is null)
         {
             logger.LogDebug("FTDI device {Serial} not found", serialNumber);
@@ -127,12 +113,13 @@ public class FTDI
         return status;
     }
 
+    /// <summary>A write is recorded at once, so nothing waits to be sent.</summary>
     public FT_STATUS GetTxBytesWaiting(ref uint txBytes)
     {
-        var status = Check(out var open);
+        var status = Check(out _);
         if (status == FT_STATUS.FT_OK)
         {
-            txBytes = open!.TxBytesWaiting;
+            txBytes = 0;
         }
 
         return status;
@@ -141,11 +128,6 @@ public class FTDI
     /// <summary>Writes the first numBytesToWrite bytes of data.</summary>
     public FT_STATUS Write(byte[] data, int numBytesToWrite, ref uint numBytesWritten)
     {
-        if (data is null || numBytesToWrite < 0 || numBytesToWrite > data.Length)
-        {
-            return device is null ? FT_STATUS.FT_DEVICE_NOT_OPENED : FT_STATUS.FT_INVALID_PARAMETER;
-        }
-
         var status = Do(d => d.Write(data[..numBytesToWrite]));
         numBytesWritten = status == FT_STATUS.FT_OK ? (uint)numBytesToWrite : 0;
         return status;
@@ -162,10 +144,10 @@ public class FTDI
         return status;
     }
 
-    /// <summary>FT_OK with the open device, else why a call on this handle fails.</summary>
+    /// <summary>FT_OK with the open device, else FT_DEVICE_NOT_OPENED.</summary>
     private FT_STATUS Check(out FtdiDevice? open)
     {
         open = device;
-        return open is null ? FT_STATUS.FT_DEVICE_NOT_OPENED : open.FailWith;
+        return open is null ? FT_STATUS.FT_DEVICE_NOT_OPENED : FT_STATUS.FT_OK;
     }
 }

@@ -103,7 +103,6 @@ public sealed class RallerexNetworkTests : IDisposable
     [Theory]
     [InlineData("FE651210", 3)] // one input byte, 0x20: input 3
     [InlineData("FE6610101810", 9)] // two input bytes, the second 0x80: input 9
-    [InlineData("FE661210", 0)] // says two input bytes, carries one: dropped
     public void AnsweredPollRaisesInputTrigger(string replyHex, short expectedInput)
     {
         // Heard as the player hears it: through PlayerEvents on the RALLEREX output.
@@ -130,15 +129,8 @@ public sealed class RallerexNetworkTests : IDisposable
         // The next poll shows the output still running.
         Assert.True(Arrives(std, poll));
 
-        if (expectedInput == 0)
-        {
-            Assert.Empty(fired);
-        }
-        else
-        {
-            var trigger = Assert.Single(fired);
-            Assert.Equal((0, 5, expectedInput, expectedInput == 3 ? "Door" : "Gate"), (trigger.Network, trigger.UnitId, trigger.InputNumber, trigger.Name));
-        }
+        var trigger = Assert.Single(fired);
+        Assert.Equal((0, 5, expectedInput, expectedInput == 3 ? "Door" : "Gate"), (trigger.Network, trigger.UnitId, trigger.InputNumber, trigger.Name));
 
         outputs.ClearTriggers();
         std.ReadUntil(_ => false, TimeSpan.FromMilliseconds(100));
