@@ -11,6 +11,7 @@ using ZenriVel.DotNetShared.Shows;
 using ZenriVel.DotNetShared.Threading;
 using ZenriVel.PlayerLib;
 using ZenriVel.PlayerLib.Comm;
+using ZenriVel.PlayerLib.Timecode;
 
 if (args.Length != 1)
 {
@@ -30,15 +31,17 @@ Global.LogFactory = loggerFactory;
 Global.RALLEREXPath.DataFolder = args[0];
 var logger = loggerFactory.CreateLogger("DisplayService");
 
-JsonElement settings;
 ILatLon location;
+TimecodeSettings? timecode;
 try
 {
     NetworkPreferences.Instance.Load(settingsPath);
     // The display's place, for schedule times relative to sunrise and sunset:
     // "location": { "latitude": 51.5074, "longitude": -0.1278 } (decimal degrees, north and east positive).
-    settings = JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(settingsPath), NetworkPreferences.JsonOptions);
+    var settings = JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(settingsPath), NetworkPreferences.JsonOptions);
     location = (settings.TryGetProperty("location", out var place) ? place.Deserialize<LatLon>(NetworkPreferences.JsonOptions) : null) ?? new LatLon(null, null);
+    // The timecode leader: "timecode": { ... } (the properties of TimecodeSettings).
+    timecode = settings.TryGetProperty("timecode", out var part) ? part.Deserialize<TimecodeSettings>(NetworkPreferences.JsonOptions) : null;
 }
 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
 {
@@ -71,7 +74,7 @@ var mediaPlayer = new MediaPlayerStandIn();
 var player = new Player(playerLog, activation, playerEvents, mediaPlayer, playbackFiles,
     new BackgroundTaskLog(loggerFactory.CreateLogger("BackgroundTasks")), outputs);
 player.Enable();
-var timecodeLeader = TimecodeLeader.Start(settings, outputs, playerEvents, loggerFactory);
+var timecodeLeader = TimecodeLeader.Start(timecode, outputs, playerEvents, loggerFactory);
 
 var schedule = new ScheduleFileRepository(Path.Combine(args[0], ScheduleFileRepository.DefaultFilename));
 var scheduler = new ShowScheduler(activation, player, schedule, location);

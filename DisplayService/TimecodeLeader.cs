@@ -1,7 +1,5 @@
 using System.Net;
-using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using ZenriVel.DotNetShared;
 using ZenriVel.PlayerLib;
 using ZenriVel.PlayerLib.Comm;
 using ZenriVel.PlayerLib.Timecode;
@@ -29,6 +27,7 @@ public sealed class TimecodeLeader : IDisposable
     {
         this.playerEvents = playerEvents;
         frameRate = settings.LeaderFrameRate;
+        state.NextTransmitTimecode = Timecode.FromFrames(0, frameRate);
         var logger = loggerFactory.CreateLogger<TimecodeLeader>();
         if (settings.LeaderLtcEnabled)
         {
@@ -59,14 +58,10 @@ public sealed class TimecodeLeader : IDisposable
     }
 
     /// <summary>
-    /// Reads the "timecode" object of the settings (the properties of <see cref="TimecodeSettings"/>) and
-    /// starts the leader when it enables LTC or Art-Net; null when it enables neither.
+    /// Starts the leader when the settings' "timecode" part enables LTC or Art-Net; null when it enables neither.
     /// </summary>
-    public static TimecodeLeader? Start(JsonElement settingsJson, IOutputs outputs, IPlayerEvents playerEvents, ILoggerFactory loggerFactory)
+    public static TimecodeLeader? Start(TimecodeSettings? settings, IOutputs outputs, IPlayerEvents playerEvents, ILoggerFactory loggerFactory)
     {
-        var settings = settingsJson.TryGetProperty("timecode", out var section)
-                           ? section.Deserialize<TimecodeSettings>(NetworkPreferences.JsonOptions)
-                           : null;
         return settings is { LeaderLtcEnabled: true } or { LeaderArtNetEnabled: true }
                    ? new TimecodeLeader(settings, outputs, playerEvents, loggerFactory)
                    : null;

@@ -561,7 +561,7 @@ public class LightOutputDMX : IDisposable
             return;
         }
 
-        // Custom creator makes incoming Art-Net packets parse as timecode packets.
+        // Custom creator parses incoming Art-Net timecode packets as timecode packets, others as plain packets.
         socketArtNet ??= new ArtNetSocket { CustomPacketCreator = ProcessTimecodePacket };
 
         if (ArtNetTimecodeMode is TimecodeMode.Receive
@@ -572,9 +572,9 @@ public class LightOutputDMX : IDisposable
         }
     }
 
-    private static ArtNetTimecodePacket ProcessTimecodePacket(ushort opCode, ArtNetReceiveData data)
+    private static ArtNetPacket ProcessTimecodePacket(ushort opCode, ArtNetReceiveData data)
     {
-        return new ArtNetTimecodePacket(data);
+        return opCode == (ushort)Haukcode.ArtNet.ArtNetOpCodes.TimeCode ? new ArtNetTimecodePacket(data) : new ArtNetPacket(data);
     }
 
     public async Task SendTimecodeAsync(Timecode.Timecode timecode)

@@ -103,9 +103,9 @@ public sealed class LtcAudio: IDisposable
 
     public void Start()
     {
-        audioStream?.Start();
         // Resets the encoder's level and rounding carry so output starts from a known state.
         encoder.ResetState();
+        audioStream?.Start();
         IsPlaying = true;
     }
 

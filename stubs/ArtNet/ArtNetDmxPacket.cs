@@ -12,11 +12,6 @@ public class ArtNetDmxPacket : ArtNetPacket
     {
     }
 
-    public ArtNetDmxPacket(ArtNetReceiveData data)
-        : base(data)
-    {
-    }
-
     public byte Sequence { get; set; }
 
     public byte Physical { get; set; }
@@ -24,15 +19,6 @@ public class ArtNetDmxPacket : ArtNetPacket
     public short Universe { get; set; }
 
     public byte[] DmxData { get; set; } = [];
-
-    public override void ReadData(ArtNetBinaryReader data)
-    {
-        Sequence = data.ReadByte();
-        Physical = data.ReadByte();
-        Universe = data.ReadInt16();
-        int length = data.ReadNetworkUInt16();
-        DmxData = data.ReadBytes(length);
-    }
 
     public override void WriteData(ArtNetBinaryWriter data)
     {

@@ -1,7 +1,6 @@
 // Small working replacement for ArtNetReceiveData of Haukcode.ArtNet (not served here):
-// one received datagram (its bytes, their count and the sender).
+// one received datagram (its bytes and their count).
 using System.Buffers.Binary;
-using System.Net;
 
 namespace Haukcode.ArtNet.IO;
 
@@ -13,21 +12,18 @@ public class ArtNetReceiveData
     /// <summary>ID (8 bytes) and op code (2 bytes).</summary>
     public const int MinimumLength = 10;
 
-    public ArtNetReceiveData(byte[] buffer, int dataLength, EndPoint? remoteEndPoint = null)
+    public ArtNetReceiveData(byte[] buffer, int dataLength)
     {
         ArgumentNullException.ThrowIfNull(buffer);
         ArgumentOutOfRangeException.ThrowIfNegative(dataLength);
         ArgumentOutOfRangeException.ThrowIfGreaterThan(dataLength, buffer.Length);
         Buffer = buffer;
         DataLength = dataLength;
-        RemoteEndPoint = remoteEndPoint;
     }
 
     public byte[] Buffer { get; }
 
     public int DataLength { get; }
-
-    public EndPoint? RemoteEndPoint { get; }
 
     /// <summary>True when the data starts with the Art-Net ID and holds an op code.</summary>
     public bool Valid => DataLength >= MinimumLength && Buffer.AsSpan(0, Id.Length).SequenceEqual(Id);

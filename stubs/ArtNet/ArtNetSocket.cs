@@ -22,8 +22,7 @@ public class ArtNetSocket : Socket
     }
 
     /// <summary>
-    /// Builds the packet for a received datagram whose op code the socket does not know itself (all
-    /// but ArtDmx); when unset, a plain ArtNetPacket is built.
+    /// Builds the packet for a received datagram; when unset, a plain ArtNetPacket is built.
     /// </summary>
     public Func<ushort, ArtNetReceiveData, ArtNetPacket>? CustomPacketCreator { get; set; }
 
@@ -53,10 +52,9 @@ public class ArtNetSocket : Socket
         while (!disposed)
         {
             int length;
-            EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
             try
             {
-                length = ReceiveFrom(buffer, ref remote);
+                length = Receive(buffer);
             }
             catch (SocketException e) when (!disposed && e.SocketErrorCode is SocketError.ConnectionReset or SocketError.MessageSize)
             {
@@ -74,7 +72,7 @@ public class ArtNetSocket : Socket
                 continue;
             }
 
-            var data = new ArtNetReceiveData(buffer.AsSpan(0, length).ToArray(), length, remote);
+            var data = new ArtNetReceiveData(buffer.AsSpan(0, length).ToArray(), length);
             if (data.Valid)
             {
                 HandlePacket(data);
@@ -88,10 +86,8 @@ public class ArtNetSocket : Socket
     {
         try
         {
-            var packet = data.OpCode == (ushort)ArtNetOpCodes.Dmx
-                ? new ArtNetDmxPacket(data)
-                : CustomPacketCreator?.Invoke(data.OpCode, data) ?? new ArtNetPacket(data);
-            NewPacket?.Invoke(this, new NewPacketEventArgs<ArtNetPacket>(packet, data.RemoteEndPoint));
+            var packet = CustomPacketCreator?.Invoke(data.OpCode, data) ?? new ArtNetPacket(data);
+            NewPacket?.Invoke(this, new NewPacketEventArgs<ArtNetPacket>(packet));
         }
         catch (Exception)
         {

@@ -108,6 +108,39 @@ public class ArtNetTimecodeTests
         }
     }
 
+    [Fact]
+    public void PacketsOtherThanTimecodeRaiseNoTimecode()
+    {
+        var outputs = StartOutputs(TimecodeMode.Receive);
+        try
+        {
+            var received = new ConcurrentQueue<Tc>();
+            outputs.OutputDMX.TimecodeReceived += (_, tc) => received.Enqueue(tc);
+            using var sender = new UdpClient();
+            var target = new IPEndPoint(IPAddress.Loopback, 6454);
+
+            // An ArtPoll (op code 0x2000) and an ArtNzs (0x5100: universe 5, 8 slots) before each timecode packet, sent
+            // until the output thread has bound the socket, then once more.
+            byte[][] round = [[.. "Art-Net\0"u8, 0x00, 0x20, 0, 14, .. new byte[10]],
+                              [.. "Art-Net\0"u8, 0x00, 0x51, 0, 14, 0, 0, 5, 0, 0, 8, 1, 2, 3, 4, 5, 6, 7, 8], Packet(5, 4, 3, 2, 1)];
+            var deadline = DateTime.UtcNow.AddSeconds(3);
+            while (received.IsEmpty && DateTime.UtcNow < deadline)
+            {
+                Array.ForEach(round, p => sender.Send(p, target));
+                Thread.Sleep(20);
+            }
+            var count = received.Count;
+            Array.ForEach(round, p => sender.Send(p, target));
+            PlayerHost.WaitFor(() => received.Count > count, 3000);
+
+            Assert.Equal([Tc.FromTime(2, 3, 4, 5, FrameRate.Fps25)], received.Distinct());
+        }
+        finally
+        {
+            outputs.Dispose();
+        }
+    }
+
     private static Outputs StartOutputs(TimecodeMode mode)
     {
         TestSetup.LoadSettings(new { dmxNetworks = Array.Empty<object>() });

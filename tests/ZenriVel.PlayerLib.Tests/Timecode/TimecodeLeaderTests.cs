@@ -1,32 +1,32 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using DisplayService;
 using Microsoft.Extensions.Logging.Abstractions;
 using ZenriVel.DotNetShared.Shows;
+using ZenriVel.PlayerLib.Timecode;
 
 namespace ZenriVel.PlayerLib.Tests.Timecode;
 
 /// <summary>
 /// The player as timecode leader, joined as the start joins it: settings whose timecode part enables Art-Net
-/// timecode to 127.0.0.1 at 25 fps, a licensed player, and a sequence that starts at timecode 01:00:00:00.
+/// timecode to 127.0.0.1 at 25 fps, a licensed player, and a sequence that starts at timecode 01:00:00:00; and the start
+/// itself on settings with a bad timecode part.
 /// </summary>
 public class TimecodeLeaderTests
 {
+    private static TimecodeSettings ArtNetOnly => new()
+    {
+        LeaderFrameRate = FrameRate.Fps25, LeaderArtNetEnabled = true, LeaderArtNetIpAddress = "127.0.0.1", LeaderLtcEnabled = false,
+    };
+
     [Fact]
     public void ArtNetTimecodeFollowsThePlayingSequenceFromItsStartTimecode()
     {
         using var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 6454));
         receiver.Client.ReceiveTimeout = 2000;
         using var host = new PlayerHost();
-        var settingsPath = Path.Combine(host.DataFolder, "settings.json");
-        var settings = JsonNode.Parse(File.ReadAllText(settingsPath))!;
-        settings["timecode"] = new JsonObject
-        {
-            ["leaderFrameRate"] = "Fps25", ["leaderArtNetEnabled"] = true, ["leaderArtNetIpAddress"] = "127.0.0.1", ["leaderLtcEnabled"] = false,
-        };
-        using var leader = TimecodeLeader.Start(JsonSerializer.SerializeToElement(settings), host.Outputs, host.Events, NullLoggerFactory.Instance);
+        using var leader = TimecodeLeader.Start(ArtNetOnly, host.Outputs, host.Events, NullLoggerFactory.Instance);
         var sequence = host.Sequence("s", 3000, null);
 
         host.Player.Play(PlayOptions.Create([new FilenameTimecode(sequence) { Timecode = TimeSpan.FromHours(1) }], PlaySource.Unspecified, true, 1, 1).Single());
@@ -49,5 +49,41 @@ public class TimecodeLeaderTests
         Assert.InRange(frames[0], 0, 24);
         Assert.True(frames[^1] > frames[0], string.Join(",", frames));
         Assert.Equal(frames.Order(), frames);
+    }
+
+    [Fact]
+    public void ArtNetTimecodeCarriesTheLeaderRateBeforeAnythingPlays()
+    {
+        using var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 6454));
+        receiver.Client.ReceiveTimeout = 2000;
+        using var host = new PlayerHost();
+        using var leader = TimecodeLeader.Start(ArtNetOnly, host.Outputs, host.Events, NullLoggerFactory.Instance);
+
+        var from = new IPEndPoint(IPAddress.Any, 0);
+        Assert.Equal(1, receiver.Receive(ref from)[18]);
+    }
+
+    [Fact]
+    public void ABadTimecodeSettingEndsTheStartWithOneLine()
+    {
+        var folder = TestSetup.LoadSettings(new { timecode = new { leaderFrameRate = "Fps60" } });
+        try
+        {
+            var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "DisplayService.dll"), folder])
+            {
+                RedirectStandardError = true, RedirectStandardOutput = true,
+            };
+            using var process = Process.Start(start)!;
+            var error = process.StandardError.ReadToEnd();
+            Assert.True(process.WaitForExit(30000));
+
+            Assert.Equal(1, process.ExitCode);
+            Assert.StartsWith("Cannot read the settings file", error);
+            Assert.Single(error.Trim().Split('\n'));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
     }
 }
