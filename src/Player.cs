@@ -155,6 +155,8 @@ public sealed class Player : IPlayer, ILightingTimer, IDisposable
         using (MonitorLock.CreateLock(playerLock, logger, nameof(Enable)))
         {
             this.PlaybackState = PlaybackState.Playing;
+            // Time spent disabled is not played: the first tick after Enable measures no time.
+            lightingCommandsStopwatch.Reset();
             this.playerEvents.Enable();
         }
     }
@@ -332,6 +334,12 @@ public sealed class Player : IPlayer, ILightingTimer, IDisposable
     {
         using (MonitorLock.CreateLock(playerLock, logger, nameof(Stop)))
         {
+            // Gracefully, what a pause holds plays out first, and a paused show runs its shutdown.
+            if (stopOption == StopOption.Normal)
+            {
+                playerQueues.Resume();
+                activeShow?.Resume();
+            }
             StopInternal(stopOption);
             // With no show, the queues stop as a show's shutdown stops them: at once all ends;
             // gracefully what plays finishes and nothing queued follows.
@@ -424,6 +432,8 @@ public sealed class Player : IPlayer, ILightingTimer, IDisposable
         }
         using (MonitorLock.CreateLock(playerLock, logger, nameof(Restart)))
         {
+            this.PlaybackState = PlaybackState.Playing;
+            this.PendingStopOption = null;
             playerQueues.Restart();
         }
     }
@@ -436,9 +446,13 @@ public sealed class Player : IPlayer, ILightingTimer, IDisposable
         using (MonitorLock.CreateLock(playerLock, logger, nameof(Remove)))
         {
             playerQueues.Remove(playbackIds);
-            // If removing the items leaves the main queue paused or stopped, the player state is
-            // updated to match.
-            UpdatePlaybackState();
+            // The player state is updated to match the main queue: paused or stopped, or playing
+            // when the paused item is gone and the next one starts.
+            if (UpdatePlaybackState() && this.PlaybackState == PlaybackState.Paused && playerQueues.MainQueue.AnyQueued)
+            {
+                this.PlaybackState = PlaybackState.Playing;
+                this.PendingStopOption = null;
+            }
         }
     }
 

@@ -157,6 +157,53 @@ public sealed class PlayerTests : IDisposable
         Assert.Empty(host.Changes(3));
     }
 
+    /// <summary>
+    /// Paused at once, then the command. Expected: the status says Playing while x plays again, or y
+    /// after x.
+    /// </summary>
+    [Theory]
+    [InlineData("Restart", "x")]
+    [InlineData("RemovePlaying", "y")]
+    public void RestartOrRemoveWhilePausedPlaysAsPlaying(string command, string plays)
+    {
+        StartXYZ(1000);
+        player.Pause(StopOption.Immediate);
+
+        if (command == "Restart")
+        {
+            player.Restart();
+        }
+        else
+        {
+            player.Remove([Id("x")]);
+        }
+
+        var count = statusCount;
+        Assert.True(PlayerHost.WaitFor(() => statusCount > count + 1 && status is { PlaybackState: PlaybackState.Playing } s && s.NowPlaying.FirstOrDefault()?.Name == plays, 2000), "still " + status?.PlaybackState);
+    }
+
+    /// <summary>
+    /// y (2 s) lights channel 2 from 0 to 1900 ms; played while the running player is disabled, enabled
+    /// 900 ms after y is ready. Expected: y plays from its start.
+    /// </summary>
+    [Fact]
+    public void EnableAfterDisablePlaysFromTheStart()
+    {
+        var y = host.Sequence("y", 2000, null, (2, 0, 1900, 40));
+        Assert.True(PlayerHost.WaitFor(() => statusCount > 0, 1000));
+        player.Disable();
+        player.Play(Options(y));
+        Assert.True(PlayerHost.WaitFor(() => player.GetQueuedToPlay()[0].IsInitialized, 3000));
+        Thread.Sleep(900);
+
+        player.Enable();
+
+        AssertRunsToStopped();
+        var ch2 = host.Changes(2);
+        Assert.Equal([40, 0], ch2.Select(c => c.Level));
+        Assert.InRange(ch2[1].Ms - ch2[0].Ms, 1700, 2150);
+    }
+
     /// <summary>Plays [x, y, z] (x on channel 1, y on 2, z on 3) and waits until x has played 100 ms.</summary>
     private void StartXYZ(int xLength, int xLitFrom = 0)
     {

@@ -229,6 +229,23 @@ public sealed class ShowTests : IDisposable
     }
 
     /// <summary>
+    /// A show paused at once during m1 (channel 7), then stopped gracefully. Expected: m1 plays out, the
+    /// shutdown sequence (13) plays after it, the show ends and the player stops.
+    /// </summary>
+    [Fact]
+    public void StopAfterPausePlaysTheShutdownAndEndsTheShow()
+    {
+        Run("halt", new { musical = List(("m1", 7)), shutdown = List(("sd1", 13)) });
+        Assert.True(PlayerHost.WaitFor(() => player.GetNowPlaying().Any(i => i is { Name: "m1", PlaybackPosition.TotalMilliseconds: >= 100 }), 2000));
+        player.Pause(StopOption.Immediate);
+
+        player.Stop(StopOption.Normal);
+
+        Assert.True(PlayerHost.WaitFor(() => showEvents.Contains("ended halt") && player.PlaybackState == PlaybackState.Stopped, 3000), "still " + player.PlaybackState);
+        Assert.True(Lit(13) > host.Changes(7)[^1].Ms);
+    }
+
+    /// <summary>
     /// An animation list of an1 and an2 (300 ms each, channels 5 and 6): in turn or together, then again.
     /// </summary>
     [Theory]
