@@ -209,11 +209,10 @@ internal sealed class AtomicSchedule(bool isScheduledEnabled, MonitoredShowEvent
 
     private MonitoredShowEvent? GetScheduledEvent(DateTime dateTime, bool getNext)
     {
-        var startOfDay = dateTime.Date;
-
-        // Entries already started since midnight are dropped so a show runs at most once per day
-        // per entry; ordering by start makes Last() the latest started.
-        var activeOrderedScheduleEntries = ShowsOnDate(dateTime).Where(s => !HasPlayedSince(s, startOfDay)).OrderBy(s => s.ReferenceStart).ToList();
+        // Entries already started on the day their run starts are dropped so a show runs at most
+        // once per day per entry (a run past midnight counts on its first day); ordering by start
+        // makes Last() the latest started.
+        var activeOrderedScheduleEntries = ShowsOnDate(dateTime).Where(s => !HasPlayedSince(s, s.ReferenceStart.Date)).OrderBy(s => s.ReferenceStart).ToList();
 
         var events = AtTime(activeOrderedScheduleEntries, dateTime).ToList();
 

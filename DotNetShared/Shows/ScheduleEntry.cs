@@ -15,8 +15,8 @@ public sealed class ScheduleEntry
     public DateOnly? StartDate { get; init; }
     public DateOnly? EndDate { get; init; }
     public DayOfWeek[] Days { get; init; } = [];
-    public ScheduleTime Start { get; init; } = new();
-    public ScheduleTime End { get; init; } = new();
+    public required ScheduleTime Start { get; init; }
+    public required ScheduleTime End { get; init; }
 
     /// <summary>
     /// How many days the date range covers (unbounded without both dates): among overlapping entries

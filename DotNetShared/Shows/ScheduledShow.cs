@@ -10,17 +10,21 @@ public sealed class ScheduledShow
     public List<ScheduleEntry> ScheduleEntries { get; init; } = [];
 
     /// <summary>
-    /// The runs of this show's entries that start on the date of <paramref name="referenceDate"/>.
+    /// The runs of this show's entries that start on the date of <paramref name="referenceDate"/>, and
+    /// those of the day before that are still on at <paramref name="referenceDate"/> (past midnight).
     /// </summary>
     public IEnumerable<ScheduledShowTimeEntry> ToScheduledShowTimes(DateTime referenceDate, decimal? latitude, decimal? longitude)
     {
         var date = DateOnly.FromDateTime(referenceDate);
         foreach (var entry in ScheduleEntries)
         {
-            var range = entry.RunsAt(date, latitude, longitude);
-            if (range != null)
+            foreach (var day in new[] { date.AddDays(-1), date })
             {
-                yield return new ScheduledShowTimeEntry(this, entry, range.StartTime, range.EndTime);
+                var range = entry.RunsAt(day, latitude, longitude);
+                if (range != null && (day == date || range.EndTime > referenceDate))
+                {
+                    yield return new ScheduledShowTimeEntry(this, entry, range.StartTime, range.EndTime);
+                }
             }
         }
     }

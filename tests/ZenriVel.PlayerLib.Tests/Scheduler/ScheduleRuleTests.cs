@@ -38,6 +38,21 @@ public class ScheduleRuleTests
     }
 
     /// <summary>
+    /// An entry that gives only one of start and end leaves the schedule file unread.
+    /// </summary>
+    [Theory]
+    [InlineData("start")]
+    [InlineData("end")]
+    public void AnEntryWithoutStartOrEndIsNotRead(string given)
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, $$"""[ { "filepath": "/shows/a.zvlshow", "scheduleEntries": [ { "{{given}}": { "time": "18:00:00" } } ] } ]""");
+
+        Assert.Empty(new ScheduleFileRepository(file).GetScheduledShows());
+        File.Delete(file);
+    }
+
+    /// <summary>
     /// From 30 minutes before sunset to the next sunrise. Published times (UTC): London 2026-06-21
     /// sunset 20:21, 06-22 sunrise 03:43; New York 2026-12-21 sunset 21:32, 12-22 sunrise 12:17.
     /// </summary>

@@ -91,6 +91,32 @@ public sealed class ShowSchedulerTests : IDisposable
         Assert.Null(player.ActiveShow);
     }
 
+    [Fact]
+    public void ARunPastMidnightStartsAfterMidnightAndNotAgainOnceStopped()
+    {
+        var show = Path.Combine(dataFolder, "late.zvlshow");
+        var sequence = Path.Combine(dataFolder, "lit" + FileUtils.LegacySequenceExtension);
+        File.WriteAllText(sequence, """{ "length": 60000, "channels": [] }""");
+        File.WriteAllText(show, JsonSerializer.Serialize(new { main = new { filenames = new[] { new { filename = sequence } } } }));
+        File.WriteAllText(Path.Combine(dataFolder, ScheduleFileRepository.DefaultFilename), JsonSerializer.Serialize(new[]
+        {
+            new { filepath = show, scheduleEntries = new[] { new { id = Guid.NewGuid(), start = new { time = "23:00:00" }, end = new { time = "03:00:00" } } } },
+        }));
+        now = new DateTime(2026, 12, 15, 0, 6, 0, DateTimeKind.Local);
+        scheduler.EnableSchedule();
+
+        ticks.Tick();
+        Assert.True(WaitFor(() => shows.Contains("started late")), string.Join(", ", shows));
+        Assert.Equal("14 23:00-15 03:00", $"{player.ActiveShow!.Monitoring.Range.StartTime:dd HH:mm}-{player.ActiveShow.Monitoring.Range.EndTime:dd HH:mm}");
+
+        scheduler.StopCurrentShow(StopOption.Immediate);
+        Assert.True(WaitFor(() => shows.Contains("ended late")), string.Join(", ", shows));
+        now = now.AddMinutes(1);
+        ticks.Tick();
+        Thread.Sleep(300);
+        Assert.Equal(["started late", "ended late"], shows);
+    }
+
     private static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
     {
         var deadline = Stopwatch.StartNew();
