@@ -76,6 +76,14 @@ internal sealed class PseudoTerminal : IDisposable
         return got.ToArray();
     }
 
+    /// <summary>Reads until the bytes of <paramref name="hex"/> arrive or the time is up; true when they did.</summary>
+    public bool Arrives(string hex, int milliseconds = 5000)
+    {
+        var expected = Convert.FromHexString(hex);
+        var got = ReadUntil(g => CollectionsMarshal.AsSpan(g).IndexOf(expected) >= 0, TimeSpan.FromMilliseconds(milliseconds));
+        return got.AsSpan().IndexOf(expected) >= 0;
+    }
+
     /// <summary>Writes <paramref name="data"/> as the device would send it.</summary>
     public void Write(params byte[] data)
     {

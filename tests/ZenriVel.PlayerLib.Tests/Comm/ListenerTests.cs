@@ -72,10 +72,10 @@ public sealed class ListenerTests : IDisposable
 
         // A RALLEREX channel at 100% (unit 1, circuit 1) and an enhanced block (unit 1, circuits 1-3) reach
         // their controllers as the serial outputs build them, once the networks are open (heartbeats).
-        Assert.True(Received(standard, "00FF815600") && Received(enhanced, "00FF815600"), "networks not open");
+        Assert.True(standard.Arrives("00FF815600") && enhanced.Arrives("00FF815600"), "networks not open");
         Assert.Equal("1", Request(RALLEREXMessageTypes.LightingCommand, [.. RallerexChannel(0, 1, 1, 100), .. EnhancedBlock(1, 1, 1, 10, 20, 30)]));
-        Assert.True(Received(standard, "00010301800000"), "RALLEREX channel write not sent");
-        Assert.True(Received(enhanced, "00018E030B151F00"), "enhanced block not sent");
+        Assert.True(standard.Arrives("00010301800000"), "RALLEREX channel write not sent");
+        Assert.True(enhanced.Arrives("00018E030B151F00"), "enhanced block not sent");
 
         // The client takes the serial port: the network shows it in use by the client's name until released.
         Assert.True(await InUseMessageBecomes("In use by Show Controller", take: true));
@@ -174,13 +174,6 @@ public sealed class ListenerTests : IDisposable
             }
         }
         return false;
-    }
-
-    private static bool Received(PseudoTerminal controller, string hex)
-    {
-        var expected = Convert.FromHexString(hex);
-        var got = controller.ReadUntil(b => b.ToArray().AsSpan().IndexOf(expected) >= 0, TimeSpan.FromSeconds(5));
-        return got.AsSpan().IndexOf(expected) >= 0;
     }
 
     private static byte[] RallerexChannel(byte network, byte unit, ushort circuit, byte level) =>

@@ -33,8 +33,8 @@ public sealed class RallerexNetworkTests : IDisposable
         outputs = new Outputs(new Log(NullLogger.Instance), TestSetup.Licensed());
         outputs.CreateOutputThreads();
         // A network has opened its port once its first heartbeat arrives.
-        Assert.True(Arrives(std, Heartbeat));
-        Assert.True(Arrives(enh, Heartbeat));
+        Assert.True(std.Arrives(Heartbeat));
+        Assert.True(enh.Arrives(Heartbeat));
     }
 
     public void Dispose()
@@ -65,7 +65,7 @@ public sealed class RallerexNetworkTests : IDisposable
         {
             send();
             outputs.SendFrame();
-            Assert.True(Arrives(std, hex), hex);
+            Assert.True(std.Arrives(hex), hex);
         }
 
         // A level already sent is not sent again until its cached level is reset.
@@ -75,12 +75,12 @@ public sealed class RallerexNetworkTests : IDisposable
             outputs.SendFrame();
         }
         SetHalf();
-        Assert.True(Arrives(std, "00010380800000"));
+        Assert.True(std.Arrives("00010380800000"));
         SetHalf();
-        Assert.False(Arrives(std, "00010380800000", 500));
+        Assert.False(std.Arrives("00010380800000", 500));
         rallerex.ResetCachedIntensity([new RALLEREXCircuitCommand(0, 0, 1, 1, ChannelEffectEnum.On, 50, 50, 0, false)]);
         SetHalf();
-        Assert.True(Arrives(std, "00010380800000"));
+        Assert.True(std.Arrives("00010380800000"));
     }
 
     [Fact]
@@ -89,11 +89,11 @@ public sealed class RallerexNetworkTests : IDisposable
         AssertHeartbeatGaps(enh, 230, 700);
 
         outputs.SetIntensity(RALLEREXDeviceType.RALLEREX, 1, 1, 1, 100, ChannelEffectEnum.On);
-        Assert.True(Arrives(enh, "00018E01FE00"));
+        Assert.True(enh.Arrives("00018E01FE00"));
         outputs.OutputELOR.UpdateIntensities(1, 1, [10, 20, 30], 0, 1, 3);
-        Assert.True(Arrives(enh, "00018E030B151F00"));
+        Assert.True(enh.Arrives("00018E030B151F00"));
         outputs.LightsOff();
-        Assert.True(Arrives(enh, "00018E0301010100"));
+        Assert.True(enh.Arrives("00018E0301010100"));
     }
 
     /// <summary>
@@ -127,14 +127,14 @@ public sealed class RallerexNetworkTests : IDisposable
         }, TimeSpan.FromSeconds(3));
         Assert.Equal(1, Occurrences([.. got], ack));
         // The next poll shows the output still running.
-        Assert.True(Arrives(std, poll));
+        Assert.True(std.Arrives(poll));
 
         var trigger = Assert.Single(fired);
         Assert.Equal((0, 5, expectedInput, expectedInput == 3 ? "Door" : "Gate"), (trigger.Network, trigger.UnitId, trigger.InputNumber, trigger.Name));
 
         outputs.ClearTriggers();
         std.ReadUntil(_ => false, TimeSpan.FromMilliseconds(100));
-        Assert.False(Arrives(std, poll, 600));
+        Assert.False(std.Arrives(poll, 600));
         events.Dispose();
     }
 
@@ -152,7 +152,7 @@ public sealed class RallerexNetworkTests : IDisposable
         Assert.Empty(std.Read(TimeSpan.FromMilliseconds(800)));
 
         outputs.HandleCommPortControl((byte)std.PortNumber, true, null!);
-        Assert.True(Arrives(std, Heartbeat));
+        Assert.True(std.Arrives(Heartbeat));
         Assert.True(await StatusBecomes(info, running: true));
         Assert.Null(info.InUseMessage);
     }
@@ -163,24 +163,16 @@ public sealed class RallerexNetworkTests : IDisposable
         outputs.SetIntensity(RALLEREXDeviceType.RALLEREX, 0, 1, 1, 100, ChannelEffectEnum.On);
         outputs.SetIntensity(RALLEREXDeviceType.RALLEREX, 1, 1, 1, 100, ChannelEffectEnum.On);
         outputs.SendFrame();
-        Assert.True(Arrives(std, "00010301800000"));
-        Assert.True(Arrives(enh, "00018E01FE00"));
+        Assert.True(std.Arrives("00010301800000"));
+        Assert.True(enh.Arrives("00018E01FE00"));
 
         outputs.HandlePhysicalLightsControl(false);
-        Assert.True(Arrives(enh, "00018E010100"));
+        Assert.True(enh.Arrives("00018E010100"));
 
         outputs.HandlePhysicalLightsControl(true);
-        Assert.True(Arrives(std, "000103F0800000"));
+        Assert.True(std.Arrives("000103F0800000"));
         outputs.SetIntensity(RALLEREXDeviceType.RALLEREX, 1, 1, 1, 100, ChannelEffectEnum.On);
-        Assert.True(Arrives(enh, "00018E01FE00"));
-    }
-
-    /// <summary>Reads until the bytes of <paramref name="hex"/> arrive or the time is up.</summary>
-    private static bool Arrives(PseudoTerminal pty, string hex, int milliseconds = 3000)
-    {
-        var expected = Convert.FromHexString(hex);
-        var got = pty.ReadUntil(g => CollectionsMarshal.AsSpan(g).IndexOf(expected) >= 0, TimeSpan.FromMilliseconds(milliseconds));
-        return got.AsSpan().IndexOf(expected) >= 0;
+        Assert.True(enh.Arrives("00018E01FE00"));
     }
 
     private static int Occurrences(List<byte> got, byte[] frame)
@@ -201,7 +193,7 @@ public sealed class RallerexNetworkTests : IDisposable
         var times = new List<DateTime>();
         while (times.Count < 4)
         {
-            Assert.True(Arrives(pty, Heartbeat));
+            Assert.True(pty.Arrives(Heartbeat));
             times.Add(DateTime.UtcNow);
         }
         Assert.InRange((times[3] - times[1]).TotalMilliseconds / 2, minMilliseconds, maxMilliseconds);
