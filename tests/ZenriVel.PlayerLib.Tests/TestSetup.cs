@@ -22,6 +22,10 @@ internal static class TestSetup
         return folder;
     }
 
+    /// <summary>One effect of a sequence file's channel, as the sequence file gives it.</summary>
+    public static object Effect(int startMs, int endMs, string effect, int startIntensity, int endIntensity) =>
+        new { startMs, endMs, effect, startIntensity, endIntensity };
+
     /// <summary>
     /// The activation stand-in, set by the test's own call to allow everything.
     /// </summary>

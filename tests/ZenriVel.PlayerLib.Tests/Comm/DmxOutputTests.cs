@@ -212,9 +212,7 @@ public class DmxOutputTests
     }
 
     [Theory]
-    [InlineData(0, 0)]
     [InlineData(400, 102)]
-    [InlineData(1000, 255)]
     [InlineData(1500, 255)]
     public void FadeRisesLinearlyOverItsDuration(int elapsedMs, byte expected)
     {

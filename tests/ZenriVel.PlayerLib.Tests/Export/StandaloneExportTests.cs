@@ -4,6 +4,7 @@ using Stubs.Activation;
 using ZenriVel.DotNetShared;
 using ZenriVel.DotNetShared.OS.Interfaces;
 using ZenriVel.Sequence;
+using static ZenriVel.PlayerLib.Tests.TestSetup;
 
 namespace ZenriVel.PlayerLib.Tests.Export;
 
@@ -201,9 +202,6 @@ public sealed class StandaloneExportTests : IDisposable
 
     private static object Channel(string deviceType, int networkNumber, int unitNumber, int circuit, object effect) =>
         new { address = new { deviceType, networkNumber, unitNumber, circuit }, effects = new[] { effect } };
-
-    private static object Effect(int startMs, int endMs, string effect, int startIntensity, int endIntensity) =>
-        new { startMs, endMs, effect, startIntensity, endIntensity };
 
     private static string Hex(IEnumerable<byte> bytes) => string.Join(" ", bytes.Select(b => b.ToString("X2")));
 

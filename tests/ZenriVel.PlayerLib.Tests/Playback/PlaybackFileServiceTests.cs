@@ -2,6 +2,7 @@ using System.Text.Json;
 using ZenriVel.DotNetShared;
 using ZenriVel.DotNetShared.PlaybackFile;
 using ZenriVel.Sequence;
+using static ZenriVel.PlayerLib.Tests.TestSetup;
 
 namespace ZenriVel.PlayerLib.Tests.Playback;
 
@@ -185,9 +186,6 @@ public sealed class PlaybackFileServiceTests : IDisposable
         File.WriteAllText(path, JsonSerializer.Serialize(value, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
         return path;
     }
-
-    private static object Effect(int startMs, int endMs, string effect, int startIntensity, int endIntensity) =>
-        new { startMs, endMs, effect, startIntensity, endIntensity };
 
     private static IEnumerable<string> Describe(OneSecond second, int index) => second.LightCommands.Select(c => Describe(index * 1000 + c.SendTime, c));
 

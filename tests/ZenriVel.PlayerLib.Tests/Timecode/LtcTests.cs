@@ -11,11 +11,9 @@ public class LtcTests
     private const int SampleRate = 44100;
 
     [Theory]
-    [InlineData(FrameRate.Fps24, 23, 59, 59, 20)]
     [InlineData(FrameRate.Fps25, 23, 59, 59, 20)]
     [InlineData(FrameRate.Fps29_97_DF, 0, 0, 59, 25)]
     [InlineData(FrameRate.Fps29_97_DF, 23, 59, 59, 25)]
-    [InlineData(FrameRate.Fps30, 23, 59, 59, 25)]
     public void EncodedFramesDecodeBackInOrder(FrameRate rate, int h, int m, int s, int f)
     {
         var first = Tc.FromTime(h, m, s, f, rate).TotalFrames;

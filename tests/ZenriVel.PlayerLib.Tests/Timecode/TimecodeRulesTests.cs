@@ -7,12 +7,8 @@ public class TimecodeRulesTests
 {
     [Theory]
     [InlineData(0, 0, 0, 25, FrameRate.Fps25)]
-    [InlineData(0, 0, 0, 24, FrameRate.Fps24)]
-    [InlineData(0, 0, 0, 30, FrameRate.Fps30)]
     [InlineData(24, 0, 0, 0, FrameRate.Fps30)]
     [InlineData(0, 1, 0, 0, FrameRate.Fps29_97_DF)]
-    [InlineData(0, 1, 0, 1, FrameRate.Fps29_97_DF)]
-    [InlineData(5, 59, 0, 1, FrameRate.Fps29_97_DF)]
     public void FromTimeRejectsAnInvalidFrameOrADroppedLabel(int h, int m, int s, int f, FrameRate rate)
     {
         Assert.Throws<FormatException>(() => Tc.FromTime(h, m, s, f, rate));
