@@ -41,7 +41,7 @@ public sealed class StandaloneExportTests : IDisposable
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task DMX_file_has_a_header_block_then_a_frame_every_40_ms_to_the_end(bool lightsOff)
+    public async Task DMXFileHasAHeaderBlockThenAFrameEvery40MsToTheEnd(bool lightsOff)
     {
         var writer = Load(Show);
         var path = Path.Combine(dataFolder, "show.dmx");
@@ -73,7 +73,7 @@ public sealed class StandaloneExportTests : IDisposable
     [InlineData(false, true, false, true, 6, "255 14 01 03 01 80|5 17 01 04 F0 01 01 FE 81|5 14 01 08 01 80|5 14 01 08 01 81|15 14 01 38 01 03")]
     // Lockstep: each block goes out at once, then its delay and two network syncs.
     [InlineData(true, false, true, false, 4, "255 24 01 03 01 80|255 23 FF 85 AA|255 23 FF 85 AA|255 27 01 04 F0 01 01 FE 81|50 23 FF 85 AA|255 23 FF 85 AA|255 24 01 08 01 80|50 23 FF 85 AA|255 23 FF 85 AA|255 24 01 08 01 81|50 23 FF 85 AA|255 23 FF 85 AA|255 24 02 08 80 80|50 23 FF 85 AA|255 23 FF 85 AA|255 24 02 08 01 80|50 23 FF 85 AA|255 23 FF 85 AA|" + Filler)]
-    public async Task RALLEREX_file_has_a_delay_and_command_record_per_command_run(bool director, bool localOnly, bool lockStep, bool lightsOff, int localCommands, string records)
+    public async Task RALLEREXFileHasADelayAndCommandRecordPerCommandRun(bool director, bool localOnly, bool lockStep, bool lightsOff, int localCommands, string records)
     {
         var loader = new StandaloneLoader(Load(Show)) { ForDirector = director, LocalUnitOnly = localOnly, LockStep = lockStep, LocalUnit = 1 };
         using var file = new MemoryStream();
@@ -88,7 +88,7 @@ public sealed class StandaloneExportTests : IDisposable
     [InlineData(true, false, 22, "0:11|100:12|105:7|110:7")]
     // Unit: 100 ms steps; lights off at the sequence's end.
     [InlineData(false, true, 13, "0:11|100:12|110:7|120:7")]
-    public async Task Enhanced_files_have_timed_records_of_the_units_intensities(bool director, bool lightsOff, int recordCount, string firstRecords)
+    public async Task EnhancedFilesHaveTimedRecordsOfTheUnitsIntensities(bool director, bool lightsOff, int recordCount, string firstRecords)
     {
         var enh = Path.Combine(dataFolder, "show.enh");
         var exh = Path.Combine(dataFolder, "show.exh");
@@ -109,7 +109,7 @@ public sealed class StandaloneExportTests : IDisposable
     }
 
     [Fact]
-    public async Task Unlicensed_exports_refuse_DMX_and_enhanced_files_and_write_no_RALLEREX_command()
+    public async Task UnlicensedExportsRefuseDMXAndEnhancedFilesAndWriteNoRALLEREXCommand()
     {
         var loader = new StandaloneLoader(Load(Show, new ActivationStandIn())) { ForDirector = true };
         using var file = new MemoryStream();
@@ -126,7 +126,7 @@ public sealed class StandaloneExportTests : IDisposable
     [InlineData(false, 600, "255|1|19|80")]
     // 6000 baud: 12 ms, an overrun of 2 ms, is carried and moves no fence.
     [InlineData(true, 6000, "255|1|19|80")]
-    public async Task RALLEREX_blocks_are_throttled_to_the_network_speed(bool throttle, int speed, string delays)
+    public async Task RALLEREXBlocksAreThrottledToTheNetworkSpeed(bool throttle, int speed, string delays)
     {
         var writer = Load(
         [
@@ -144,7 +144,7 @@ public sealed class StandaloneExportTests : IDisposable
     [Theory]
     [InlineData(false, "255 24 01 03 80 80|254 11 8F|46 24 01 08 01 80")]
     [InlineData(true, "255 24 01 03 80 80|255 23 FF 85 AA|255 23 FF 85 AA|255 24 01 08 01 80|254 11 8F|46 23 FF 85 AA|255 23 FF 85 AA")]
-    public async Task RALLEREX_waits_over_254_steps_are_split_into_254_step_delay_records(bool lockStep, string records)
+    public async Task RALLEREXWaitsOver254StepsAreSplitInto254StepDelayRecords(bool lockStep, string records)
     {
         var writer = Load([Channel("RALLEREX", 0, 1, 1, Effect(0, 3000, "On", 50, 50))]);
         using var file = new MemoryStream();
@@ -155,7 +155,7 @@ public sealed class StandaloneExportTests : IDisposable
     }
 
     [Fact]
-    public async Task Enhanced_records_are_split_to_fit_their_size_fields_and_512_byte_blocks()
+    public async Task EnhancedRecordsAreSplitToFitTheirSizeFieldsAnd512ByteBlocks()
     {
         // 65 units of 512 circuits, each unit's levels its own: one burst of over 32 KB at 0 s.
         var writer = Load([.. Enumerable.Range(1, 65).SelectMany(unit => Enumerable.Range(1, 512).Select(circuit =>

@@ -70,7 +70,7 @@ public sealed class PlaybackFileServiceTests : IDisposable
     [Theory]
     [InlineData("show.zvseq", "song.wav", 1)]
     [InlineData("legacy.zvlseq", null, 0)]
-    public async Task Job_builds_the_playback_file_of_a_sequence(string sequence, string? media, int previewRevision)
+    public async Task JobBuildsThePlaybackFileOfASequence(string sequence, string? media, int previewRevision)
     {
         var result = await CreateAsync(sequence);
 
@@ -96,7 +96,7 @@ public sealed class PlaybackFileServiceTests : IDisposable
     [InlineData("show.zvseq", "preview", "preview was updated from 1 to 2")]
     [InlineData("legacy.zvlseq", "enhanced", "enhanced networks have changed")]
     [InlineData("legacy.zvlseq", "unreadable", "not readable")]
-    public async Task Pre_check_gives_a_create_reason_and_the_job_rebuilds(string sequence, string change, string reason)
+    public async Task PreCheckGivesACreateReasonAndTheJobRebuilds(string sequence, string change, string reason)
     {
         var created = await CreateAsync(sequence);
         var sequencePath = Path.Combine(dataFolder, sequence);
@@ -123,7 +123,7 @@ public sealed class PlaybackFileServiceTests : IDisposable
     [InlineData("", "No filename provided")]
     [InlineData("notes.txt", "Not a valid sequence file")]
     [InlineData("missing.zvseq", "Sequence file does not exist")]
-    public async Task Harmless_mistakes_give_their_error_and_no_file(string sequence, string error)
+    public async Task HarmlessMistakesGiveTheirErrorAndNoFile(string sequence, string error)
     {
         File.WriteAllText(Path.Combine(dataFolder, "notes.txt"), "{}");
 
@@ -135,7 +135,7 @@ public sealed class PlaybackFileServiceTests : IDisposable
     }
 
     [Fact]
-    public void Writer_cuts_effects_short_and_routes_shimmer_on_enhanced_networks_as_circuit_commands()
+    public void WriterCutsEffectsShortAndRoutesShimmerOnEnhancedNetworksAsCircuitCommands()
     {
         var path = WriteJson("cuts.zvlseq", new
         {

@@ -27,7 +27,7 @@ public sealed class PlayerTests : IDisposable
     public void Dispose() => host.Dispose();
 
     [Fact]
-    public void Play_sends_each_channel_change_at_its_time_then_the_next_sequence_then_stops()
+    public void PlaySendsEachChannelChangeAtItsTimeThenTheNextSequenceThenStops()
     {
         var a = host.Sequence("a", 1000, null, (1, 200, 700, 200));
         var b = host.Sequence("b", 800, "song.wav", (2, 100, 500, 100));
@@ -67,7 +67,7 @@ public sealed class PlayerTests : IDisposable
     [InlineData("CopyPlayingToBottom", "x y z x", "x y z x")]
     [InlineData("Clear", "x", "x")]
     [InlineData("Blank", "", "x~")]
-    public void Queue_commands_on_a_running_queue_decide_what_plays(string command, string listed, string expectedStarts)
+    public void QueueCommandsOnARunningQueueDecideWhatPlays(string command, string listed, string expectedStarts)
     {
         var w = host.Sequence("w", 300, null, (4, 0, 250, 40));
         StartXYZ(1000);
@@ -114,7 +114,7 @@ public sealed class PlayerTests : IDisposable
     [InlineData("Pause", StopOption.Normal, PlaybackState.Paused, true, "y", 1, "x y z")]
     [InlineData("Stop", StopOption.Normal, PlaybackState.Stopped, true, "", 0, "x")]
     [InlineData("PauseThenRemoveNext", StopOption.Normal, PlaybackState.Paused, true, "z", 0, "x z")]
-    public void Pause_and_stop_halt_sequence_only_playback(string command, StopOption option, PlaybackState settled, bool channelLit,
+    public void PauseAndStopHaltSequenceOnlyPlayback(string command, StopOption option, PlaybackState settled, bool channelLit,
                                                            string nowPlaying, int queued, string startsAfterResume)
     {
         StartXYZ(700, 300);
@@ -144,7 +144,7 @@ public sealed class PlayerTests : IDisposable
     }
 
     [Fact]
-    public void Mark_in_mark_out_and_master_dimming_shape_what_is_sent()
+    public void MarkInMarkOutAndMasterDimmingShapeWhatIsSent()
     {
         var s = host.Sequence("s", 700, null, (1, 100, 200, 200), (2, 300, 400, 200), (3, 500, 600, 200));
         player.DimmingPercentage = 50;

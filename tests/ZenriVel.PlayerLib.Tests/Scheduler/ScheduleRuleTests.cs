@@ -20,7 +20,7 @@ public class ScheduleRuleTests
     [InlineData(null, "2026-12-01", "2026-12-24", "18:00", "20:00", "2026-12-24", "24 18:00-24 20:00")]
     [InlineData(null, "2026-12-01", "2026-12-24", "18:00", "20:00", "2026-12-25", null)]
     [InlineData(null, null, null, "22:00", "02:00", "2026-12-14", "14 22:00-15 02:00")]
-    public void An_entry_runs_on_its_days_and_dates_and_ends_past_midnight(string? days, string? from, string? to, string start, string end,
+    public void AnEntryRunsOnItsDaysAndDatesAndEndsPastMidnight(string? days, string? from, string? to, string start, string end,
                                                                            string date, string? expected)
     {
         var entry = new ScheduleEntry
@@ -59,7 +59,7 @@ public class ScheduleRuleTests
     [Theory]
     [InlineData(51.5074, -0.1278, "2026-06-21", "2026-06-21 20:21", "2026-06-22 03:43")]
     [InlineData(40.7128, -74.0060, "2026-12-21", "2026-12-21 21:32", "2026-12-22 12:17")]
-    public void Sun_relative_times_follow_sunset_and_sunrise_at_the_place(double latitude, double longitude, string date, string sunsetUtc, string sunriseUtc)
+    public void SunRelativeTimesFollowSunsetAndSunriseAtThePlace(double latitude, double longitude, string date, string sunsetUtc, string sunriseUtc)
     {
         var entry = new ScheduleEntry
         {
@@ -91,7 +91,7 @@ public class ScheduleRuleTests
     [InlineData("after override running at 20:45, on demand", "season")]
     [InlineData("next after 2026-12-21 at 23:00, far in 7 days", "far")]
     [InlineData("next after 2026-12-21 at 23:00, far in 8 days", null)]
-    public void The_schedule_picks_on_demand_then_the_shortest_span_skipping_what_played_today(string situation, string? expected)
+    public void TheSchedulePicksOnDemandThenTheShortestSpanSkippingWhatPlayedToday(string situation, string? expected)
     {
         var day = situation.Contains("2026-12-21") ? Monday.AddDays(7) : Monday;
         var now = day.ToDateTime(TimeOnly.Parse(situation.Split("at ")[1][..5]), DateTimeKind.Local);

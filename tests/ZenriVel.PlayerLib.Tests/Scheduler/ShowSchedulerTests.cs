@@ -32,7 +32,7 @@ public sealed class ShowSchedulerTests : IDisposable
     }
 
     [Fact]
-    public void A_scheduled_show_starts_at_its_time_through_the_player_and_stops_at_its_end()
+    public void AScheduledShowStartsAtItsTimeThroughThePlayerAndStopsAtItsEnd()
     {
         var show = Path.Combine(host.DataFolder, "evening.zvlshow");
         var sequence = Path.Combine(host.DataFolder, "lit" + FileUtils.LegacySequenceExtension);

@@ -38,7 +38,7 @@ public sealed class ShowTests : IDisposable
     }
 
     [Fact]
-    public void A_show_file_runs_its_sections_on_the_outputs_then_its_shutdown_and_ends()
+    public void AShowFileRunsItsSectionsOnTheOutputsThenItsShutdownAndEnds()
     {
         var evening = ShowFile("evening", new
         {
@@ -112,7 +112,7 @@ public sealed class ShowTests : IDisposable
     [InlineData("LowerCurtain", false, "", "resume", "1 7")]
     [InlineData("NotSpecified", false, "1 7", "", "1 7")]
     [InlineData("BlackOut", true, "", "press", "1 7")]
-    public void The_startup_type_decides_what_plays_before_the_startup_trigger(string startupType, bool pauseWhileWaiting, string litBefore, string action, string litAfter)
+    public void TheStartupTypeDecidesWhatPlaysBeforeTheStartupTrigger(string startupType, bool pauseWhileWaiting, string litBefore, string action, string litAfter)
     {
         AssertNetworkOpen();
         Run("trigger", new { background = List(("bg1", 1)), musical = List(("m1", 7)), startupType, startupTrigger = Start });
@@ -147,7 +147,7 @@ public sealed class ShowTests : IDisposable
     [InlineData("Startup", "1 7 11 13")]
     [InlineData("Shutdown", "1 3 7 11")]
     [InlineData("Interactive", "1 3 7 13")]
-    public void The_activation_show_flags_gate_their_sections(string off, string lit)
+    public void TheActivationShowFlagsGateTheirSections(string off, string lit)
     {
         host.Activation.SupportsShowBackgroundSequences = off != "Background";
         host.Activation.SupportsShowStartSequences = off != "Startup";
@@ -179,7 +179,7 @@ public sealed class ShowTests : IDisposable
     [InlineData(false, false, "i1|i1|i2")]
     [InlineData(false, true, "i1|i2|i1")]
     [InlineData(true, false, "i1 i2|i1 i2|i1 i2")]
-    public void A_trigger_plays_its_groups_next_sequence_as_the_group_allows(bool independent, bool interruptible, string playing)
+    public void ATriggerPlaysItsGroupsNextSequenceAsTheGroupAllows(bool independent, bool interruptible, string playing)
     {
         Run("group", new { musical = List(("m1", 7)), interactiveGroups = new[] { Group(independent, interruptible, ("i1", 11), ("i2", 12)) } });
         var seen = new List<string>();
@@ -205,7 +205,7 @@ public sealed class ShowTests : IDisposable
     [InlineData("Stop", StopOption.Immediate, PlaybackState.Stopped, "cut", true)]
     [InlineData("Pause", StopOption.Immediate, PlaybackState.Paused, "held", false)]
     [InlineData("Pause", StopOption.Normal, PlaybackState.Paused, "whole", false)]
-    public void Stop_and_pause_halt_a_show_as_their_option_says(string command, StopOption option, PlaybackState settled, string m1, bool ended)
+    public void StopAndPauseHaltAShowAsTheirOptionSays(string command, StopOption option, PlaybackState settled, string m1, bool ended)
     {
         Run("halt", new { musical = List(("m1", 7), ("m2", 8)), shutdown = List(("sd1", 13)) });
         Assert.True(PlayerHost.WaitFor(() => player.GetNowPlaying().Any(i => i is { Name: "m1", PlaybackPosition.TotalMilliseconds: >= 100 }), 2000));
@@ -251,7 +251,7 @@ public sealed class ShowTests : IDisposable
     [Theory]
     [InlineData("Sequential", 300)]
     [InlineData("Concurrent", 0)]
-    public void The_animation_list_plays_in_turn_or_together_and_loops(string animationType, int secondAfterMs)
+    public void TheAnimationListPlaysInTurnOrTogetherAndLoops(string animationType, int secondAfterMs)
     {
         Run("animation", new { main = new { filenames = Files(("an1", 5), ("an2", 6)), animationType } });
 
@@ -269,7 +269,7 @@ public sealed class ShowTests : IDisposable
     [InlineData("Musical", "0", "m cl m cl m cl", 600)]
     [InlineData("ShuffleMusical", "0", "m cl m cl m cl", 600)]
     [InlineData("Musical", "00:00:00.3", "m cl d m cl d m cl d", 1200)]
-    public void The_musical_list_plays_each_sequence_then_its_cleanup_and_delay(string musicalType, string delay, string pattern, int firstToThirdMs)
+    public void TheMusicalListPlaysEachSequenceThenItsCleanupAndDelay(string musicalType, string delay, string pattern, int firstToThirdMs)
     {
         sequenceLength = 200;
         var cleanup = host.Sequence("cl", 100, null, (10, 0, 50, 50));
@@ -285,7 +285,7 @@ public sealed class ShowTests : IDisposable
     }
 
     [Fact]
-    public void Musical_commands_reorder_the_shows_musical_queue()
+    public void MusicalCommandsReorderTheShowsMusicalQueue()
     {
         sequenceLength = 1500;
         Run("songs", new { musical = new { filenames = Files(("m1", 7), ("m2", 8), ("m3", 9)), cleanup = new { filename = Paths(("cl", 10))[0] } } });
@@ -310,7 +310,7 @@ public sealed class ShowTests : IDisposable
     [InlineData("{ not json", null)]
     [InlineData("{}", "No sequences within show.")]
     [InlineData("{ \"musical\": { \"filenames\": [ { \"filename\": \"/nowhere/x.zvlseq\" } ] } }", "No playable sequences within show. Check player log for errors.")]
-    public void A_show_that_cannot_run_is_refused_or_ends_with_its_error(string contents, string? errorText)
+    public void AShowThatCannotRunIsRefusedOrEndsWithItsError(string contents, string? errorText)
     {
         Run("a", new { musical = List(("m1", 7)) });
         var path = Path.Combine(host.DataFolder, "b.json");
@@ -340,7 +340,7 @@ public sealed class ShowTests : IDisposable
     /// out of the show, which, with only its cleanup sequence left, shuts down and ends.
     /// </summary>
     [Fact]
-    public void A_sequence_failing_five_times_in_a_row_leaves_the_show()
+    public void ASequenceFailingFiveTimesInARowLeavesTheShow()
     {
         var bad = host.Sequence("bad", 200, "gone.wav", (7, 0, 150, 50));
         Run("failing", new { musical = new { filenames = new[] { new { filename = bad } }, cleanup = new { filename = host.Sequence("cl", 100, null, (10, 0, 50, 50)) } } });
