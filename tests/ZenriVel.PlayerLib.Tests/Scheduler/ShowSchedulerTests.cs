@@ -34,10 +34,7 @@ public sealed class ShowSchedulerTests : IDisposable
     [Fact]
     public void AScheduledShowStartsAtItsTimeThroughThePlayerAndStopsAtItsEnd()
     {
-        var show = Path.Combine(host.DataFolder, "evening.zvlshow");
-        var sequence = Path.Combine(host.DataFolder, "lit" + FileUtils.LegacySequenceExtension);
-        File.WriteAllText(sequence, """{ "length": 60000, "channels": [] }""");
-        File.WriteAllText(show, JsonSerializer.Serialize(new { main = new { filenames = new[] { new { filename = sequence } } } }));
+        var show = Show("evening");
         File.WriteAllText(Path.Combine(host.DataFolder, ScheduleFileRepository.DefaultFilename), JsonSerializer.Serialize(new[]
         {
             new { filepath = show, scheduleEntries = new[] { new { id = Guid.NewGuid(), startDate = "2026-12-14", endDate = "2026-12-14",
@@ -67,10 +64,7 @@ public sealed class ShowSchedulerTests : IDisposable
     [Fact]
     public void ARunPastMidnightStartsAfterMidnightAndNotAgainOnceStopped()
     {
-        var show = Path.Combine(host.DataFolder, "late.zvlshow");
-        var sequence = Path.Combine(host.DataFolder, "lit" + FileUtils.LegacySequenceExtension);
-        File.WriteAllText(sequence, """{ "length": 60000, "channels": [] }""");
-        File.WriteAllText(show, JsonSerializer.Serialize(new { main = new { filenames = new[] { new { filename = sequence } } } }));
+        var show = Show("late");
         File.WriteAllText(Path.Combine(host.DataFolder, ScheduleFileRepository.DefaultFilename), JsonSerializer.Serialize(new[]
         {
             new { filepath = show, scheduleEntries = new[] { new { id = Guid.NewGuid(), start = new { time = "23:00:00" }, end = new { time = "03:00:00" } } } },
@@ -88,6 +82,16 @@ public sealed class ShowSchedulerTests : IDisposable
         ticks.Tick();
         Thread.Sleep(300);
         Assert.Equal(["started late", "ended late"], shows);
+    }
+
+    /// <summary>A show file whose main list plays "lit", a minute without channels.</summary>
+    private string Show(string name)
+    {
+        var show = Path.Combine(host.DataFolder, name + ".zvlshow");
+        var sequence = Path.Combine(host.DataFolder, "lit" + FileUtils.LegacySequenceExtension);
+        File.WriteAllText(sequence, """{ "length": 60000, "channels": [] }""");
+        File.WriteAllText(show, JsonSerializer.Serialize(new { main = new { filenames = new[] { new { filename = sequence } } } }));
+        return show;
     }
 
     private sealed class Ticks : IShowSchedulerEvents

@@ -82,15 +82,19 @@ public class ArtNetTimecodeTests
             using var sender = new UdpClient();
             var target = new IPEndPoint(IPAddress.Loopback, 6454);
 
-            // 02:03:04:05 at 25 fps (type 1), sent until the output thread has bound the socket.
+            // 02:03:04:05 at 25 fps (type 1), sent until the output thread has bound the socket, after an ArtPoll
+            // (op code 0x2000) and an ArtNzs (0x5100: universe 5, 8 slots), which are not timecode.
+            byte[][] others = [[.. "Art-Net\0"u8, 0x00, 0x20, 0, 14, .. new byte[10]], [.. "Art-Net\0"u8, 0x00, 0x51, 0, 14, 0, 0, 5, 0, 0, 8, 1, 2, 3, 4, 5, 6, 7, 8]];
             var deadline = DateTime.UtcNow.AddSeconds(3);
             while (received.IsEmpty && DateTime.UtcNow < deadline)
             {
+                Array.ForEach(others, p => sender.Send(p, target));
                 sender.Send(Packet(5, 4, 3, 2, 1), target);
                 Thread.Sleep(20);
             }
 
             sender.Send(Packet(2, 0, 1, 0, 2), target);
+            Array.ForEach(others, p => sender.Send(p, target));
             sender.Send(Packet(23, 59, 59, 23, 0), target);
             deadline = DateTime.UtcNow.AddSeconds(3);
             while (received.Count(tc => tc.FrameRate != FrameRate.Fps25) < 2 && DateTime.UtcNow < deadline)
@@ -98,42 +102,9 @@ public class ArtNetTimecodeTests
                 Thread.Sleep(10);
             }
 
-            Assert.Equal(Tc.FromTime(2, 3, 4, 5, FrameRate.Fps25), received.First());
+            Assert.All(received.Where(tc => tc.FrameRate == FrameRate.Fps25), tc => Assert.Equal(Tc.FromTime(2, 3, 4, 5, FrameRate.Fps25), tc));
             Assert.Equal([Tc.FromTime(0, 1, 0, 2, FrameRate.Fps29_97_DF), Tc.FromTime(23, 59, 59, 23, FrameRate.Fps24)],
                          received.Where(tc => tc.FrameRate != FrameRate.Fps25));
-        }
-        finally
-        {
-            outputs.Dispose();
-        }
-    }
-
-    [Fact]
-    public void PacketsOtherThanTimecodeRaiseNoTimecode()
-    {
-        var outputs = StartOutputs(TimecodeMode.Receive);
-        try
-        {
-            var received = new ConcurrentQueue<Tc>();
-            outputs.OutputDMX.TimecodeReceived += (_, tc) => received.Enqueue(tc);
-            using var sender = new UdpClient();
-            var target = new IPEndPoint(IPAddress.Loopback, 6454);
-
-            // An ArtPoll (op code 0x2000) and an ArtNzs (0x5100: universe 5, 8 slots) before each timecode packet, sent
-            // until the output thread has bound the socket, then once more.
-            byte[][] round = [[.. "Art-Net\0"u8, 0x00, 0x20, 0, 14, .. new byte[10]],
-                              [.. "Art-Net\0"u8, 0x00, 0x51, 0, 14, 0, 0, 5, 0, 0, 8, 1, 2, 3, 4, 5, 6, 7, 8], Packet(5, 4, 3, 2, 1)];
-            var deadline = DateTime.UtcNow.AddSeconds(3);
-            while (received.IsEmpty && DateTime.UtcNow < deadline)
-            {
-                Array.ForEach(round, p => sender.Send(p, target));
-                Thread.Sleep(20);
-            }
-            var count = received.Count;
-            Array.ForEach(round, p => sender.Send(p, target));
-            PlayerHost.WaitFor(() => received.Count > count, 3000);
-
-            Assert.Equal([Tc.FromTime(2, 3, 4, 5, FrameRate.Fps25)], received.Distinct());
         }
         finally
         {

@@ -28,12 +28,14 @@ public class TimecodeLeaderTests
         using var host = new PlayerHost();
         using var leader = TimecodeLeader.Start(ArtNetOnly, host.Outputs, host.Events, NullLoggerFactory.Instance);
         var sequence = host.Sequence("s", 3000, null);
+        var from = new IPEndPoint(IPAddress.Any, 0);
+        // Before anything plays, the packets carry the leader's rate (type 1: 25 fps).
+        Assert.Equal(1, receiver.Receive(ref from)[18]);
 
         host.Player.Play(PlayOptions.Create([new FilenameTimecode(sequence) { Timecode = TimeSpan.FromHours(1) }], PlaySource.Unspecified, true, 1, 1).Single());
 
         // From 01:00:00:xx on (the sequence's first second), the frames count up while the sequence plays.
         var frames = new List<int>();
-        var from = new IPEndPoint(IPAddress.Any, 0);
         var deadline = DateTime.UtcNow.AddSeconds(5);
         while (frames.Count < 20 && DateTime.UtcNow < deadline)
         {
@@ -49,18 +51,6 @@ public class TimecodeLeaderTests
         Assert.InRange(frames[0], 0, 24);
         Assert.True(frames[^1] > frames[0], string.Join(",", frames));
         Assert.Equal(frames.Order(), frames);
-    }
-
-    [Fact]
-    public void ArtNetTimecodeCarriesTheLeaderRateBeforeAnythingPlays()
-    {
-        using var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 6454));
-        receiver.Client.ReceiveTimeout = 2000;
-        using var host = new PlayerHost();
-        using var leader = TimecodeLeader.Start(ArtNetOnly, host.Outputs, host.Events, NullLoggerFactory.Instance);
-
-        var from = new IPEndPoint(IPAddress.Any, 0);
-        Assert.Equal(1, receiver.Receive(ref from)[18]);
     }
 
     [Fact]
