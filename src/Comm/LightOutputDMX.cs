@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Net.Sockets;
+using Haukcode.ArtNet;
 using Haukcode.ArtNet.IO;
 using Haukcode.ArtNet.Packets;
 using Haukcode.ArtNet.Sockets;
@@ -574,7 +575,7 @@ public class LightOutputDMX : IDisposable
 
     private static ArtNetPacket ProcessTimecodePacket(ushort opCode, ArtNetReceiveData data)
     {
-        return opCode == (ushort)Haukcode.ArtNet.ArtNetOpCodes.TimeCode ? new ArtNetTimecodePacket(data) : new ArtNetPacket(data);
+        return opCode == (ushort)ArtNetOpCodes.TimeCode ? new ArtNetTimecodePacket(data) : new ArtNetPacket(data);
     }
 
     public async Task SendTimecodeAsync(Timecode.Timecode timecode)

@@ -6,8 +6,8 @@ using ZenriVel.DotNetShared.Shows;
 namespace ZenriVel.PlayerLib.Tests.Scheduler;
 
 /// <summary>
-/// The scheduler as the start runs it, on the data folder's schedule file and the host.Player; the test drives the
-/// scheduler's clock and its check ticks.
+/// The scheduler as the start runs it, on the data folder's schedule file and the player as PlayerHost composes
+/// it; the test drives the scheduler's clock and its check ticks.
 /// </summary>
 public sealed class ShowSchedulerTests : IDisposable
 {
