@@ -31,8 +31,8 @@ internal sealed class AtomicSchedule(bool isScheduledEnabled, MonitoredShowEvent
     public MonitoredShowEvent? DetermineNextEvent(DateTime dateTime, MonitoredShowEvent? currentEvent, MonitoredShowEvent? scheduledEvent)
     {
         // With no current event the scheduled candidate wins outright; otherwise the next event is
-        // recomputed from the scheduled one, so it cannot overlap.
-        return currentEvent == null ? scheduledEvent : EventAfter(scheduledEvent, dateTime);
+        // the one after the current event, so it cannot overlap.
+        return currentEvent == null ? scheduledEvent : EventAfter(currentEvent, dateTime);
     }
 
     /// <summary>

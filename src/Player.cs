@@ -93,6 +93,8 @@ public sealed class Player : IPlayer, ILightingTimer, IDisposable
             if (show is not null)
             {
                 logger.LogInformation("{method}: {ShowName}", nameof(SetNextShow), showEvent.Name);
+                // A show still waiting to start is replaced, so it is disposed here.
+                this.nextShow?.Dispose();
                 this.nextShow = new PlayerShow(showEvent, show, this.PlayerLog, this.rallerexActivation, sequencePlayInfoFactory, playbackFileService);
                 // Initialization is only started here and is not awaited. The send tick starts the
                 // show once IsInitialized becomes true.
@@ -138,6 +140,7 @@ public sealed class Player : IPlayer, ILightingTimer, IDisposable
         // are cleared. activeShow may be null here, and EndShow accepts that.
         EndShow(activeShow);
         activeShow?.Dispose();
+        nextShow?.Dispose();
         playerQueues.Dispose();
     }
 
@@ -743,7 +746,11 @@ public sealed class Player : IPlayer, ILightingTimer, IDisposable
             if (activeShow is not null && activeShow.IsShutDown)
             {
                 var show = activeShow;
-                EndShow(show);
+                // The queues are cleared under playerLock, as the commands change them.
+                using (MonitorLock.CreateLock(playerLock, logger: null, nameof(OnSendLightingCommands)))
+                {
+                    EndShow(show);
+                }
                 ShowEnded?.Invoke(this, new ShowEventArgs(show));
                 // activeShow is cleared before Dispose, so nothing reached through this object
                 // sees a disposed show.
@@ -751,16 +758,20 @@ public sealed class Player : IPlayer, ILightingTimer, IDisposable
                 show.Dispose();
             }
 
-            // If need to start next show, do that and let listeners know
-            if (this.activeShow == null && this.nextShow != null)
+            // If need to start next show, do that and let listeners know; under playerLock, so a
+            // show that SetNextShow sets meanwhile is not lost.
+            using (MonitorLock.CreateLock(playerLock, logger: null, nameof(OnSendLightingCommands)))
             {
-                logger.LogInformation("{method}: Starting next show {ShowName}", nameof(OnSendLightingCommands), nextShow.Name);
-                this.activeShow = this.nextShow;
-                this.nextShow = null;
-                // A show that was paused while it waited keeps its paused state when it becomes
-                // active.
-                this.PlaybackState = activeShow.IsPaused ? PlaybackState.Paused : PlaybackState.Playing;
-                this.PendingStopOption = null;
+                if (this.activeShow == null && this.nextShow != null)
+                {
+                    logger.LogInformation("{method}: Starting next show {ShowName}", nameof(OnSendLightingCommands), nextShow.Name);
+                    this.activeShow = this.nextShow;
+                    this.nextShow = null;
+                    // A show that was paused while it waited keeps its paused state when it becomes
+                    // active.
+                    this.PlaybackState = activeShow.IsPaused ? PlaybackState.Paused : PlaybackState.Playing;
+                    this.PendingStopOption = null;
+                }
             }
 
             // If show not yet started, start it and let listeners know

@@ -356,7 +356,7 @@ namespace ZenriVel.PlayerLib
 
                 BeginPlayItems(playItemToStart, activeShow);
                 // Removed after BeginPlayItems; when BeginPlayItems returns early without adding
-                // the item, it is still dropped from the queue.
+                // the item, it is still dropped from the queue, and disposed below.
                 queued.RemoveAt(0);
                 pauseQueueUntilInterruptFinishes |= playItemToStart.StartPauseMode == PlayPauseMode.Pause;
                 if (playItemToStart == PlayItemToPauseQueue)
@@ -365,6 +365,11 @@ namespace ZenriVel.PlayerLib
                     // Reaching the marked item starts it and then pauses playback, which is what a
                     // non-immediate Pause asks for.
                     pauseQueueUntilInterruptFinishes = true;
+                }
+
+                if (!playing.Contains(playItemToStart))
+                {
+                    DisposePlayItems([playItemToStart]);
                 }
             }
 

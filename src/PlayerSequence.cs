@@ -54,7 +54,8 @@ internal sealed class PlayerSequence : PlayerItem, IPlayerSequence
             if (!string.IsNullOrEmpty(Filepath))
             {
                 // This is not awaited, so the constructor returns at once. SetPlaybackFile runs
-                // later, when the job completes, and a failed job leaves playbackFile null.
+                // later, when the job completes, and a failed or throwing job leaves playbackFile
+                // null with its error.
                 CreatePlaybackFileAsync();
             }
         }
@@ -277,21 +278,35 @@ internal sealed class PlayerSequence : PlayerItem, IPlayerSequence
     {
         if (!string.IsNullOrEmpty(Filepath))
         {
-            PlaybackFileCreateJob job = playbackFileService.GetOrAddPlaybackFileCreateJob(PlaybackFileOptions.ForShow(Filepath));
-
-            // The handler adds to the job's event, and the job is shared through GetOrAdd, so
-            // several items for the same file may all get its progress.
-            job.Progress.ProgressChanged += (_, p) => InitializePercentComplete = p;
-
-            PlaybackFileCreateResult o = await job.CreateTask;
-            if (o.Success)
+            try
             {
-                SetPlaybackFile(o.PlaybackFilepath);
+                PlaybackFileCreateJob job = playbackFileService.GetOrAddPlaybackFileCreateJob(PlaybackFileOptions.ForShow(Filepath));
+
+                // The handler adds to the job's event, and the job is shared through GetOrAdd, so
+                // several items for the same file may all get its progress.
+                job.Progress.ProgressChanged += (_, p) => InitializePercentComplete = p;
+
+                PlaybackFileCreateResult o = await job.CreateTask;
+                // An item removed and disposed meanwhile opens no playback file.
+                if (IsDisposed)
+                {
+                    return;
+                }
+
+                if (o.Success)
+                {
+                    SetPlaybackFile(o.PlaybackFilepath);
+                }
+                else
+                {
+                    // The item carries the build's error, so the queue skips it rather than wait.
+                    ErrorText = o.AllErrors;
+                    IsInitialized = true;
+                }
             }
-            else
+            catch (Exception ex)
             {
-                // The item carries the build's error, so the queue skips it rather than wait.
-                ErrorText = o.AllErrors;
+                ErrorText = ex.Message;
                 IsInitialized = true;
             }
         }
@@ -321,11 +336,11 @@ internal static class PlayerSequenceExtensions
 
         if (s != null)
         {
-            index++;
-            // When removing, the index still moves forward, so the item after the removed one is
-            // skipped.
+            // When removing, the next item moves into this index, so the index stays.
             if (remove)
                 sequences.Remove(s);
+            else
+                index++;
             return s;
         }
 

@@ -165,6 +165,12 @@ namespace ZenriVel.PlayerLib
             // sections are initialized only after every file exists.
             var createdPlaybackFiles = await createPlaybackFilesTask;
 
+            // A show disposed meanwhile (replaced before it started) makes no items.
+            if (InitializeCancelTokenSource.IsCancellationRequested)
+            {
+                return;
+            }
+
             background.Initialize(sequencePlayInfoFactory, createdPlaybackFiles, PlaybackId);
             animation.Initialize(sequencePlayInfoFactory, createdPlaybackFiles, PlaybackId);
             Musical.Initialize(sequencePlayInfoFactory, createdPlaybackFiles, PlaybackId);
@@ -293,6 +299,7 @@ namespace ZenriVel.PlayerLib
         {
             logger.LogDebug($"{nameof(PlayerShow)}.{nameof(Dispose)}");
 
+            InitializeCancelTokenSource.Cancel();
             background.Dispose();
             animation.Dispose();
             Musical.Dispose();

@@ -437,33 +437,36 @@ namespace ZenriVel.PlayerLib
 
                 case DMXIntensitiesCommand dmxIntensitiesCommand:
                 {
+                    byte[] intensityData = dmxIntensitiesCommand.IntensityData;
                     if (brightness < 1 && lightCommand.MasterDimmable)
                     {
-                        // modify for brightness
-                        for (int i = 0; i < dmxIntensitiesCommand.IntensityData.Length; i++)
+                        // modify a copy for brightness, so the stored sequence data is sent as it is
+                        // each time
+                        intensityData = new byte[intensityData.Length];
+                        for (int i = 0; i < intensityData.Length; i++)
                         {
-                            // This scales the command's own array in place, so the stored sequence
-                            // data is dimmed again each time the command is sent.
-                            dmxIntensitiesCommand.IntensityData[i] = (byte)(dmxIntensitiesCommand.IntensityData[i] * brightness);
+                            intensityData[i] = (byte)(dmxIntensitiesCommand.IntensityData[i] * brightness);
                         }
                     }
 
-                    outputs.OutputDMX?.UpdateUniverse(dmxIntensitiesCommand.Universe, dmxIntensitiesCommand.IntensityData, 0, dmxIntensitiesCommand.FirstChannel, dmxIntensitiesCommand.IntensityData.Length);
+                    outputs.OutputDMX?.UpdateUniverse(dmxIntensitiesCommand.Universe, intensityData, 0, dmxIntensitiesCommand.FirstChannel, intensityData.Length);
                     break;
                 }
 
                 case RALLEREXIntensitiesCommand rallerexIntensitiesCommand:
                 {
+                    byte[] intensityData = rallerexIntensitiesCommand.IntensityData;
                     if (brightness < 1 && lightCommand.MasterDimmable)
                     {
-                        // modify for brightness
-                        for (int i = 0; i < rallerexIntensitiesCommand.IntensityData.Length; i++)
+                        // modify a copy for brightness
+                        intensityData = new byte[intensityData.Length];
+                        for (int i = 0; i < intensityData.Length; i++)
                         {
-                            rallerexIntensitiesCommand.IntensityData[i] = (byte)(rallerexIntensitiesCommand.IntensityData[i] * brightness);
+                            intensityData[i] = (byte)(rallerexIntensitiesCommand.IntensityData[i] * brightness);
                         }
                     }
 
-                    outputs.OutputELOR?.UpdateIntensities(rallerexIntensitiesCommand.NetworkNumber, rallerexIntensitiesCommand.UnitId, rallerexIntensitiesCommand.IntensityData, 0, rallerexIntensitiesCommand.FirstCircuit, rallerexIntensitiesCommand.IntensityData.Length);
+                    outputs.OutputELOR?.UpdateIntensities(rallerexIntensitiesCommand.NetworkNumber, rallerexIntensitiesCommand.UnitId, intensityData, 0, rallerexIntensitiesCommand.FirstCircuit, intensityData.Length);
                     break;
                 }
 

@@ -239,12 +239,14 @@ namespace ZenriVel.PlayerLib
                 var startTime = e.Show.StartTime.Value;
                 // Every schedule entry behind the show is marked with the same start time, so none
                 // of them restarts at once when it next comes round.
-                foreach (var id in e.Show.Monitoring.ScheduleEntryIds)
+                lock (schedulerLock)
                 {
-                    logger.LogDebug("Setting {id} to {time} in lastStartTimes", id, startTime);
-                    // Written without taking schedulerLock, while readers copy the dictionary
-                    // under that lock.
-                    lastStartTimes[id] = startTime;
+                    foreach (var id in e.Show.Monitoring.ScheduleEntryIds)
+                    {
+                        logger.LogDebug("Setting {id} to {time} in lastStartTimes", id, startTime);
+                        // Written under schedulerLock, as readers copy the dictionary under it.
+                        lastStartTimes[id] = startTime;
+                    }
                 }
             }
 
@@ -344,13 +346,17 @@ namespace ZenriVel.PlayerLib
                 if (nextEvent.Filepath.Equals(nextShow?.Filepath, StringComparison.OrdinalIgnoreCase)) { return; }
 
                 // Reference equality: only the exact object queued by SetOnDemandShow is cleared,
-                // so a newer request queued since the snapshot is kept.
-                if (nextEvent == queuedOnDemandEvent)
+                // so a newer request queued since the snapshot is kept (checked and cleared under
+                // schedulerLock, which SetOnDemandShow takes).
+                lock (schedulerLock)
                 {
-                    logger.LogInformation("{method}: setting queuedOnDemandEvent to null", nameof(CheckForNextEvent));
-                    // Clearing it means the on demand request is handed to the player once; later
-                    // ticks fall back to the regular schedule.
-                    queuedOnDemandEvent = null;
+                    if (nextEvent == queuedOnDemandEvent)
+                    {
+                        logger.LogInformation("{method}: setting queuedOnDemandEvent to null", nameof(CheckForNextEvent));
+                        // Clearing it means the on demand request is handed to the player once;
+                        // later ticks fall back to the regular schedule.
+                        queuedOnDemandEvent = null;
+                    }
                 }
                 logger.LogInformation("{method}: setting next show to {show}", nameof(CheckForNextEvent), nextEvent.Filepath);
 

@@ -231,9 +231,9 @@ namespace ZenriVel.PlayerLib
                     }
 
                     timeFenceMSec = newTimeMSec;
-                    // Only the first block is built with forced intensity commands. After it, the
-                    // builder may send shorter forms.
-                    protocolBuilder.ForceIntensityCommands = false;
+                    // Only the first block written is built with forced intensity commands. After it,
+                    // the builder may send shorter forms.
+                    protocolBuilder.ForceIntensityCommands &= wireBytesCount == 0;
                     #endregion
                 }
 

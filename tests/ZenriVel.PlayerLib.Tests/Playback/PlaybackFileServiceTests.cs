@@ -1,6 +1,8 @@
 using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
 using ZenriVel.DotNetShared;
 using ZenriVel.DotNetShared.PlaybackFile;
+using ZenriVel.PlayerLib.Comm;
 using ZenriVel.Sequence;
 using static ZenriVel.PlayerLib.Tests.TestSetup;
 
@@ -89,6 +91,27 @@ public sealed class PlaybackFileServiceTests : IDisposable
         Assert.Equal(ExpectedCommands, reader.Seconds.SelectMany((s, i) => Describe(s!, i)));
         Assert.Equal(["0 circuit 0/1/2 0 0-0 0", "0 intensities 1/2/3 0,0", "0 dmxIntensities 1/5 0"], Describe(reader.LightsOff, 0));
         Assert.False(service.PreCheckPlaybackFile(PlaybackFileOptions.ForShow(Path.Combine(dataFolder, sequence))).IsCreateRequired);
+    }
+
+    /// <summary>
+    /// Played twice at half brightness: the enhanced levels read from the file stay as the file gives them.
+    /// </summary>
+    [Fact]
+    public async Task PlaybackAtHalfBrightnessLeavesTheLevelsReadFromTheFile()
+    {
+        var created = await CreateAsync("legacy.zvlseq");
+        using var outputs = new Outputs(new Log(NullLogger.Instance), TestSetup.Licensed());
+        using var playback = new SequencePlayback(created.PlaybackFilepath!, outputs, new PlayerLog());
+
+        SequencePlayback.MasterBrightness = 50;
+        for (var play = 0; play < 2; play++)
+        {
+            playback.StartPlay(TimeSpan.Zero);
+            playback.SendLightingCommands(TimeSpan.FromSeconds(4));
+        }
+        SequencePlayback.MasterBrightness = 100;
+
+        Assert.Equal(ExpectedCommands, playback.Seconds.SelectMany((s, i) => Describe(s!, i)));
     }
 
     [Theory]

@@ -77,7 +77,8 @@ public class ScheduleRuleTests
     /// <summary>
     /// Shows: "season" all December 18:00-22:00, "week" this week 19:00-21:00, "override" today only
     /// 20:30-21:30 (an override), "far" a single day some days ahead 18:00-19:00; an on-demand show
-    /// 19:15-21:15 (or to 19:45). Expected: the name of the event the schedule gives, or none.
+    /// 19:15-21:15 (or to 19:45). Expected: the name of the event the schedule gives (after the running show,
+    /// whichever show is offered), or none.
     /// </summary>
     [Theory]
     [InlineData("at 18:30", "season")]
@@ -89,6 +90,7 @@ public class ScheduleRuleTests
     [InlineData("after week running at 20:00, on demand", "ondemand")]
     [InlineData("after week running at 20:00, on demand over by 19:45", "override")]
     [InlineData("after override running at 20:45, on demand", "season")]
+    [InlineData("determine after week running at 20:00, season offered", "override")]
     [InlineData("next after 2026-12-21 at 23:00, far in 7 days", "far")]
     [InlineData("next after 2026-12-21 at 23:00, far in 8 days", null)]
     public void TheSchedulePicksOnDemandThenTheShortestSpanSkippingWhatPlayedToday(string situation, string? expected)
@@ -117,9 +119,12 @@ public class ScheduleRuleTests
             : null;
         var schedule = new AtomicSchedule(!situation.Contains("disabled"), onDemand, shows, played, null, null);
 
+        var running = new AtomicSchedule(true, null, shows, played, null, null).EventFromTime(now);
+        var offered = new AtomicSchedule(true, null, shows[..1], played, null, null).EventFromTime(now);
         var found = situation.StartsWith("at") ? schedule.EventFromTime(now)
                   : situation.StartsWith("next") ? schedule.EventAfter(null, now)
-                  : schedule.EventAfter(new AtomicSchedule(true, null, shows, played, null, null).EventFromTime(now), now);
+                  : situation.StartsWith("determine") ? schedule.DetermineNextEvent(now, running, offered)
+                  : schedule.EventAfter(running, now);
 
         Assert.Equal(expected, found?.Name);
         if (situation == "at 19:30")
