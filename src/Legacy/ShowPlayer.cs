@@ -172,8 +172,9 @@ internal class ShowPlayer : IDisposable, IShowPlayer {
 					// on its lighting commands alone.
 					if (isMainSequence && !mediaPlayer.HasMediaError)
 					{
-						// A media sequence whose file is not open is stopped without being sent
-						// commands, because shouldStop short-circuits the call below.
+						// A media sequence whose file is not open yet is sent no commands:
+						// shouldStop skips the call below, so the sequence counts as running
+						// while its media loads.
 						if (!mediaPlayer.IsMediaOpened)
 						{
 							shouldStop = true;
@@ -454,7 +455,9 @@ internal class ShowPlayer : IDisposable, IShowPlayer {
 
 		interactiveGroupSequences.Clear();
 
-		NowPlayingLightingSequences.Clear();
+		// Sequences started once were taken out of their source lists, so they are disposed here.
+		DisposeSequenceList(NowPlayingLightingSequences);
+		DisposeSequenceList([.. QueuedToPlayLightingSequences]);
 		QueuedToPlayLightingSequences.Clear();
 
 		NowPlayingMainSequence = null;
@@ -950,8 +953,8 @@ internal class ShowPlayer : IDisposable, IShowPlayer {
 				return;
 			}
 
-			//if starting main, or starting an ig
-			if (sequence == NowPlayingMainSequence || sequence.Section == ShowSection.InteractiveGroup)
+			//if starting a media sequence, or starting an ig
+			if (!string.IsNullOrEmpty(sequence.MediaFilename) || sequence.Section == ShowSection.InteractiveGroup)
 			{
 				//stop any old sequences that this one replaces
 				foreach (var playing in this.NowPlayingLightingSequences)
