@@ -32,6 +32,7 @@ namespace ZenriVel.PlayerLib.Legacy
         /// </summary>
         private string _currentShowFile;
         private bool _scheduleEnabled;
+        private readonly object _processLock = new object();
 
         static ShowSchedulerLegacy()
         {
@@ -150,6 +151,8 @@ namespace ZenriVel.PlayerLib.Legacy
                     _disposed = true;
                     _processTimer.Stop();
                     _processTimer.Dispose();
+                    // The scheduler owns the show player, so it is stopped and disposed with it.
+                    StopCurrentShow();
                 }
 
                 //make sure handlers are detached
@@ -191,16 +194,21 @@ namespace ZenriVel.PlayerLib.Legacy
         /// </summary>
         private void ProcessForPlay()
         {
-            if ((Current != null) || (NextShow == null))
+            // A timer tick and an on-demand request can both get here, so the check and the
+            // start are made under one lock and only one player is created.
+            lock (_processLock)
             {
-                return;
-            }
+                if ((Current != null) || (NextShow == null))
+                {
+                    return;
+                }
 
-            Current = new ShowPlayer(NextShow, _mediaPlayer);
-            Current.ShowEnded += Current_Ended;
-            // Cleared through the field, not the NextShow setter: with Current now set, the setter
-            // would call StopGracefully on the show that was just started.
-            _nextShow = null;
+                Current = new ShowPlayer(NextShow, _mediaPlayer);
+                Current.ShowEnded += Current_Ended;
+                // Cleared through the field, not the NextShow setter: with Current now set, the
+                // setter would call StopGracefully on the show that was just started.
+                _nextShow = null;
+            }
         }
 
         /// <summary>
