@@ -193,14 +193,18 @@ namespace ZenriVel.PlayerLib
             lock (_sw)
             {
                 MasterClock = milliseconds;
-                _sw.Restart();
+                // A paused or stopped clock stays stopped, so a seek does not set it running.
+                if (_sw.IsRunning)
+                    _sw.Restart();
+                else
+                    _sw.Reset();
             }
         }
 
         public void StartPlay(int startMilliseconds = 0)
         {
-            // Seek restarts the stopwatch before loading data. Restarting it again below keeps the
-            // loading time from counting as played time.
+            // Seek restarts a running stopwatch before loading data. Restarting it again below keeps
+            // the loading time from counting as played time.
             Seek(startMilliseconds);
             TimesPlayed++;
 #pragma warning disable LORXXX007
@@ -269,33 +273,39 @@ namespace ZenriVel.PlayerLib
 
             if (cmd is Dtsp.DMXIntensitiesCommand dmxIntCmd)
             {
+                var intensityData = dmxIntCmd.IntensityData;
                 if (MasterBrightness < _cIntensityMax && cmd.MasterDimmable)
                 {
+                    // Scaled into a new array: loaded seconds are kept and replayed, so scaling the
+                    // command's own data would dim it again on every pass.
+                    intensityData = new byte[intensityData.Length];
                     for (int i = 0; i < dmxIntCmd.IntensityData.Length; i++)
                     {
-                        dmxIntCmd.IntensityData[i] =
+                        intensityData[i] =
                             (byte)((dmxIntCmd.IntensityData[i] * MasterBrightness) / _cIntensityMax);
                     }
                 }
 
-                Comm.Outputs.Instance.OutputDMX?.UpdateUniverse(dmxIntCmd.Universe, dmxIntCmd.IntensityData, 0,
+                Comm.Outputs.Instance.OutputDMX?.UpdateUniverse(dmxIntCmd.Universe, intensityData, 0,
                     dmxIntCmd.FirstChannel, dmxIntCmd.IntensityData.Length);
                 return;
             }
 
             if (cmd is Dtsp.RALLEREXIntensitiesCommand rallerexIntCmd)
             {
+                var intensityData = rallerexIntCmd.IntensityData;
                 if (MasterBrightness < _cIntensityMax && cmd.MasterDimmable)
                 {
+                    intensityData = new byte[intensityData.Length];
                     for (int i = 0; i < rallerexIntCmd.IntensityData.Length; i++)
                     {
-                        rallerexIntCmd.IntensityData[i] =
+                        intensityData[i] =
                             (byte)((rallerexIntCmd.IntensityData[i] * MasterBrightness) / _cIntensityMax);
                     }
                 }
 
                 Comm.Outputs.Instance.OutputELOR?.UpdateIntensities(rallerexIntCmd.NetworkNumber,
-                    rallerexIntCmd.UnitId, rallerexIntCmd.IntensityData, 0, rallerexIntCmd.FirstCircuit,
+                    rallerexIntCmd.UnitId, intensityData, 0, rallerexIntCmd.FirstCircuit,
                     rallerexIntCmd.IntensityData.Length);
                 return;
             }
