@@ -149,7 +149,11 @@ class ShowInteractiveGroupsPlayInfo
                     continue;
 
                 // Indices i and j line up only because InitializeInternal builds rows and entries
-                // in the same order as _interactiveGroups and their TriggeredSequences.
+                // in the same order as _interactiveGroups and their TriggeredSequences. A load
+                // cancelled partway has fewer rows or entries, and an entry not loaded yields nothing.
+                if ( i >= _interactivePlayItemInfos.Count || j >= _interactivePlayItemInfos[i].Count )
+                    continue;
+
                 var triggeredPlayInfos = _interactivePlayItemInfos[i][j];
 
                 yield return new InteractiveTriggerInfo( interactiveGroup, triggeredSequence, triggeredPlayInfos );
