@@ -56,7 +56,8 @@ namespace ZenriVel.PlayerLib
                     if (preCheckResult.CreatePlaybackRequired)
                     {
                         // The build runs in the background and calls InitializePlaybackFile when
-                        // done. Until then the item is not initialized and has no playback.
+                        // done. Until then the item is not initialized and has no playback; a
+                        // failed build sets ErrorText.
                         _ = CreatePlaybackFileAsync(preCheckResult);
                     }
                     else
@@ -304,10 +305,22 @@ namespace ZenriVel.PlayerLib
 
         private async Task CreatePlaybackFileAsync(CreatePlaybackPreCheckResult preCheckResult)
         {
-            var playbackFilepath = await Task.Run(
-                () => PlaybackFileFactory.CreateShowPlaybackFile(preCheckResult, _percentCompleteProgress, _cancellationTokenSource.Token),
-            _cancellationTokenSource.Token);
-            InitializePlaybackFile(playbackFilepath);
+            try
+            {
+                var playbackFilepath = await Task.Run(
+                    () => PlaybackFileFactory.CreateShowPlaybackFile(preCheckResult, _percentCompleteProgress, _cancellationTokenSource.Token),
+                _cancellationTokenSource.Token);
+                // A build that finishes after Dispose makes no playback on the disposed item.
+                _cancellationTokenSource.Token.ThrowIfCancellationRequested();
+                InitializePlaybackFile(playbackFilepath);
+            }
+            catch (Exception ex)
+            {
+                // The constructor discards this task, so a failed build is kept on the item as its
+                // error, and callers skip it rather than wait for it.
+                ErrorText = ex.Message;
+                IsInitialized = true;
+            }
         }
 
         protected override void Dispose(bool disposing)
@@ -316,6 +329,8 @@ namespace ZenriVel.PlayerLib
             _mediaPlayer.SyncMediaPlayer -= ThreadSafeSyncMediaPlayer;
             _mediaPlayer.MediaFailed -= ThreadSafeMediaFailed;
 
+            // Stops a playback file build that is still running for this item.
+            _cancellationTokenSource.Cancel();
             _sequencePlayback?.Dispose();
             _sequencePlayback = null;
 
