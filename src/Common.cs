@@ -61,9 +61,8 @@ namespace ZenriVel.PlayerLib
         {
             // If there is no current event or it is shutting down, return the scheduled event
             if (currentEvent is null || currentEvent.ShuttingDown) { return scheduledEvent; }
-            // While the current event runs, the next event is worked out from the scheduled event,
-            // not from the current one.
-            IMonitoredShowEvent? nextEvent = EventAfter(scheduledEvent, dtReference);
+            // While the current event runs, the next event is the one after it.
+            IMonitoredShowEvent? nextEvent = EventAfter(currentEvent, dtReference);
             return nextEvent;
         }
         public IMonitoredShowEvent? EventAfter(IMonitoredShowEvent? precedingEvent, DateTime dtReference)

@@ -352,11 +352,14 @@ namespace ZenriVel.PlayerLib
             var playInfo = sequences.ElementAtOrDefault(index);
             if (playInfo != null)
             {
-                index++;
-
+                // When removing, the next item moves into this index, so the index stays.
                 if (remove)
                 {
                     sequences.Remove(playInfo);
+                }
+                else
+                {
+                    index++;
                 }
                 return playInfo;
             }
