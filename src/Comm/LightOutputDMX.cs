@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
@@ -40,7 +41,7 @@ public class LightOutputDMX : IDisposable
     /// Keyed by universe number 1 to 999; entries are created on first update and kept across port
     /// reopens.
     /// </summary>
-    private readonly Dictionary<int, PixelBlockState> pixelBlockStates = [];
+    private readonly ConcurrentDictionary<int, PixelBlockState> pixelBlockStates = new();
 
     public bool CheckPorts { get; set; } = true;
 
@@ -381,8 +382,8 @@ public class LightOutputDMX : IDisposable
         bufferLock.EnterReadLock();
         try
         {
-            // Creates the state on first use; this mutates the dictionary while only the read lock
-            // is held.
+            // Creates the state on first use; the dictionary is concurrent because only the read
+            // lock is held.
             var state = FindPixelBlockState(universe);
             if (state is null)
             {
@@ -476,8 +477,8 @@ public class LightOutputDMX : IDisposable
 
         // Every universe state is sized to 512 DMX channels.
         pixelBlock = new PixelBlockState(512, 0, 60, 30);
-        pixelBlockStates[universe] = pixelBlock;
-        return pixelBlock;
+        // Another thread may add the same universe meanwhile; the first state added is kept.
+        return pixelBlockStates.GetOrAdd(universe, pixelBlock);
     }
 
     private void OpenPorts()

@@ -187,10 +187,12 @@ namespace ZenriVel.PlayerLib.Comm {
         return count != numAddresses;
       }
 
-      // The list is padded but never truncated here, so extra entries beyond NumAddresses stay
-      // untouched.
+      // The list is padded or truncated to NumAddresses.
       for (var index = count; index < numAddresses; ++index) {
         intensities.Add(0x00);
+      }
+      if (count > numAddresses) {
+        intensities.RemoveRange(numAddresses, count - numAddresses);
       }
 
       var hasChanged = UpdateIntensitiesAndStates(now, encodeIntensities, suppressOutputIntensities, intensities, out int _);

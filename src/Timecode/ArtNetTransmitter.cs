@@ -13,6 +13,7 @@ namespace ZenriVel.PlayerLib.Timecode
         readonly System.Diagnostics.Stopwatch artnetStopwatch = new();
         readonly TimecodeState state;
         readonly ILogger logger;
+        readonly object timerLock = new();
 
         System.Threading.Timer? artnetTimer;
         double secondsPerFrame;
@@ -29,29 +30,33 @@ namespace ZenriVel.PlayerLib.Timecode
 
         public void Start(FrameRate frameRate)
         {
-            // A fresh timer replaces any earlier one, so Start may be called again without
-            // stopping first.
-            artnetTimer?.Dispose();
+            lock (timerLock)
+            {
+                // A fresh timer replaces any earlier one, so Start may be called again without
+                // stopping first. Each timer is its own callback state, so a tick of a replaced
+                // timer does nothing.
+                artnetTimer?.Dispose();
 
-            secondsPerFrame = 1.0 / frameRate.ToDouble();
-            timerCorrection = 0;
-            artnetStopwatch.Restart();
+                secondsPerFrame = 1.0 / frameRate.ToDouble();
+                timerCorrection = 0;
+                artnetStopwatch.Restart();
 
-            artnetTimer = new System.Threading.Timer(
-                ArtnetTimerCallback,
-                null,
-                Convert.ToInt32(secondsPerFrame * 1000),
-                Timeout.Infinite);
+                artnetTimer = new System.Threading.Timer(ArtnetTimerCallback);
+                artnetTimer.Change(Convert.ToInt32(secondsPerFrame * 1000), Timeout.Infinite);
+            }
 
             logger.LogInformation("Started: rate={frameRate}", frameRate);
         }
 
         public void Stop()
         {
-            artnetTimer?.Dispose();
-            artnetTimer = null;
+            lock (timerLock)
+            {
+                artnetTimer?.Dispose();
+                artnetTimer = null;
 
-            artnetStopwatch.Reset();
+                artnetStopwatch.Reset();
+            }
 
             logger.LogInformation("Stopped");
         }
@@ -83,12 +88,17 @@ namespace ZenriVel.PlayerLib.Timecode
 
         void ArtnetTimerCallback(object? timerObj)
         {
-            // The send is not awaited so the timer is re-armed without waiting on the network.
-            // Nothing is sent when there is no DMX output.
-            _ = outputs.OutputDMX?.SendTimecodeAsync(state.GetNextTransmitCode());
+            lock (timerLock)
+            {
+                if (timerObj != artnetTimer) return;
 
-            // Set the timer to fire next at the right time
-            _ = artnetTimer?.Change(CalcTimerDelayMilliseconds(), Timeout.Infinite);
+                // The send is not awaited so the timer is re-armed without waiting on the network.
+                // Nothing is sent when there is no DMX output.
+                _ = outputs.OutputDMX?.SendTimecodeAsync(state.GetNextTransmitCode());
+
+                // Set the timer to fire next at the right time
+                _ = artnetTimer?.Change(CalcTimerDelayMilliseconds(), Timeout.Infinite);
+            }
         }
     }
 }

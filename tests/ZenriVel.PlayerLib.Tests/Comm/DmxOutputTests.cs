@@ -117,6 +117,10 @@ public class DmxOutputTests
         Assert.NotNull(ReceiveUntil(e131, p => E131Slots(p)[1] is > 20 and < 230));
         Assert.NotNull(ReceiveUntil(e131, p => E131Slots(p)[1] == 255));
 
+        // Universes made on another thread while all go off.
+        var adds = Task.Run(() => { for (var u = 7; u <= 999; u++) outputs.OutputDMX.UpdateUniverse(u, [1], 0, 1, 1); });
+        while (!adds.IsCompleted) outputs.LightsOff();
+        adds.Wait();
         outputs.LightsOff();
         outputs.SendFrame();
         Assert.NotNull(ReceiveUntil(e131, p => E131Slots(p).All(b => b == 0)));

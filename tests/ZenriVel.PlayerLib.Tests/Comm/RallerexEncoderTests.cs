@@ -93,6 +93,16 @@ public class RallerexEncoderTests
         Assert.Equal("00FF815600" + "00018E010B00", Packets(1600));
     }
 
+    [Fact]
+    public void LevelsListIsCutToTheUnitsAddresses()
+    {
+        var state = new RALLEREXPixelBlockState(1);
+        List<byte> levels = [1, 1, 1];
+        Assert.True(state.UpdateIntensitiesAndStates(DateTime.UtcNow, true, false, levels));
+        Assert.False(state.UpdateIntensitiesAndStates(DateTime.UtcNow, true, false, levels));
+        Assert.Single(levels);
+    }
+
     private static void SetLevels(RALLEREXPixelBlockState state, string spec, DateTime time)
     {
         var parts = spec.Split('*');

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using ZenriVel.DotNetShared;
@@ -68,6 +69,45 @@ public class ArtNetTimecodeTests
         finally
         {
             outputs.Dispose();
+        }
+    }
+
+    [Fact]
+    public void RestartDuringATickSendsItsFirstFrameAFrameLater()
+    {
+        // The tick under way when Start is called again must not re-time the new timer: its first frame is due 40 ms
+        // after the restart; a late re-arm puts it at 80 ms. The best of a few starts keeps timer jitter out.
+        var best = double.MaxValue;
+        for (var run = 0; run < 3 && best > 60; run++)
+        {
+            var outputs = DispatchProxy.Create<IOutputs, TickOutputs>();
+            var ticks = (TickOutputs)(object)outputs;
+            using var transmitter = new ArtNetTransmitter(outputs, new TimecodeState(), NullLogger.Instance);
+            transmitter.Start(FrameRate.Fps25);
+            ticks.Entered.Wait();
+            _ = Task.Run(() => { Thread.Sleep(10); ticks.Gate.Set(); });
+            transmitter.Start(FrameRate.Fps25);
+            var restarted = Stopwatch.GetTimestamp();
+            while (ticks.Ticks.Count < 2) Thread.Sleep(1);
+            best = Math.Min(best, Stopwatch.GetElapsedTime(restarted, ticks.Ticks.ElementAt(1)).TotalMilliseconds);
+        }
+
+        Assert.InRange(best, 0, 60);
+    }
+
+    /// <summary>Outputs that note each tick's call for the DMX output (and give none); the first call waits for Gate.</summary>
+    public class TickOutputs : DispatchProxy
+    {
+        public ManualResetEventSlim Entered { get; } = new();
+        public ManualResetEventSlim Gate { get; } = new();
+        public ConcurrentQueue<long> Ticks { get; } = new();
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+        {
+            Ticks.Enqueue(Stopwatch.GetTimestamp());
+            Entered.Set();
+            if (Ticks.Count == 1) Gate.Wait();
+            return null;
         }
     }
 
