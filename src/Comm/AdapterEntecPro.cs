@@ -118,9 +118,11 @@ class AdapterEntecPro : IAdapterDMX {
             if (byteWaiting == 0) {
                 // FTDI Chip TX buffer empty -- OK to send new packet
                 uint bytesWritten = 0;
-                Device.Write(HeaderPattern, HeaderPattern.Length, ref bytesWritten);    // pre-pend packet header
-                Device.Write(data, data.Length, ref bytesWritten);                      // packet data
-                Device.Write(TrailerPattern, TrailerPattern.Length, ref bytesWritten);  // append packet trailer
+                if ((ftStatus = Device.Write(HeaderPattern, HeaderPattern.Length, ref bytesWritten)) != FTDI.FT_STATUS.FT_OK ||   // pre-pend packet header
+                    (ftStatus = Device.Write(data, data.Length, ref bytesWritten)) != FTDI.FT_STATUS.FT_OK ||                     // packet data
+                    (ftStatus = Device.Write(TrailerPattern, TrailerPattern.Length, ref bytesWritten)) != FTDI.FT_STATUS.FT_OK) { // append packet trailer
+                    throw new IOException("Send->Write error: " + ftStatus.ToString());
+                }
                 Interlocked.Increment(ref PacketsWritten);
 
                 ConsecutiveSendErrors = 0;

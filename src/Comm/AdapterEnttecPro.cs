@@ -216,9 +216,15 @@ internal class AdapterEnttecPro : IAdapterDMX
             if (rxBytes == 0)
             {
                 uint bytesWritten = 0;
-                device.Write(messageHeader, messageHeader.Length, ref bytesWritten);
-                device.Write(data, data.Length, ref bytesWritten);
-                device.Write(messageFooter, messageFooter.Length, ref bytesWritten);
+                // A failed or short write counts as a send error, not as a packet.
+                foreach (var part in new[] { messageHeader, data, messageFooter })
+                {
+                    ftStatus = device.Write(part, part.Length, ref bytesWritten);
+                    if (ftStatus != ZenriVel.FTDI.FTDI.FT_STATUS.FT_OK || bytesWritten != part.Length)
+                    {
+                        throw new IOException("FTDI write status is: " + ftStatus);
+                    }
+                }
                 // Interlocked because GetPacketsWritten may reset the counter from another thread.
                 Interlocked.Increment(ref packetsWritten);
                 // Any success resets the run, so only unbroken failures count toward the limit.

@@ -102,7 +102,7 @@ public class LightOutputDMX : IDisposable
         if (mode == ArtNetTimecodeMode) return;
         ArtNetTimecodeAddress = endPoint is null ? null : new IPEndPoint(endPoint, ArtNetPort);
         ArtNetTimecodeMode = mode;
-        CheckPorts = mode != TimecodeMode.None;
+        CheckPorts = true;
     }
 
     /// <summary>
@@ -425,7 +425,16 @@ public class LightOutputDMX : IDisposable
 
     public int[] GetComPortNumbersInUse()
     {
-        return adapterList.Select(a => a.ComPortNumber).ToArray();
+        // The read lock keeps the output loop from refilling the list meanwhile.
+        bufferLock.EnterReadLock();
+        try
+        {
+            return adapterList.Select(a => a.ComPortNumber).ToArray();
+        }
+        finally
+        {
+            bufferLock.ExitReadLock();
+        }
     }
 
     internal void AllOff()

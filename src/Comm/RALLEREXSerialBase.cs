@@ -393,7 +393,7 @@ public class RALLEREXSerialBase : IDisposable
       }
       buffer.Add(0x00);
     }
-    else if (bootloadCommand == 4)
+    else if (bootloadCommand == 4 && firmwareFileLine.Length != 0)
     {
       buffer.Add(firmwareFileLine[0]);
       buffer = CheckDigitArray(buffer);

@@ -106,7 +106,7 @@ public sealed class LtcAudio: IDisposable
         // Resets the encoder's level and rounding carry so output starts from a known state.
         encoder.ResetState();
         audioStream?.Start();
-        IsPlaying = true;
+        IsPlaying = audioStream is not null;
     }
 
     public void Stop()
@@ -149,12 +149,13 @@ public sealed class LtcAudio: IDisposable
                                       hostApiSpecificStreamInfo = IntPtr.Zero
                                   };
 
-            // Mono 16-bit input. Failures are logged, not thrown.
+            // Mono 16-bit input. Failures are logged, not thrown, and leave no stream and no mode.
             audioStream = new Stream(inputParameters, null, SampleRate, 0, StreamFlags.ClipOff, ReceiveCallback, IntPtr.Zero);
         }
         catch (Exception ex)
         {
             logger.LogError(ex, nameof(InitReceiveMode));
+            CloseStream();
         }
     }
 
@@ -186,6 +187,7 @@ public sealed class LtcAudio: IDisposable
         catch (Exception ex)
         {
             logger.LogError(ex, nameof(InitTransmitMode));
+            CloseStream();
         }
     }
 

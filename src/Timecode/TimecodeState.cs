@@ -21,6 +21,11 @@ public class TimecodeState
     public bool AutoIncrement { get; set; } = true;
 
     /// <summary>
+    /// Guards the timecodes below, which are too wide to be read or written in one step.
+    /// </summary>
+    private readonly object timecodeLock = new();
+
+    /// <summary>
     /// The last received timecode. Thread-safe
     /// </summary>
     private Timecode lastReceivedTimecode;
@@ -39,7 +44,13 @@ public class TimecodeState
     /// <summary>
     /// Set next transmittable timecode. Replaces the automatically incremented timecode.
     /// </summary>
-    public Timecode? NextTransmitTimecode { get; set; }
+    public Timecode? NextTransmitTimecode
+    {
+        get { lock (timecodeLock) return nextTransmitTimecode; }
+        set { lock (timecodeLock) nextTransmitTimecode = value; }
+    }
+
+    private Timecode? nextTransmitTimecode;
 
     /// <summary>
     /// Thread-safe call to set the latest timecode that was received by the SMPTE reader
@@ -49,8 +60,11 @@ public class TimecodeState
     {
         // The value is stored before the count is bumped, and every call adds exactly one to the
         // count.
-        lastReceivedTimecode = timecode;
-        Interlocked.Increment(ref receiveCount);
+        lock (timecodeLock)
+        {
+            lastReceivedTimecode = timecode;
+            Interlocked.Increment(ref receiveCount);
+        }
     }
 
     /// <summary>
@@ -63,7 +77,7 @@ public class TimecodeState
         // Reading and zeroing the count in one Interlocked.Exchange means each receive is counted
         // in exactly one result. A count of zero means no SetReceivedTimecode call happened since
         // the previous read.
-        return (lastReceivedTimecode, Interlocked.Exchange(ref receiveCount, 0));
+        lock (timecodeLock) return (lastReceivedTimecode, Interlocked.Exchange(ref receiveCount, 0));
     }
 
     /// <summary>
@@ -73,22 +87,26 @@ public class TimecodeState
     /// <remarks>Typically only called by the SMPTE writer thread</remarks>
     public Timecode GetNextTransmitCode()
     {
-        // An explicit next timecode wins over auto-increment and is sent as given, without adding
-        // a frame on this call.
-        if (NextTransmitTimecode != null)
+        // Under the lock, so a value set between the read and the clear is not lost.
+        lock (timecodeLock)
         {
-            CurrentTransmitTimecode = NextTransmitTimecode.Value;
-            // Cleared so the explicit value is used only once; later calls go back to incrementing
-            // from it.
-            NextTransmitTimecode = null;
-        }
-        else if (AutoIncrement)
-        {
-            // Advances by one frame at the current rate, e.g. 100 total frames becomes 101. With
-            // AutoIncrement off and no explicit value, the same timecode repeats on every call.
-            CurrentTransmitTimecode = Timecode.FromFrames(CurrentTransmitTimecode.TotalFrames + 1, CurrentTransmitTimecode.FrameRate);
-        }
+            // An explicit next timecode wins over auto-increment and is sent as given, without adding
+            // a frame on this call.
+            if (NextTransmitTimecode != null)
+            {
+                CurrentTransmitTimecode = NextTransmitTimecode.Value;
+                // Cleared so the explicit value is used only once; later calls go back to incrementing
+                // from it.
+                NextTransmitTimecode = null;
+            }
+            else if (AutoIncrement)
+            {
+                // Advances by one frame at the current rate, e.g. 100 total frames becomes 101. With
+                // AutoIncrement off and no explicit value, the same timecode repeats on every call.
+                CurrentTransmitTimecode = Timecode.FromFrames(CurrentTransmitTimecode.TotalFrames + 1, CurrentTransmitTimecode.FrameRate);
+            }
 
-        return CurrentTransmitTimecode;
+            return CurrentTransmitTimecode;
+        }
     }
 }
