@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
@@ -40,7 +41,7 @@ public class LightOutputDMX : IDisposable
     /// Keyed by universe number 1 to 999; entries are created on first update and kept across port
     /// reopens.
     /// </summary>
-    private readonly Dictionary<int, PixelBlockState> pixelBlockStates = [];
+    private readonly ConcurrentDictionary<int, PixelBlockState> pixelBlockStates = new();
 
     public bool CheckPorts { get; set; } = true;
 
@@ -101,7 +102,7 @@ public class LightOutputDMX : IDisposable
         if (mode == ArtNetTimecodeMode) return;
         ArtNetTimecodeAddress = endPoint is null ? null : new IPEndPoint(endPoint, ArtNetPort);
         ArtNetTimecodeMode = mode;
-        CheckPorts = mode != TimecodeMode.None;
+        CheckPorts = true;
     }
 
     /// <summary>
@@ -381,8 +382,8 @@ public class LightOutputDMX : IDisposable
         bufferLock.EnterReadLock();
         try
         {
-            // Creates the state on first use; this mutates the dictionary while only the read lock
-            // is held.
+            // Creates the state on first use; the dictionary is concurrent because only the read
+            // lock is held.
             var state = FindPixelBlockState(universe);
             if (state is null)
             {
@@ -424,7 +425,16 @@ public class LightOutputDMX : IDisposable
 
     public int[] GetComPortNumbersInUse()
     {
-        return adapterList.Select(a => a.ComPortNumber).ToArray();
+        // The read lock keeps the output loop from refilling the list meanwhile.
+        bufferLock.EnterReadLock();
+        try
+        {
+            return adapterList.Select(a => a.ComPortNumber).ToArray();
+        }
+        finally
+        {
+            bufferLock.ExitReadLock();
+        }
     }
 
     internal void AllOff()
@@ -476,8 +486,8 @@ public class LightOutputDMX : IDisposable
 
         // Every universe state is sized to 512 DMX channels.
         pixelBlock = new PixelBlockState(512, 0, 60, 30);
-        pixelBlockStates[universe] = pixelBlock;
-        return pixelBlock;
+        // Another thread may add the same universe meanwhile; the first state added is kept.
+        return pixelBlockStates.GetOrAdd(universe, pixelBlock);
     }
 
     private void OpenPorts()
