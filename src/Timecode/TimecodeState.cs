@@ -90,19 +90,20 @@ public class TimecodeState
         // Under the lock, so a value set between the read and the clear is not lost.
         lock (timecodeLock)
         {
-            // An explicit next timecode wins over auto-increment and is sent as given, without adding
-            // a frame on this call.
+            // An explicit next timecode wins over auto-increment and is sent as given, without
+            // adding a frame on this call.
             if (NextTransmitTimecode != null)
             {
                 CurrentTransmitTimecode = NextTransmitTimecode.Value;
-                // Cleared so the explicit value is used only once; later calls go back to incrementing
-                // from it.
+                // Cleared so the explicit value is used only once; later calls go back to
+                // incrementing from it.
                 NextTransmitTimecode = null;
             }
             else if (AutoIncrement)
             {
-                // Advances by one frame at the current rate, e.g. 100 total frames becomes 101. With
-                // AutoIncrement off and no explicit value, the same timecode repeats on every call.
+                // Advances by one frame at the current rate, e.g. 100 total frames becomes 101.
+                // With AutoIncrement off and no explicit value, the same timecode repeats on every
+                // call.
                 CurrentTransmitTimecode = Timecode.FromFrames(CurrentTransmitTimecode.TotalFrames + 1, CurrentTransmitTimecode.FrameRate);
             }
 
