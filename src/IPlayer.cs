@@ -28,8 +28,8 @@ public interface IPlayer
     /// <summary>
     /// The stop option decides how the current playback winds down before it pauses.
     /// </summary>
-    void Pause(Shows.StopOption stopOption);
-    void Stop(Shows.StopOption stopOption);
+    void Pause(StopOption stopOption);
+    void Stop(StopOption stopOption);
     void Resume();
     void Next();
     void Previous();
@@ -42,7 +42,7 @@ public interface IPlayer
     /// <summary>
     /// A show queued with this is exposed through NextShow until it becomes the active show.
     /// </summary>
-    void SetNextShow(Shows.MonitoredShowEvent showEvent);
+    void SetNextShow(MonitoredShowEvent showEvent);
 
     /// <summary>
     /// Returns arrays, so callers get the current contents, not a live view.

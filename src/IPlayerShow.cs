@@ -18,7 +18,7 @@ public interface IPlayerShow
     /// <summary>
     /// The scheduled event that this show is running for.
     /// </summary>
-    Shows.MonitoredShowEvent Monitoring { get;  }
+    MonitoredShowEvent Monitoring { get;  }
 
     string Filepath { get; }
 

@@ -20,7 +20,7 @@ namespace ZenriVel.PlayerLib
         /// </summary>
         bool CanStart { get; set; }
 
-        IEnumerable<Shows.MonitoredShowEvent> GetUpcomingShows(DateTime dateTime, DateTime maxTime);
+        IEnumerable<MonitoredShowEvent> GetUpcomingShows(DateTime dateTime, DateTime maxTime);
 
         void EnableSchedule();
 
@@ -31,8 +31,8 @@ namespace ZenriVel.PlayerLib
         /// </summary>
         void SetOnDemandShow(string showFilepath, DateTime? start, DateTime? end);
 
-        void StopCurrentShow(Shows.StopOption stopOption);
+        void StopCurrentShow(StopOption stopOption);
 
-        void SetCurrentShowEndTime(System.DateTime? time);
+        void SetCurrentShowEndTime(DateTime? time);
     }
 }

@@ -879,7 +879,7 @@ public sealed class Player : IPlayer, ILightingTimer, IDisposable
         try
         {
             logger.LogInformation("LoadShow: {ShowFile}", showFilepath);
-            return ZenriVel.DotNetShared.Shows.ShowFile.FromFile(showFilepath);
+            return ShowFile.FromFile(showFilepath);
         }
         catch (Exception ex)
         {

@@ -52,7 +52,7 @@ namespace ZenriVel.PlayerLib
         public PlayerShow(MonitoredShowEvent showEvent, IShow show, PlayerLog playerLog, ILORActivation rallerexActivation, ISequencePlayInfoFactory sequencePlayInfoFactory, IPlaybackFileService playbackFileService)
         {
             Monitoring = showEvent;
-            logger = ZenriVel.DotNetShared.Global.LogFactory.CreateLogger<Player>();
+            logger = Global.LogFactory.CreateLogger<Player>();
             Show = show;
             this.playerLog = playerLog;
             this.rallerexActivation = rallerexActivation;
