@@ -149,7 +149,7 @@ namespace ZenriVel.PlayerLib
         /// </summary>
         public void Interrupt(IReadOnlyCollection<PlayerItem> playItems, bool playingStartsNext)
         {
-            var itemsToQueue = (IReadOnlyCollection<PlayerItem>)playItems;
+            var itemsToQueue = playItems;
             if (playingStartsNext)
             {
                 itemsToQueue = [.. playItems.Concat(playing)];
@@ -329,7 +329,7 @@ namespace ZenriVel.PlayerLib
                 playing.Remove(p);
                 // Further plays go to the back of the queue so other waiting items get their turn
                 // between runs.
-                if ((p.TimesPlayed < p.TotalTimesToPlay))
+                if (p.TimesPlayed < p.TotalTimesToPlay)
                 {
                     var repeatPlayItem = p;
                     repeatPlayItems.Add(repeatPlayItem);

@@ -93,7 +93,7 @@ namespace ZenriVel.PlayerLib
                         var rallerexKey = new ChannelStruct
                         {
                             DeviceType = RALLEREXDeviceType.RALLEREX,
-                            NetworkNumber = (int)command.NetworkNumber,
+                            NetworkNumber = command.NetworkNumber,
                             UnitNumber = command.UnitId,
                             Circuit = command.Circuit
                         };
@@ -482,7 +482,7 @@ namespace ZenriVel.PlayerLib
 
                     // Each network number is routed by preference either to the enhanced output or
                     // to the standard output.
-                    if (NetworkPreferences.Instance.IsEnhanced((int)rallerexCircuitCommand.NetworkNumber))
+                    if (NetworkPreferences.Instance.IsEnhanced(rallerexCircuitCommand.NetworkNumber))
                     {
                         outputs.OutputELOR?.UpdateAddress(rallerexCircuitCommand.NetworkNumber, rallerexCircuitCommand.UnitId, rallerexCircuitCommand.Circuit, rallerexCircuitCommand.Effect, start, end, (uint)rallerexCircuitCommand.Duration);
                     }
