@@ -331,8 +331,7 @@ namespace ZenriVel.PlayerLib
                 // between runs.
                 if (p.TimesPlayed < p.TotalTimesToPlay)
                 {
-                    var repeatPlayItem = p;
-                    repeatPlayItems.Add(repeatPlayItem);
+                    repeatPlayItems.Add(p);
                     continue;
                 }
 

@@ -198,11 +198,9 @@ internal sealed class PlayerSequence : PlayerItem, IPlayerSequence
 
     public override PlayerItem Copy()
     {
-        InteractiveGroup g = InteractiveGroup;
-
         // The new item gets the same playback path, so it loads the built file and does not build
         // it again.
-        return new PlayerSequence(mediaPlayer, lightingTimer, activation, PlayOptions, ShowId, g, playbackFilepath, playbackFileService, outputs);
+        return new PlayerSequence(mediaPlayer, lightingTimer, activation, PlayOptions, ShowId, InteractiveGroup, playbackFilepath, playbackFileService, outputs);
     }
 
     public override bool IsPlaybackAtEnd()

@@ -315,8 +315,7 @@ namespace ZenriVel.PlayerLib
         /// </summary>
         internal void ReportSequenceError(PlayerItem seqInfo)
         {
-            int sequenceErrors;
-            if (consecutiveErrorCount.TryGetValue(seqInfo.ItemId, out sequenceErrors))
+            if (consecutiveErrorCount.TryGetValue(seqInfo.ItemId, out var sequenceErrors))
             {
                 sequenceErrors++;
 

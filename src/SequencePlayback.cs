@@ -254,7 +254,6 @@ namespace ZenriVel.PlayerLib
                 long secToPlayTicks = Math.DivRem(newMasterClockTimeTicks, TimeSpan.TicksPerSecond, out long playTimeRemainderTicks);
                 int playTimeMs = (int)(playTimeRemainderTicks / TimeSpan.TicksPerMillisecond);
                 double brightness = (MasterBrightness / 100.0) * (SequenceBrightness / 100.0);
-                int count = 0;
                 // Every second that lies fully before the new clock position is flushed in full,
                 // so a late tick catches up rather than dropping commands.
                 while (nextPlaySecond < secToPlayTicks && nextPlaySecond < Seconds.Count)
@@ -268,7 +267,6 @@ namespace ZenriVel.PlayerLib
                             ILightCommand command = timeItem.LightCommands[nextPlayIndex];
                             SendLightingCommand(command, brightness);
                             nextPlayIndex++;
-                            count++;
                         }
                     }
 
@@ -289,7 +287,6 @@ namespace ZenriVel.PlayerLib
                             ILightCommand command = timeItem.LightCommands[nextPlayIndex];
                             SendLightingCommand(command, brightness);
                             nextPlayIndex++;
-                            count++;
                         }
                     }
                 }
