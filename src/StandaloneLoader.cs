@@ -269,8 +269,8 @@ namespace ZenriVel.PlayerLib
             {
                 foreach (ILightCommandRALLEREX command in playbackWriter.GetLightOffRALLEREX(networkNumber))
                 {
-                    bool on = LocalUnit == command.UnitId;
-                    if (LocalUnitOnly && !on)
+                    bool isLocal = LocalUnit == command.UnitId;
+                    if (LocalUnitOnly && !isLocal)
                     {
                         continue;
                     }
@@ -285,7 +285,7 @@ namespace ZenriVel.PlayerLib
                                                            duration,
                                                            cmd.StartIntensity,
                                                            cmd.EndIntensity);
-                        if (on)
+                        if (isLocal)
                         {
                             localCommandCount++;
                         }
@@ -415,8 +415,8 @@ namespace ZenriVel.PlayerLib
             DateTime startTime = DateTime.UtcNow;
             DateTime playbackTime = startTime;
             int playbackPosition = 0;
-            PacketQueueENH packetQueue1 = new();
-            PacketQueueEXH packetQueue2 = new();
+            PacketQueueENH packetQueueEnh = new();
+            PacketQueueEXH packetQueueExh = new();
             Dictionary<byte, RALLEREXPixelBlockState> pixelBlockStates = [];
             double maxBitsPerMSec = (ThrottleToSpeed * ThrottleNetworkEfficiency) / 1000;
             double lastLeftoverInterval = 0;
@@ -435,8 +435,8 @@ namespace ZenriVel.PlayerLib
                 if (exportSendTimeMSec > playbackPosition)
                 {
                     List<RALLEREXPacket> packets = protocolBuilder.GetPackets(pixelBlockStates, playbackTime, true);
-                    await packetQueue1.WritePackets(packets, fileStreamEnh, playbackPosition);
-                    int wireBytesCount = await packetQueue2.WritePacketsAsync(packets, fileStreamExh, playbackPosition);
+                    await packetQueueEnh.WritePackets(packets, fileStreamEnh, playbackPosition);
+                    int wireBytesCount = await packetQueueExh.WritePacketsAsync(packets, fileStreamExh, playbackPosition);
 
                     int newTimeMSec = Math.Max(exportSendTimeMSec, playbackPosition + stdAdvanceMSec);
                     double deltaTimeMSec = wireBytesCount * 10 / maxBitsPerMSec;
@@ -466,8 +466,8 @@ namespace ZenriVel.PlayerLib
             }
 
             List<RALLEREXPacket> finalPackets = protocolBuilder.GetPackets(pixelBlockStates, playbackTime, true);
-            await packetQueue1.WritePackets(finalPackets, fileStreamEnh, playbackPosition);
-            await packetQueue2.WritePacketsAsync(finalPackets, fileStreamExh, playbackPosition);
+            await packetQueueEnh.WritePackets(finalPackets, fileStreamEnh, playbackPosition);
+            await packetQueueExh.WritePacketsAsync(finalPackets, fileStreamExh, playbackPosition);
 
             if (lightsOffAtEnd)
             {
@@ -479,8 +479,8 @@ namespace ZenriVel.PlayerLib
                 }
 
                 List<RALLEREXPacket> lightsOffPackets = protocolBuilder.GetPackets(pixelBlockStates, lightsOutTime, true);
-                await packetQueue1.WritePackets(lightsOffPackets, fileStreamEnh, exportSendTimeMSec);
-                await packetQueue2.WritePacketsAsync(lightsOffPackets, fileStreamExh, exportSendTimeMSec);
+                await packetQueueEnh.WritePackets(lightsOffPackets, fileStreamEnh, exportSendTimeMSec);
+                await packetQueueExh.WritePacketsAsync(lightsOffPackets, fileStreamExh, exportSendTimeMSec);
             }
 
             // cue filler
