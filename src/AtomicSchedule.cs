@@ -283,15 +283,15 @@ internal sealed class AtomicSchedule(bool isScheduledEnabled, MonitoredShowEvent
 
             foreach (var entry in show.ScheduleEntries)
             {
-                var startTime = entry.RunsAt(refDate, latitude, longitude);
+                var range = entry.RunsAt(refDate, latitude, longitude);
                 // Entries that do not run on this date, or have already ended by the reference
                 // time, are skipped.
-                if (startTime == null || startTime.EndTime <= reference)
+                if (range == null || range.EndTime <= reference)
                 {
                     continue;
                 }
 
-                yield return new ScheduledShowTimeEntry(show, entry, startTime.StartTime, startTime.EndTime);
+                yield return new ScheduledShowTimeEntry(show, entry, range.StartTime, range.EndTime);
             }
         }
     }
