@@ -163,10 +163,10 @@ namespace ZenriVel.PlayerLib
 					}
 				}
 
-				// Without replacement, next is true; that flag decides how GetNextSequence
+				// Without replacement, remove is true; that flag decides how GetNextSequence
 				// advances the index or takes items from working.
-				var next = !withReplacement;
-				lastAdded = working.GetNextSequence(ref index, next);
+				var remove = !withReplacement;
+				lastAdded = working.GetNextSequence(ref index, remove);
                 if (lastAdded != null)
                 {
 	                result.Add(lastAdded);

@@ -222,9 +222,9 @@ internal sealed class PlayerSequence : PlayerItem, IPlayerSequence
     {
         if (playbackFile != null && lightingTimer.TryGetTimer(out TimeSpan timer))
         {
-            TimeSpan length = timer + playbackFile.MasterClock;
+            TimeSpan lightsPosition = timer + playbackFile.MasterClock;
 
-            TimeSpan diff = time - length;
+            TimeSpan diff = time - lightsPosition;
 
             double seconds = diff.TotalSeconds;
 
@@ -284,21 +284,21 @@ internal sealed class PlayerSequence : PlayerItem, IPlayerSequence
                 // several items for the same file may all get its progress.
                 job.Progress.ProgressChanged += (_, p) => InitializePercentComplete = p;
 
-                PlaybackFileCreateResult o = await job.CreateTask;
+                PlaybackFileCreateResult result = await job.CreateTask;
                 // An item removed and disposed meanwhile opens no playback file.
                 if (IsDisposed)
                 {
                     return;
                 }
 
-                if (o.Success)
+                if (result.Success)
                 {
-                    SetPlaybackFile(o.PlaybackFilepath);
+                    SetPlaybackFile(result.PlaybackFilepath);
                 }
                 else
                 {
                     // The item carries the build's error, so the queue skips it rather than wait.
-                    ErrorText = o.AllErrors;
+                    ErrorText = result.AllErrors;
                     IsInitialized = true;
                 }
             }

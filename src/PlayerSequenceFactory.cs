@@ -40,14 +40,14 @@ internal sealed class PlayerSequenceFactory : ISequencePlayInfoFactory
         {
             // A result is matched by sequence file path. When several results share a path, only
             // the first is used.
-            PlaybackFileCreateResult r = createdPlaybackFiles.FirstOrDefault(f => f.PlaybackFileOptions.SequenceFilepath == playOption.Sequence.Filepath);
-            if (r != null)
+            PlaybackFileCreateResult result = createdPlaybackFiles.FirstOrDefault(f => f.PlaybackFileOptions.SequenceFilepath == playOption.Sequence.Filepath);
+            if (result != null)
             {
-                if (!string.IsNullOrEmpty(r.PlaybackFilepath) && r.Success)
+                if (!string.IsNullOrEmpty(result.PlaybackFilepath) && result.Success)
                 {
                     // The sequence is created lazily, only when the caller enumerates, which may
                     // be more than once.
-                    yield return Create(playOption, r.PlaybackFilepath, showId, interactiveGroup);
+                    yield return Create(playOption, result.PlaybackFilepath, showId, interactiveGroup);
                 }
             }
         }
