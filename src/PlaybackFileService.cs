@@ -316,36 +316,36 @@ public sealed record PlaybackFileOptions(string SequenceFilepath, Flags32 Enhanc
     }
 }
 
- /// <summary>
- /// Pre-check outcome; Success comes from the base error list, and IsCreateRequired from
- /// CreateReason alone, so both must be checked.
- /// </summary>
- public sealed class PlaybackFilePreCheckResult : RALLEREXResultBase
- {
-     public PlaybackFilePreCheckResult(
-         PlaybackFileOptions playbackFileOptions,
-         IEnumerable<string> errors, IEnumerable<string> warnings,
-         SequenceFileGeneration sequenceFileGeneration,
-         string? playbackFilepath,
-         string? createReason
-     ) : base(errors, warnings)
-     {
-         PlaybackFileOptions = playbackFileOptions;
-         SequenceFileGeneration = sequenceFileGeneration;
-         PlaybackFilepath = playbackFilepath;
-         CreateReason = createReason;
-     }
+/// <summary>
+/// Pre-check outcome; Success comes from the base error list, and IsCreateRequired from
+/// CreateReason alone, so both must be checked.
+/// </summary>
+public sealed class PlaybackFilePreCheckResult : RALLEREXResultBase
+{
+    public PlaybackFilePreCheckResult(
+        PlaybackFileOptions playbackFileOptions,
+        IEnumerable<string> errors, IEnumerable<string> warnings,
+        SequenceFileGeneration sequenceFileGeneration,
+        string? playbackFilepath,
+        string? createReason
+    ) : base(errors, warnings)
+    {
+        PlaybackFileOptions = playbackFileOptions;
+        SequenceFileGeneration = sequenceFileGeneration;
+        PlaybackFilepath = playbackFilepath;
+        CreateReason = createReason;
+    }
 
-     /// <summary>
-     /// Is playback create required? If this returns <c>false</c> the playback file is already created and valid.
-     /// </summary>
-     public bool IsCreateRequired => !string.IsNullOrEmpty(CreateReason);
+    /// <summary>
+    /// Is playback create required? If this returns <c>false</c> the playback file is already created and valid.
+    /// </summary>
+    public bool IsCreateRequired => !string.IsNullOrEmpty(CreateReason);
 
-     public PlaybackFileOptions PlaybackFileOptions { get; init; }
-     public SequenceFileGeneration SequenceFileGeneration { get; init; }
-     public string? PlaybackFilepath { get; init; }
-     public string? CreateReason { get; init; }
- }
+    public PlaybackFileOptions PlaybackFileOptions { get; init; }
+    public SequenceFileGeneration SequenceFileGeneration { get; init; }
+    public string? PlaybackFilepath { get; init; }
+    public string? CreateReason { get; init; }
+}
 
 /// <summary>
 /// Progress and the token source are exposed so callers can subscribe to progress and cancel the

@@ -228,7 +228,7 @@ internal sealed class PlayerSequence : PlayerItem, IPlayerSequence
 
             double seconds = diff.TotalSeconds;
 
-            if (seconds is > - 0.1 and < 0.2)
+            if (seconds is > -0.1 and < 0.2)
             {
                 syncAdjust = diff;
             }
