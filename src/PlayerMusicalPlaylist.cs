@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ZenriVel.DotNetShared;
 using ZenriVel.DotNetShared.Shows;
-using ZenriVel.PlayerLib;
 
 namespace ZenriVel.PlayerLib
 {
