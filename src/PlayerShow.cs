@@ -309,7 +309,7 @@ namespace ZenriVel.PlayerLib
         }
 
         /// <summary>
-        /// Dividing counts start at 1. On the fifth failure in a row the item is removed from the
+        /// Error counts start at 1. On the fifth failure in a row the item is removed from the
         /// musical, animation, background and interactive sections, but not from startup or
         /// shutdown.
         /// </summary>
