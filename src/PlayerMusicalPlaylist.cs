@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ZenriVel.DotNetShared;
 using ZenriVel.DotNetShared.Shows;
-using ZenriVel.PlayerLib;
 
 namespace ZenriVel.PlayerLib
 {
@@ -163,10 +162,10 @@ namespace ZenriVel.PlayerLib
 					}
 				}
 
-				// Without replacement, next is true; that flag decides how GetNextSequence
+				// Without replacement, remove is true; that flag decides how GetNextSequence
 				// advances the index or takes items from working.
-				var next = !withReplacement;
-				lastAdded = working.GetNextSequence(ref index, next);
+				var remove = !withReplacement;
+				lastAdded = working.GetNextSequence(ref index, remove);
                 if (lastAdded != null)
                 {
 	                result.Add(lastAdded);

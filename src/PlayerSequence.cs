@@ -198,11 +198,9 @@ internal sealed class PlayerSequence : PlayerItem, IPlayerSequence
 
     public override PlayerItem Copy()
     {
-        InteractiveGroup g = InteractiveGroup;
-
         // The new item gets the same playback path, so it loads the built file and does not build
         // it again.
-        return new PlayerSequence(mediaPlayer, lightingTimer, activation, PlayOptions, ShowId, g, playbackFilepath, playbackFileService, outputs);
+        return new PlayerSequence(mediaPlayer, lightingTimer, activation, PlayOptions, ShowId, InteractiveGroup, playbackFilepath, playbackFileService, outputs);
     }
 
     public override bool IsPlaybackAtEnd()
@@ -224,13 +222,13 @@ internal sealed class PlayerSequence : PlayerItem, IPlayerSequence
     {
         if (playbackFile != null && lightingTimer.TryGetTimer(out TimeSpan timer))
         {
-            TimeSpan length = timer + playbackFile.MasterClock;
+            TimeSpan lightsPosition = timer + playbackFile.MasterClock;
 
-            TimeSpan diff = time - length;
+            TimeSpan diff = time - lightsPosition;
 
             double seconds = diff.TotalSeconds;
 
-            if (seconds is > - 0.1 and < 0.2)
+            if (seconds is > -0.1 and < 0.2)
             {
                 syncAdjust = diff;
             }
@@ -286,21 +284,21 @@ internal sealed class PlayerSequence : PlayerItem, IPlayerSequence
                 // several items for the same file may all get its progress.
                 job.Progress.ProgressChanged += (_, p) => InitializePercentComplete = p;
 
-                PlaybackFileCreateResult o = await job.CreateTask;
+                PlaybackFileCreateResult result = await job.CreateTask;
                 // An item removed and disposed meanwhile opens no playback file.
                 if (IsDisposed)
                 {
                     return;
                 }
 
-                if (o.Success)
+                if (result.Success)
                 {
-                    SetPlaybackFile(o.PlaybackFilepath);
+                    SetPlaybackFile(result.PlaybackFilepath);
                 }
                 else
                 {
                     // The item carries the build's error, so the queue skips it rather than wait.
-                    ErrorText = o.AllErrors;
+                    ErrorText = result.AllErrors;
                     IsInitialized = true;
                 }
             }

@@ -52,7 +52,7 @@ namespace ZenriVel.PlayerLib
         public PlayerShow(MonitoredShowEvent showEvent, IShow show, PlayerLog playerLog, ILORActivation rallerexActivation, ISequencePlayInfoFactory sequencePlayInfoFactory, IPlaybackFileService playbackFileService)
         {
             Monitoring = showEvent;
-            logger = ZenriVel.DotNetShared.Global.LogFactory.CreateLogger<Player>();
+            logger = Global.LogFactory.CreateLogger<Player>();
             Show = show;
             this.playerLog = playerLog;
             this.rallerexActivation = rallerexActivation;
@@ -309,14 +309,13 @@ namespace ZenriVel.PlayerLib
         }
 
         /// <summary>
-        /// Dividing counts start at 1. On the fifth failure in a row the item is removed from the
+        /// Error counts start at 1. On the fifth failure in a row the item is removed from the
         /// musical, animation, background and interactive sections, but not from startup or
         /// shutdown.
         /// </summary>
         internal void ReportSequenceError(PlayerItem seqInfo)
         {
-            int sequenceErrors;
-            if (consecutiveErrorCount.TryGetValue(seqInfo.ItemId, out sequenceErrors))
+            if (consecutiveErrorCount.TryGetValue(seqInfo.ItemId, out var sequenceErrors))
             {
                 sequenceErrors++;
 
