@@ -109,11 +109,11 @@ public class RALLEREXSerialBuffered : IDisposable
 				return null;
 			}
 		}
-		byte[]? numArray = serial.DoPoll(unitId, pollType, PollTimeout, 10);
+		byte[]? reply = serial.DoPoll(unitId, pollType, PollTimeout, 10);
 		// A null reply resets the error count; a non-null reply leaves it as it is.
-		if (numArray == null)
+		if (reply == null)
 			sendPollErrorCount = 0;
-		return numArray;
+		return reply;
 	}
 
 	public void AddLightingCommand(
@@ -128,7 +128,7 @@ public class RALLEREXSerialBuffered : IDisposable
 		--circuit;
 		// Duration goes from centiseconds to tenths and is clamped to 1-254, so a zero duration
 		// still gives a one-tenth fade time. For example, 1500 cs becomes 150.
-		byte num = (byte) Math.Clamp(durationCSec.Div10(), 1, 254);
+		byte fadeTime = (byte) Math.Clamp(durationCSec.Div10(), 1, 254);
 		switch (effectType)
 		{
 			case ChannelEffectEnum.EffectNormal:
@@ -137,7 +137,7 @@ public class RALLEREXSerialBuffered : IDisposable
 					CmdSetIntensity(unit, circuit, startIntensity);
 					break;
 				}
-				CmdFade(unit, circuit, num, startIntensity, endIntensity);
+				CmdFade(unit, circuit, fadeTime, startIntensity, endIntensity);
 				break;
 			case ChannelEffectEnum.EffectOn:
 				if (startIntensity == endIntensity)
@@ -147,13 +147,13 @@ public class RALLEREXSerialBuffered : IDisposable
 					CmdSetDMXIntensity(unit, circuit, startIntensity);
 					break;
 				}
-				CmdFade(unit, circuit, num, (byte)(startIntensity * 100 / 255), (byte)(endIntensity * 100 / 255));
+				CmdFade(unit, circuit, fadeTime, (byte)(startIntensity * 100 / 255), (byte)(endIntensity * 100 / 255));
 				break;
 			case ChannelEffectEnum.EffectShimmer:
-				CmdSetShimmerTwinkle(CtlCommands.cCmdSetShimmer, unit, circuit, num, startIntensity, endIntensity);
+				CmdSetShimmerTwinkle(CtlCommands.cCmdSetShimmer, unit, circuit, fadeTime, startIntensity, endIntensity);
 				break;
 			case ChannelEffectEnum.EffectTwinkle:
-				CmdSetShimmerTwinkle(CtlCommands.cCmdSetTwinkle, unit, circuit, num, startIntensity, endIntensity);
+				CmdSetShimmerTwinkle(CtlCommands.cCmdSetTwinkle, unit, circuit, fadeTime, startIntensity, endIntensity);
 				break;
 		}
 	}
@@ -183,19 +183,19 @@ public class RALLEREXSerialBuffered : IDisposable
 		// Sends intensity 0 only to channels that have received a command before. Groups that were
 		// never created are skipped.
 		ChannelGroup[,] cgi = this.cgi;
-		int upperBound1 = cgi.GetUpperBound(0);
-		int upperBound2 = cgi.GetUpperBound(1);
-		for (int lowerBound1 = cgi.GetLowerBound(0); lowerBound1 <= upperBound1; ++lowerBound1)
+		int lastUnit = cgi.GetUpperBound(0);
+		int lastGroup = cgi.GetUpperBound(1);
+		for (int unit = cgi.GetLowerBound(0); unit <= lastUnit; ++unit)
 		{
-			for (int lowerBound2 = cgi.GetLowerBound(1); lowerBound2 <= upperBound2; ++lowerBound2)
+			for (int groupIndex = cgi.GetLowerBound(1); groupIndex <= lastGroup; ++groupIndex)
 			{
-				ChannelGroup channelGroup = cgi[lowerBound1, lowerBound2];
+				ChannelGroup channelGroup = cgi[unit, groupIndex];
 				if (channelGroup != null)
 				{
 					// Each group covers 16 channels, so group 3 starts at channel 48.
-					int num = channelGroup.GroupOffset * 16;
+					int firstChannel = channelGroup.GroupOffset * 16;
 					for (int index = 0; index < channelGroup.ChanCount; ++index)
-						CmdSetIntensity(channelGroup.UnitId, num + index, 0);
+						CmdSetIntensity(channelGroup.UnitId, firstChannel + index, 0);
 				}
 			}
 		}
@@ -203,12 +203,12 @@ public class RALLEREXSerialBuffered : IDisposable
 
 	private void CmdSetDMXIntensity(byte unit, int circuit, byte intensity255)
 	{
-		int byteCount1;
+		int byteCount;
 		byte byte0;
 		byte byte1;
-		ComputeChannelParms(circuit, out byteCount1, out byte0, out byte1);
-		int byteCount2 = 5 + byteCount1;
-		byte[] origCommand = new byte[byteCount2];
+		ComputeChannelParms(circuit, out byteCount, out byte0, out byte1);
+		int length = 5 + byteCount;
+		byte[] origCommand = new byte[length];
 		origCommand[0] = 0;
 		origCommand[1] = unit;
 		origCommand[2] = 8;
@@ -218,7 +218,7 @@ public class RALLEREXSerialBuffered : IDisposable
 		origCommand[5] = byte1;
 		// Commands end with a 0 byte. The channel field is one or two bytes, which is why the
 		// array length depends on byteCount.
-		origCommand[byteCount2 - 1] = 0;
+		origCommand[length - 1] = 0;
 		FinishLightingCommand(unit, circuit, origCommand, 4);
 	}
 
@@ -228,24 +228,24 @@ public class RALLEREXSerialBuffered : IDisposable
 		byte byte0;
 		byte byte1;
 		ComputeChannelParms(circuit, out byteCount, out byte0, out byte1);
-		byte intensityParm1 = ComputeIntensityParm(startIntensity100);
-		byte intensityParm2 = ComputeIntensityParm(endIntensity100);
+		byte startIntensityParm = ComputeIntensityParm(startIntensity100);
+		byte endIntensityParm = ComputeIntensityParm(endIntensity100);
 		byte param0;
 		byte param1;
 		// The rate is computed from the encoded intensity bytes, not the 0-100 values.
-		ComputeFadeParms(intensityParm1, intensityParm2, fadeTime, out param0, out param1);
-		int byteCount1 = 8 + byteCount;
-		byte[] origCommand = new byte[byteCount1];
+		ComputeFadeParms(startIntensityParm, endIntensityParm, fadeTime, out param0, out param1);
+		int length = 8 + byteCount;
+		byte[] origCommand = new byte[length];
 		origCommand[0] = 0;
 		origCommand[1] = unit;
 		origCommand[2] = 4;
-		origCommand[3] = intensityParm1;
-		origCommand[4] = intensityParm2;
+		origCommand[3] = startIntensityParm;
+		origCommand[4] = endIntensityParm;
 		origCommand[5] = param0;
 		origCommand[6] = param1;
 		origCommand[7] = byte0;
 		origCommand[8] = byte1;
-		origCommand[byteCount1 - 1] = 0;
+		origCommand[length - 1] = 0;
 		FinishLightingCommand(unit, circuit, origCommand, 7);
 	}
 
@@ -255,15 +255,15 @@ public class RALLEREXSerialBuffered : IDisposable
 		byte byte0;
 		byte byte1;
 		ComputeChannelParms(circuit, out byteCount, out byte0, out byte1);
-		int byteCount1 = 5 + byteCount;
-		byte[] origCommand = new byte[byteCount1];
+		int length = 5 + byteCount;
+		byte[] origCommand = new byte[length];
 		origCommand[0] = 0;
 		origCommand[1] = unit;
 		origCommand[2] = 3;
 		origCommand[3] = ComputeIntensityParm(intensity100);
 		origCommand[4] = byte0;
 		origCommand[5] = byte1;
-		origCommand[byteCount1 - 1] = 0;
+		origCommand[length - 1] = 0;
 		// Only this command records its real 0-100 intensity. The others record 255, which the
 		// repeat filter in AddBlockedCommand never skips.
 		FinishLightingCommand(unit, circuit, origCommand, 4, intensity100);
@@ -285,12 +285,12 @@ public class RALLEREXSerialBuffered : IDisposable
 		// when at or above 100.
 		if ((int) startIntensity100 != (int) endIntensity100)
 		{
-			byte intensityParm1 = ComputeIntensityParm(startIntensity100);
-			byte intensityParm2 = ComputeIntensityParm(endIntensity100);
+			byte startIntensityParm = ComputeIntensityParm(startIntensity100);
+			byte endIntensityParm = ComputeIntensityParm(endIntensity100);
 			byte param0;
 			byte param1;
-			ComputeFadeParms(intensityParm1, intensityParm2, fadeTime, out param0, out param1);
-			byte[] numArray = new byte[11]
+			ComputeFadeParms(startIntensityParm, endIntensityParm, fadeTime, out param0, out param1);
+			byte[] commandBytes = new byte[11]
 			{
 				(byte) 0,
 				unit,
@@ -298,17 +298,17 @@ public class RALLEREXSerialBuffered : IDisposable
 				byte0,
 				byte1,
 				(byte) 4,
-				intensityParm1,
-				intensityParm2,
+				startIntensityParm,
+				endIntensityParm,
 				param0,
 				param1,
 				(byte) 0
 			};
-			FinishLightingCommand(unit, circuit, numArray, 3);
+			FinishLightingCommand(unit, circuit, commandBytes, 3);
 		}
 		else if ((int) startIntensity100 < 100)
 		{
-			byte[] numArray = new byte[8]
+			byte[] commandBytes = new byte[8]
 			{
 				(byte) 0,
 				unit,
@@ -319,19 +319,19 @@ public class RALLEREXSerialBuffered : IDisposable
 				ComputeIntensityParm(startIntensity100),
 				(byte) 0
 			};
-			FinishLightingCommand(unit, circuit, numArray, 3);
+			FinishLightingCommand(unit, circuit, commandBytes, 3);
 		}
 		else
 		{
-			int byteCount1 = 4 + byteCount;
-			byte[] numArray = new byte[byteCount1];
-			numArray[0] = 0;
-			numArray[1] = unit;
-			numArray[2] = (byte) command;
-			numArray[3] = byte0;
-			numArray[4] = byte1;
-			numArray[byteCount1 - 1] = 0;
-			FinishLightingCommand(unit, circuit, numArray, 3);
+			int length = 4 + byteCount;
+			byte[] commandBytes = new byte[length];
+			commandBytes[0] = 0;
+			commandBytes[1] = unit;
+			commandBytes[2] = (byte) command;
+			commandBytes[3] = byte0;
+			commandBytes[4] = byte1;
+			commandBytes[length - 1] = 0;
+			FinishLightingCommand(unit, circuit, commandBytes, 3);
 		}
 	}
 
@@ -362,110 +362,110 @@ public class RALLEREXSerialBuffered : IDisposable
 	{
 		int count = 0;
 		using MemoryStream memoryStream = new MemoryStream();
-		int num1 = 0;
-		int num2 = 0;
-		bool flag;
+		int pass = 0;
+		int lastUnitId = 0;
+		bool anotherPass;
 		do
 		{
-			++num1;
-			flag = false;
-			foreach (ChannelGroup command in commandQueue)
+			++pass;
+			anotherPass = false;
+			foreach (ChannelGroup channelGroup in commandQueue)
 			{
-				byte unitId = command.UnitId;
+				byte unitId = channelGroup.UnitId;
 				byte[] setLightsBitmap = new byte[2];
 				bool setLightsOk;
 				bool moreThanOneCommandType;
 				int commandCount;
 				int firstIndex;
-				command.GetStats(setLightsBitmap, out setLightsOk, out moreThanOneCommandType, out commandCount, out firstIndex);
+				channelGroup.GetStats(setLightsBitmap, out setLightsOk, out moreThanOneCommandType, out commandCount, out firstIndex);
 				count += commandCount;
 				// Units 251-254 are never merged or bitmapped; their commands are sent one by one.
 				if (commandCount > 1 && (unitId < (byte) 251 || unitId == byte.MaxValue))
 				{
-					byte[] channelCommand1 = command.GetChannelCommand(firstIndex);
-					byte channelOffset = command.GetChannelOffset(firstIndex);
+					byte[] firstCommand = channelGroup.GetChannelCommand(firstIndex);
+					byte channelOffset = channelGroup.GetChannelOffset(firstIndex);
 					// If every channel is at 0 or 100, the whole group becomes one on/off command
 					// whose bitmap marks the channels at 100. Old cards accept it only when some
 					// channel in 0-7 is set.
 					if (setLightsOk && (NewCards || setLightsBitmap.Length == 1 || setLightsBitmap[0] != (byte)0))
 					{
-						channelCommand1[2] = (byte)1;
-						byte[] bitMapCommand = CreateBitMapCommand(channelCommand1, setLightsBitmap, 3, 0, command.GroupOffset);
+						firstCommand[2] = (byte)1;
+						byte[] bitMapCommand = CreateBitMapCommand(firstCommand, setLightsBitmap, 3, 0, channelGroup.GroupOffset);
 						memoryStream.Write(bitMapCommand, 0, bitMapCommand.Length);
-						command.ClearAllChannels();
+						channelGroup.ClearAllChannels();
 						continue;
 					}
 					if (firstIndex < 0)
 						continue;
-					int num3 = 0;
+					int mergedCount = 0;
 					byte[] bitmap = new byte[2];
 					// On old cards only the first eight channels can take part in a merge.
 					if (firstIndex < 8 || NewCards)
 					{
-						for (int channel = firstIndex + 1; channel < command.ChanCount; ++channel)
+						for (int channel = firstIndex + 1; channel < channelGroup.ChanCount; ++channel)
 						{
 							// With ShortMsgs, a merge stops after four matching channels once
 							// another command type has been seen, which keeps messages short.
-							if (num3 == 4 & moreThanOneCommandType && ShortMsgs)
+							if (mergedCount == 4 & moreThanOneCommandType && ShortMsgs)
 								break;
-							if (command.HasChannelCommand(channel))
+							if (channelGroup.HasChannelCommand(channel))
 							{
-								if (command.CompareCommands(channel, firstIndex))
+								if (channelGroup.CompareCommands(channel, firstIndex))
 								{
-									command.ClearChannel(channel);
-									if (num3 == 0)
+									channelGroup.ClearChannel(channel);
+									if (mergedCount == 0)
 										SetBit(bitmap, firstIndex);
 									SetBit(bitmap, channel);
-									++num3;
+									++mergedCount;
 								}
 								else
 									moreThanOneCommandType = true;
 							}
 						}
 					}
-					if (num3 > 0)
+					if (mergedCount > 0)
 					{
 						// Options are the bytes after a two-byte channel field.
-						int optionsLen = channelCommand1.Length - channelOffset - 2;
-						byte[] bitMapCommand = CreateBitMapCommand(channelCommand1, bitmap, channelOffset, optionsLen, command.GroupOffset);
+						int optionsLen = firstCommand.Length - channelOffset - 2;
+						byte[] bitMapCommand = CreateBitMapCommand(firstCommand, bitmap, channelOffset, optionsLen, channelGroup.GroupOffset);
 						// Filler is written only between back-to-back commands to the same unit in
 						// group 0. A group-offset command resets the tracking to -1.
-						if (command.GroupOffset == 0)
+						if (channelGroup.GroupOffset == 0)
 						{
-							if (num2 == unitId && !ShortMsgs)
+							if (lastUnitId == unitId && !ShortMsgs)
 								memoryStream.Write(RALLEREXSerialBuffered.Filler, 0, RALLEREXSerialBuffered.Filler.Length);
-							num2 = unitId;
+							lastUnitId = unitId;
 						}
 						else
-							num2 = -1;
+							lastUnitId = -1;
 						memoryStream.Write(bitMapCommand, 0, bitMapCommand.Length);
 					}
 					else
 					{
 						moreThanOneCommandType = true;
-						if (num2 == unitId && !ShortMsgs)
+						if (lastUnitId == unitId && !ShortMsgs)
 							memoryStream.Write(RALLEREXSerialBuffered.Filler, 0, RALLEREXSerialBuffered.Filler.Length);
-						num2 = unitId;
-						memoryStream.Write(channelCommand1, 0, channelCommand1.Length);
+						lastUnitId = unitId;
+						memoryStream.Write(firstCommand, 0, firstCommand.Length);
 					}
-					command.ClearChannel(firstIndex);
+					channelGroup.ClearChannel(firstIndex);
 					// Another pass is needed only when channels with other commands remain in this
 					// group.
 					if (!moreThanOneCommandType)
 						continue;
-					flag = true;
+					anotherPass = true;
 					continue;
 				}
 				if (commandCount > 0)
 				{
-					if (num2 == unitId && !ShortMsgs)
+					if (lastUnitId == unitId && !ShortMsgs)
 						memoryStream.Write(RALLEREXSerialBuffered.Filler, 0, RALLEREXSerialBuffered.Filler.Length);
-					num2 = unitId;
-					command.SendAllChannelCommands(memoryStream);
+					lastUnitId = unitId;
+					channelGroup.SendAllChannelCommands(memoryStream);
 				}
 			}
 		}
-		while (flag);
+		while (anotherPass);
 		byte[] commandBlock = Array.Empty<byte>();
 		if (memoryStream.Length > 0L)
 		{
@@ -541,12 +541,12 @@ public class RALLEREXSerialBuffered : IDisposable
 		--circuit;
 		// A 1-based circuit maps to group and index, e.g. circuit 20 is group 1, index 3. Setting
 		// the cached level to 0 makes the next command at the same level go out again.
-		int channelGroup = circuit / 16;
+		int groupIndex = circuit / 16;
 		int channelIndex = circuit % 16;
-		if (channelGroup >= 64)
+		if (groupIndex >= 64)
 			return;
-		ChannelGroup? channelGroup1 = cgi[(int) unitId, channelGroup];
-		channelGroup1?.ResetIntensity(channelIndex);
+		ChannelGroup? channelGroup = cgi[(int) unitId, groupIndex];
+		channelGroup?.ResetIntensity(channelIndex);
 	}
 
 	public void Dispose()
@@ -578,29 +578,29 @@ public class RALLEREXSerialBuffered : IDisposable
 		byte intensity = 255 /*0xFF*/)
 	{
 		// Channel 40 goes to group 2, slot 8. Channels from 1024 up are dropped.
-		int channelGroup = channel / 16;
+		int groupIndex = channel / 16;
 		int channelIndex = channel % 16;
-		if (channelGroup >= 64)
+		if (groupIndex >= 64)
 			return;
-		ChannelGroup channelGroup1 = cgi[(int) unitId, channelGroup];
-		if (channelGroup1 == null)
+		ChannelGroup channelGroup = cgi[(int) unitId, groupIndex];
+		if (channelGroup == null)
 		{
-			channelGroup1 = new ChannelGroup(unitId, channelGroup);
-			cgi[(int) unitId, channelGroup] = channelGroup1;
+			channelGroup = new ChannelGroup(unitId, groupIndex);
+			cgi[(int) unitId, groupIndex] = channelGroup;
 		}
-		channelGroup1.AddBlockedCommand(channelIndex, intensity, commandBytes, chanOffset, ForceIntensityCommands);
+		channelGroup.AddBlockedCommand(channelIndex, intensity, commandBytes, chanOffset, ForceIntensityCommands);
 		// Each group is queued once, however many of its channels change before the commit.
-		if (commandQueue.Contains(channelGroup1))
+		if (commandQueue.Contains(channelGroup))
 			return;
-		commandQueue.Add(channelGroup1);
+		commandQueue.Add(channelGroup);
 	}
 
 	private static void SetBit(byte[] bytes, int index)
 	{
-		int index1 = index / 8;
-		int num = index % 8;
-		byte num1 = (byte) (1 << num);
-		bytes[index1] |= num1;
+		int byteIndex = index / 8;
+		int bit = index % 8;
+		byte mask = (byte) (1 << bit);
+		bytes[byteIndex] |= mask;
 	}
 
 	/// <summary>
@@ -618,16 +618,16 @@ public class RALLEREXSerialBuffered : IDisposable
 	{
 		CtlChannelInfoType controllerInfoType;
 		byte[] bitMapCommand;
-		int num1 = 0;
+		int optionsOffset = 0;
 		// In the original command the options follow a two-byte channel field.
-		int num2 = chanOffset + 2;
+		int origOptionsOffset = chanOffset + 2;
 		if (channelGroup > 0)
 		{
 			controllerInfoType = CtlChannelInfoType.cChanInfoMultiMap;
 			if (optionsLen > 1)
 			{
-				num1 = chanOffset + 3;
-				bitMapCommand = new byte[num1 + optionsLen];
+				optionsOffset = chanOffset + 3;
+				bitMapCommand = new byte[optionsOffset + optionsLen];
 				if ((int) bitmap[0] == 0 && (int) bitmap[1] == 0)
 				{
 					bitMapCommand[chanOffset] = (byte) (channelGroup + 192 /*0xC0*/);
@@ -680,8 +680,8 @@ public class RALLEREXSerialBuffered : IDisposable
 		}
 		else if (optionsLen > 1)
 		{
-			num1 = chanOffset + 2;
-			bitMapCommand = new byte[num1 + optionsLen];
+			optionsOffset = chanOffset + 2;
+			bitMapCommand = new byte[optionsOffset + optionsLen];
 			if ((int) bitmap[0] == 0 && (int) bitmap[1] == 0)
 			{
 				controllerInfoType = CtlChannelInfoType.cChanInfoNoMap;
@@ -733,10 +733,10 @@ public class RALLEREXSerialBuffered : IDisposable
 		}
 		for (int index = 0; index < chanOffset; ++index)
 			bitMapCommand[index] = origCommand[index];
-		if (num1 > 0)
+		if (optionsOffset > 0)
 		{
 			for (int index = 0; index < optionsLen; ++index)
-				bitMapCommand[num1 + index] = origCommand[num2 + index];
+				bitMapCommand[optionsOffset + index] = origCommand[origOptionsOffset + index];
 		}
 		// Merges the map type into the command byte, which is why command codes keep those bits
 		// clear.
@@ -769,41 +769,41 @@ public class RALLEREXSerialBuffered : IDisposable
 		if (lastTriggerUnitChecked >= triggerList.Count)
 			lastTriggerUnitChecked = 0;
 		UnitTriggerInfo unitTriggerInfo = triggerList[lastTriggerUnitChecked];
-		byte[]? numArray = SendPoll(unitTriggerInfo.UnitId, 100);
+		byte[]? reply = SendPoll(unitTriggerInfo.UnitId, 100);
 		// A valid reply starts with 101-104, the number of input bytes it carries (1-4), each sent
 		// as two nibbles.
-		if (numArray == null || numArray.Length < 3 || numArray[0] < (byte) 101 || numArray[0] > (byte) 104)
+		if (reply == null || reply.Length < 3 || reply[0] < (byte) 101 || reply[0] > (byte) 104)
 			return;
-		int index = (int) numArray[0] - 101;
-		for (int num1 = 0; num1 <= index; ++num1)
+		int lastInputByte = (int) reply[0] - 101;
+		for (int inputByte = 0; inputByte <= lastInputByte; ++inputByte)
 		{
 			// Rebuilds each input byte from the low nibbles of two reply bytes. Bit 7 is the first
 			// input of that group of eight.
-			byte num2 = (byte) (((int) numArray[num1 * 2 + 1] & 15) * 16 + ((int) numArray[num1 * 2 + 2] & 15));
-			byte num3 = 128 /*0x80*/;
-			for (int index1 = num1 * 8; index1 <= num1 * 8 + 7; ++index1)
+			byte inputBits = (byte) (((int) reply[inputByte * 2 + 1] & 15) * 16 + ((int) reply[inputByte * 2 + 2] & 15));
+			byte mask = 128 /*0x80*/;
+			for (int input = inputByte * 8; input <= inputByte * 8 + 7; ++input)
 			{
-				InputTriggerClass trigger = unitTriggerInfo.Triggers[index1];
+				InputTriggerClass trigger = unitTriggerInfo.Triggers[input];
 				if (trigger != null && trigger.Active)
 				{
-					bool flag = ((int) num3 & (int) num2) != 0;
+					bool isOn = ((int) mask & (int) inputBits) != 0;
 					DateTime utcNow = DateTime.UtcNow;
 					TimeSpan timeSpan = utcNow - trigger.LastChangeTime;
 					// Only a rising edge raises an event. A level that stays on fires again every
 					// five seconds.
-					if (timeSpan > MinTriggerInterval || trigger.LastValue != flag)
+					if (timeSpan > MinTriggerInterval || trigger.LastValue != isOn)
 					{
-						if (flag)
+						if (isOn)
 						{
-							short inputNumber = (short) (index1 + 1);
+							short inputNumber = (short) (input + 1);
 							Trigger trigger1 = new Trigger(networkNumber, unitTriggerInfo.UnitId, inputNumber, trigger.Name);
 							OnInputTrigger(trigger1);
 						}
 						trigger.LastChangeTime = utcNow;
-						trigger.LastValue = flag;
+						trigger.LastValue = isOn;
 					}
 				}
-				num3 /= (byte) 2;
+				mask /= (byte) 2;
 			}
 		}
 	}
@@ -817,9 +817,9 @@ public class RALLEREXSerialBuffered : IDisposable
 	{
 		// The rate is the level difference × 256 / (tenths × 12). For example, a difference of 227
 		// over 10 tenths gives 227×256/120 = 484, so param0=1 and param1=228.
-		int num1 = Convert.ToInt32((double) Math.Abs((int) startIntensity - (int) endIntensity) * 256.0 / (double) (fadeTime * 12));
-		param1 = (byte) (num1 & (int) byte.MaxValue);
-		param0 = (byte) (num1 / 256);
+		int rate = Convert.ToInt32((double) Math.Abs((int) startIntensity - (int) endIntensity) * 256.0 / (double) (fadeTime * 12));
+		param1 = (byte) (rate & (int) byte.MaxValue);
+		param0 = (byte) (rate / 256);
 		// A zero low byte is sent as 1 with flag 0x40 set, and a zero high byte is flagged with
 		// 0x80.
 		if (param1 == (byte)0)
@@ -992,28 +992,28 @@ public class RALLEREXSerialBuffered : IDisposable
 			if (this.channelArray[ch1].ChanOffset != this.channelArray[ch2].ChanOffset || commandBytes1.Length != commandBytes2.Length)
 				return false;
 			int length = commandBytes1.Length;
-			int index1 = this.channelArray[ch1].ChanOffset;
-			int index2;
+			int firstChannelByte = this.channelArray[ch1].ChanOffset;
+			int secondChannelByte;
 			// When the channel field is two bytes (top bits 0xC0), both bytes are ignored in the
 			// comparison, so commands that differ only by channel match.
-			if (index1 != 0 && index1 <= length - 2)
+			if (firstChannelByte != 0 && firstChannelByte <= length - 2)
 			{
-				index2 = ((int)commandBytes1[index1] & 192 /*0xC0*/) == 192 /*0xC0*/ ? index1 + 1 : -1;
+				secondChannelByte = ((int)commandBytes1[firstChannelByte] & 192 /*0xC0*/) == 192 /*0xC0*/ ? firstChannelByte + 1 : -1;
 			}
 			else
 			{
-				index1 = index2 = -1;
+				firstChannelByte = secondChannelByte = -1;
 			}
-			int index3 = 0;
-			bool flag = true;
-			while (index3 < length && flag)
+			int index = 0;
+			bool same = true;
+			while (index < length && same)
 			{
-				if (index3 == index1 || index3 == index2 || (int)commandBytes1[index3] == (int)commandBytes2[index3])
-					++index3;
+				if (index == firstChannelByte || index == secondChannelByte || (int)commandBytes1[index] == (int)commandBytes2[index])
+					++index;
 				else
-					flag = false;
+					same = false;
 			}
-			return flag;
+			return same;
 		}
 
 		private struct ControllerChannel
