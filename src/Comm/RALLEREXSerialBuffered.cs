@@ -44,7 +44,7 @@ public class RALLEREXSerialBuffered : IDisposable
 	/// Indexed by unit id (0-255) and group of 16 channels. 64 groups cover channels 0-1023, and
 	/// later channels are dropped.
 	/// </summary>
-	private readonly ChannelGroup[,] cgi = new ChannelGroup[256, 64];
+	private readonly ChannelGroup[,] cgi = new ChannelGroup[256, ChannelGroupIndexSize];
 	private Timer? triggerTimer;
 	private readonly List<ChannelGroup> commandQueue = new();
 	private readonly List<UnitTriggerInfo> triggerList = new();
@@ -193,7 +193,7 @@ public class RALLEREXSerialBuffered : IDisposable
 				if (channelGroup != null)
 				{
 					// Each group covers 16 channels, so group 3 starts at channel 48.
-					int firstChannel = channelGroup.GroupOffset * 16;
+					int firstChannel = channelGroup.GroupOffset * ChannelsPerGroup;
 					for (int index = 0; index < channelGroup.ChanCount; ++index)
 						CmdSetIntensity(channelGroup.UnitId, firstChannel + index, 0);
 				}
@@ -372,7 +372,7 @@ public class RALLEREXSerialBuffered : IDisposable
 			foreach (ChannelGroup channelGroup in commandQueue)
 			{
 				byte unitId = channelGroup.UnitId;
-				byte[] setLightsBitmap = new byte[2];
+				byte[] setLightsBitmap = new byte[BitmapBytes];
 				bool setLightsOk;
 				bool moreThanOneCommandType;
 				int commandCount;
@@ -398,7 +398,7 @@ public class RALLEREXSerialBuffered : IDisposable
 					if (firstIndex < 0)
 						continue;
 					int mergedCount = 0;
-					byte[] bitmap = new byte[2];
+					byte[] bitmap = new byte[BitmapBytes];
 					// On old cards only the first eight channels can take part in a merge.
 					if (firstIndex < 8 || NewCards)
 					{
@@ -541,9 +541,9 @@ public class RALLEREXSerialBuffered : IDisposable
 		--circuit;
 		// A 1-based circuit maps to group and index, e.g. circuit 20 is group 1, index 3. Setting
 		// the cached level to 0 makes the next command at the same level go out again.
-		int groupIndex = circuit / 16;
-		int channelIndex = circuit % 16;
-		if (groupIndex >= 64)
+		int groupIndex = circuit / ChannelsPerGroup;
+		int channelIndex = circuit % ChannelsPerGroup;
+		if (groupIndex >= ChannelGroupIndexSize)
 			return;
 		ChannelGroup? channelGroup = cgi[(int) unitId, groupIndex];
 		channelGroup?.ResetIntensity(channelIndex);
@@ -578,9 +578,9 @@ public class RALLEREXSerialBuffered : IDisposable
 		byte intensity = 255 /*0xFF*/)
 	{
 		// Channel 40 goes to group 2, slot 8. Channels from 1024 up are dropped.
-		int groupIndex = channel / 16;
-		int channelIndex = channel % 16;
-		if (groupIndex >= 64)
+		int groupIndex = channel / ChannelsPerGroup;
+		int channelIndex = channel % ChannelsPerGroup;
+		if (groupIndex >= ChannelGroupIndexSize)
 			return;
 		ChannelGroup channelGroup = cgi[(int) unitId, groupIndex];
 		if (channelGroup == null)
@@ -887,7 +887,7 @@ public class RALLEREXSerialBuffered : IDisposable
 
 		public byte UnitId { get; }
 
-		public InputTriggerClass?[] Triggers { get; } = new InputTriggerClass?[32];
+		public InputTriggerClass?[] Triggers { get; } = new InputTriggerClass?[MaxTriggersPerUnit];
 	}
 
 	private class ChannelGroup
@@ -898,7 +898,7 @@ public class RALLEREXSerialBuffered : IDisposable
 		{
 			UnitId = unitId;
 			this.GroupOffset = channelGroup;
-			this.channelArray = new ControllerChannel[16];
+			this.channelArray = new ControllerChannel[ChannelsPerGroup];
 			this.ChanCount = 0;
 		}
 
