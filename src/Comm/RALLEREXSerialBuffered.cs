@@ -182,7 +182,6 @@ public class RALLEREXSerialBuffered : IDisposable
 	{
 		// Sends intensity 0 only to channels that have received a command before. Groups that were
 		// never created are skipped.
-		ChannelGroup[,] cgi = this.cgi;
 		int lastUnit = cgi.GetUpperBound(0);
 		int lastGroup = cgi.GetUpperBound(1);
 		for (int unit = cgi.GetLowerBound(0); unit <= lastUnit; ++unit)
@@ -283,7 +282,7 @@ public class RALLEREXSerialBuffered : IDisposable
 		ComputeChannelParms(circuit, out byteCount, out byte0, out byte1);
 		// Three forms: a fade between the two levels, one level below full, or no level at all
 		// when at or above 100.
-		if ((int) startIntensity100 != (int) endIntensity100)
+		if (startIntensity100 != endIntensity100)
 		{
 			byte startIntensityParm = ComputeIntensityParm(startIntensity100);
 			byte endIntensityParm = ComputeIntensityParm(endIntensity100);
@@ -306,7 +305,7 @@ public class RALLEREXSerialBuffered : IDisposable
 			};
 			FinishLightingCommand(unit, circuit, commandBytes, 3);
 		}
-		else if ((int) startIntensity100 < 100)
+		else if (startIntensity100 < 100)
 		{
 			byte[] commandBytes = new byte[8]
 			{
@@ -433,7 +432,7 @@ public class RALLEREXSerialBuffered : IDisposable
 						if (channelGroup.GroupOffset == 0)
 						{
 							if (lastUnitId == unitId && !ShortMsgs)
-								memoryStream.Write(RALLEREXSerialBuffered.Filler, 0, RALLEREXSerialBuffered.Filler.Length);
+								memoryStream.Write(Filler, 0, Filler.Length);
 							lastUnitId = unitId;
 						}
 						else
@@ -444,7 +443,7 @@ public class RALLEREXSerialBuffered : IDisposable
 					{
 						moreThanOneCommandType = true;
 						if (lastUnitId == unitId && !ShortMsgs)
-							memoryStream.Write(RALLEREXSerialBuffered.Filler, 0, RALLEREXSerialBuffered.Filler.Length);
+							memoryStream.Write(Filler, 0, Filler.Length);
 						lastUnitId = unitId;
 						memoryStream.Write(firstCommand, 0, firstCommand.Length);
 					}
@@ -459,7 +458,7 @@ public class RALLEREXSerialBuffered : IDisposable
 				if (commandCount > 0)
 				{
 					if (lastUnitId == unitId && !ShortMsgs)
-						memoryStream.Write(RALLEREXSerialBuffered.Filler, 0, RALLEREXSerialBuffered.Filler.Length);
+						memoryStream.Write(Filler, 0, Filler.Length);
 					lastUnitId = unitId;
 					channelGroup.SendAllChannelCommands(memoryStream);
 				}
@@ -480,13 +479,13 @@ public class RALLEREXSerialBuffered : IDisposable
 	{
 		// Unit entries are created on first registration. Inputs outside 1-32 are ignored after
 		// the entry exists.
-		UnitTriggerInfo unitTriggerInfo = triggerList.FirstOrDefault<UnitTriggerInfo>((Func<UnitTriggerInfo, bool>) (u => u.UnitId == unitId));
+		UnitTriggerInfo unitTriggerInfo = triggerList.FirstOrDefault(u => u.UnitId == unitId);
 		if (unitTriggerInfo == null)
 		{
 			unitTriggerInfo = new UnitTriggerInfo(unitId);
 			triggerList.Add(unitTriggerInfo);
 		}
-		int index = (int) inputNumber - 1;
+		int index = inputNumber - 1;
 		if (index < 0 || index >= unitTriggerInfo.Triggers.Length)
 			return;
 		InputTriggerClass triggerClass = new InputTriggerClass(name)
@@ -501,7 +500,7 @@ public class RALLEREXSerialBuffered : IDisposable
 			{
 				AutoReset = true
 			};
-			triggerTimer.Elapsed += new ElapsedEventHandler(TriggerTimer_Elapsed);
+			triggerTimer.Elapsed += TriggerTimer_Elapsed;
 		}
 		// The timer runs every 100 ms and only sets a flag; polling waits for the next
 		// CmdBlockCommit.
@@ -510,16 +509,16 @@ public class RALLEREXSerialBuffered : IDisposable
 
 	public void ClearTrigger(byte unitId, short inputNumber)
 	{
-		UnitTriggerInfo unitTriggerInfo = triggerList.FirstOrDefault<UnitTriggerInfo>((Func<UnitTriggerInfo, bool>) (u => u.UnitId == unitId));
+		UnitTriggerInfo unitTriggerInfo = triggerList.FirstOrDefault(u => u.UnitId == unitId);
 		if (unitTriggerInfo == null)
 			return;
-		int index = (int) inputNumber - 1;
+		int index = inputNumber - 1;
 		if (index < 0 || index >= unitTriggerInfo.Triggers.Length)
 			return;
 		unitTriggerInfo.Triggers[index] = null;
 		// A unit stops being polled once none of its inputs is active, and the timer stops when no
 		// units are left.
-		if (!((IEnumerable<InputTriggerClass>) unitTriggerInfo.Triggers).Any<InputTriggerClass>((Func<InputTriggerClass, bool>) (triggerInfo => triggerInfo != null && triggerInfo.Active)))
+		if (!unitTriggerInfo.Triggers.Any(triggerInfo => triggerInfo != null && triggerInfo.Active))
 			triggerList.Remove(unitTriggerInfo);
 		if (triggerList.Count != 0)
 			return;
@@ -545,7 +544,7 @@ public class RALLEREXSerialBuffered : IDisposable
 		int channelIndex = circuit % ChannelsPerGroup;
 		if (groupIndex >= ChannelGroupIndexSize)
 			return;
-		ChannelGroup? channelGroup = cgi[(int) unitId, groupIndex];
+		ChannelGroup? channelGroup = cgi[unitId, groupIndex];
 		channelGroup?.ResetIntensity(channelIndex);
 	}
 
@@ -575,18 +574,18 @@ public class RALLEREXSerialBuffered : IDisposable
 		int channel,
 		byte[] commandBytes,
 		byte chanOffset,
-		byte intensity = 255 /*0xFF*/)
+		byte intensity = 255)
 	{
 		// Channel 40 goes to group 2, slot 8. Channels from 1024 up are dropped.
 		int groupIndex = channel / ChannelsPerGroup;
 		int channelIndex = channel % ChannelsPerGroup;
 		if (groupIndex >= ChannelGroupIndexSize)
 			return;
-		ChannelGroup channelGroup = cgi[(int) unitId, groupIndex];
+		ChannelGroup channelGroup = cgi[unitId, groupIndex];
 		if (channelGroup == null)
 		{
 			channelGroup = new ChannelGroup(unitId, groupIndex);
-			cgi[(int) unitId, groupIndex] = channelGroup;
+			cgi[unitId, groupIndex] = channelGroup;
 		}
 		channelGroup.AddBlockedCommand(channelIndex, intensity, commandBytes, chanOffset, ForceIntensityCommands);
 		// Each group is queued once, however many of its channels change before the commit.
@@ -628,21 +627,21 @@ public class RALLEREXSerialBuffered : IDisposable
 			{
 				optionsOffset = chanOffset + 3;
 				bitMapCommand = new byte[optionsOffset + optionsLen];
-				if ((int) bitmap[0] == 0 && (int) bitmap[1] == 0)
+				if (bitmap[0] == 0 && bitmap[1] == 0)
 				{
-					bitMapCommand[chanOffset] = (byte) (channelGroup + 192 /*0xC0*/);
+					bitMapCommand[chanOffset] = (byte) (channelGroup + 0xC0);
 					bitMapCommand[chanOffset + 1] = (byte) 136;
 					bitMapCommand[chanOffset + 2] = (byte) 136;
 				}
-				else if ((int) bitmap[0] == 0)
+				else if (bitmap[0] == 0)
 				{
-					bitMapCommand[chanOffset] = (byte) (channelGroup + 128 /*0x80*/);
+					bitMapCommand[chanOffset] = (byte) (channelGroup + 0x80);
 					bitMapCommand[chanOffset + 1] = bitmap[1];
 					bitMapCommand[chanOffset + 2] = (byte) 136;
 				}
-				else if ((int) bitmap[1] == 0)
+				else if (bitmap[1] == 0)
 				{
-					bitMapCommand[chanOffset] = (byte) (channelGroup + 64 /*0x40*/);
+					bitMapCommand[chanOffset] = (byte) (channelGroup + 0x40);
 					bitMapCommand[chanOffset + 1] = bitmap[0];
 					bitMapCommand[chanOffset + 2] = (byte) 136;
 				}
@@ -653,21 +652,21 @@ public class RALLEREXSerialBuffered : IDisposable
 					bitMapCommand[chanOffset + 2] = bitmap[1];
 				}
 			}
-			else if ((int) bitmap[0] == 0 && (int) bitmap[1] == 0)
+			else if (bitmap[0] == 0 && bitmap[1] == 0)
 			{
 				bitMapCommand = new byte[chanOffset + 1];
-				bitMapCommand[chanOffset] = (byte) (channelGroup + 192 /*0xC0*/);
+				bitMapCommand[chanOffset] = (byte) (channelGroup + 0xC0);
 			}
-			else if ((int) bitmap[0] == 0)
+			else if (bitmap[0] == 0)
 			{
 				bitMapCommand = new byte[chanOffset + 2];
-				bitMapCommand[chanOffset] = (byte) (channelGroup + 128 /*0x80*/);
+				bitMapCommand[chanOffset] = (byte) (channelGroup + 0x80);
 				bitMapCommand[chanOffset + 1] = bitmap[1];
 			}
-			else if ((int) bitmap[1] == 0)
+			else if (bitmap[1] == 0)
 			{
 				bitMapCommand = new byte[chanOffset + 2];
-				bitMapCommand[chanOffset] = (byte) (channelGroup + 64 /*0x40*/);
+				bitMapCommand[chanOffset] = (byte) (channelGroup + 0x40);
 				bitMapCommand[chanOffset + 1] = bitmap[0];
 			}
 			else
@@ -682,19 +681,19 @@ public class RALLEREXSerialBuffered : IDisposable
 		{
 			optionsOffset = chanOffset + 2;
 			bitMapCommand = new byte[optionsOffset + optionsLen];
-			if ((int) bitmap[0] == 0 && (int) bitmap[1] == 0)
+			if (bitmap[0] == 0 && bitmap[1] == 0)
 			{
 				controllerInfoType = CtlChannelInfoType.cChanInfoNoMap;
 				bitMapCommand[chanOffset] = (byte) 136;
 				bitMapCommand[chanOffset + 1] = (byte) 136;
 			}
-			else if ((int) bitmap[0] == 0)
+			else if (bitmap[0] == 0)
 			{
 				controllerInfoType = CtlChannelInfoType.cChanInfoMap1;
 				bitMapCommand[chanOffset] = bitmap[1];
 				bitMapCommand[chanOffset + 1] = (byte) 136;
 			}
-			else if ((int) bitmap[1] == 0)
+			else if (bitmap[1] == 0)
 			{
 				controllerInfoType = CtlChannelInfoType.cChanInfoMap0;
 				bitMapCommand[chanOffset] = bitmap[0];
@@ -707,18 +706,18 @@ public class RALLEREXSerialBuffered : IDisposable
 				bitMapCommand[chanOffset + 1] = bitmap[1];
 			}
 		}
-		else if ((int) bitmap[0] == 0 && (int) bitmap[1] == 0)
+		else if (bitmap[0] == 0 && bitmap[1] == 0)
 		{
 			controllerInfoType = CtlChannelInfoType.cChanInfoNoMap;
 			bitMapCommand = new byte[chanOffset];
 		}
-		else if ((int) bitmap[0] == 0)
+		else if (bitmap[0] == 0)
 		{
 			controllerInfoType = CtlChannelInfoType.cChanInfoMap1;
 			bitMapCommand = new byte[chanOffset + 1];
 			bitMapCommand[chanOffset] = bitmap[1];
 		}
-		else if ((int) bitmap[1] == 0)
+		else if (bitmap[1] == 0)
 		{
 			controllerInfoType = CtlChannelInfoType.cChanInfoMap0;
 			bitMapCommand = new byte[chanOffset + 1];
@@ -753,7 +752,7 @@ public class RALLEREXSerialBuffered : IDisposable
 	{
 		if (triggerTimer == null)
 			return;
-		triggerTimer.Elapsed -= new ElapsedEventHandler(TriggerTimer_Elapsed);
+		triggerTimer.Elapsed -= TriggerTimer_Elapsed;
 		triggerTimer.Stop();
 		triggerTimer.Dispose();
 		triggerTimer = null;
@@ -774,19 +773,19 @@ public class RALLEREXSerialBuffered : IDisposable
 		// as two nibbles.
 		if (reply == null || reply.Length < 3 || reply[0] < (byte) 101 || reply[0] > (byte) 104)
 			return;
-		int lastInputByte = (int) reply[0] - 101;
+		int lastInputByte = reply[0] - 101;
 		for (int inputByte = 0; inputByte <= lastInputByte; ++inputByte)
 		{
 			// Rebuilds each input byte from the low nibbles of two reply bytes. Bit 7 is the first
 			// input of that group of eight.
-			byte inputBits = (byte) (((int) reply[inputByte * 2 + 1] & 15) * 16 + ((int) reply[inputByte * 2 + 2] & 15));
-			byte mask = 128 /*0x80*/;
+			byte inputBits = (byte) ((reply[inputByte * 2 + 1] & 15) * 16 + (reply[inputByte * 2 + 2] & 15));
+			byte mask = 0x80;
 			for (int input = inputByte * 8; input <= inputByte * 8 + 7; ++input)
 			{
 				InputTriggerClass trigger = unitTriggerInfo.Triggers[input];
 				if (trigger != null && trigger.Active)
 				{
-					bool isOn = ((int) mask & (int) inputBits) != 0;
+					bool isOn = (mask & inputBits) != 0;
 					DateTime utcNow = DateTime.UtcNow;
 					TimeSpan timeSpan = utcNow - trigger.LastChangeTime;
 					// Only a rising edge raises an event. A level that stays on fires again every
@@ -796,8 +795,7 @@ public class RALLEREXSerialBuffered : IDisposable
 						if (isOn)
 						{
 							short inputNumber = (short) (input + 1);
-							Trigger trigger1 = new Trigger(networkNumber, unitTriggerInfo.UnitId, inputNumber, trigger.Name);
-							OnInputTrigger(trigger1);
+							OnInputTrigger(new Trigger(networkNumber, unitTriggerInfo.UnitId, inputNumber, trigger.Name));
 						}
 						trigger.LastChangeTime = utcNow;
 						trigger.LastValue = isOn;
@@ -817,21 +815,21 @@ public class RALLEREXSerialBuffered : IDisposable
 	{
 		// The rate is the level difference × 256 / (tenths × 12). For example, a difference of 227
 		// over 10 tenths gives 227×256/120 = 484, so param0=1 and param1=228.
-		int rate = Convert.ToInt32((double) Math.Abs((int) startIntensity - (int) endIntensity) * 256.0 / (double) (fadeTime * 12));
-		param1 = (byte) (rate & (int) byte.MaxValue);
+		int rate = Convert.ToInt32(Math.Abs(startIntensity - endIntensity) * 256.0 / (fadeTime * 12));
+		param1 = (byte) (rate & byte.MaxValue);
 		param0 = (byte) (rate / 256);
 		// A zero low byte is sent as 1 with flag 0x40 set, and a zero high byte is flagged with
 		// 0x80.
 		if (param1 == (byte)0)
 		{
-			param0 |= (byte)64 /*0x40*/;
+			param0 |= (byte)0x40;
 			param1 = (byte) 1;
 		}
 		else
 		{
 			if (param0 != (byte)0)
 				return;
-			param0 |= (byte)128 /*0x80*/;
+			param0 |= (byte)0x80;
 		}
 	}
 
@@ -839,7 +837,7 @@ public class RALLEREXSerialBuffered : IDisposable
 	{
 		// Maps 0-100 so that higher levels give smaller bytes: 100 and up give 1, 50 gives 128, 0
 		// gives 240. 255 passes through unchanged as a marker.
-		return intensity == byte.MaxValue ? (byte) 255 /*0xFF*/ : (intensity == (byte)0 ? (byte) 240 /*0xF0*/ :(intensity >= (byte)100 ? (byte)1 : (byte)(228 - intensity * 2)));
+		return intensity == byte.MaxValue ? (byte) 255 : (intensity == (byte)0 ? (byte) 240 :(intensity >= (byte)100 ? (byte)1 : (byte)(228 - intensity * 2)));
 	}
 
 	private static void ComputeChannelParms(int channel, out int byteCount, out byte byte0, out byte byte1)
@@ -851,13 +849,13 @@ public class RALLEREXSerialBuffered : IDisposable
 			byteCount = 2;
 			if (channel >= 8191)
 				channel = 8191;
-			byte1 = (byte) (channel / 64 /*0x40*/ | 128 /*0x80*/);
-			byte0 = (byte) (channel % 64 /*0x40*/ | 192 /*0xC0*/);
+			byte1 = (byte) (channel / 64 | 0x80);
+			byte0 = (byte) (channel % 64 | 0xC0);
 		}
 		else
 		{
 			byteCount = 1;
-			byte0 = (byte) (128 /*0x80*/ | channel);
+			byte0 = (byte) (0x80 | channel);
 			byte1 = (byte) 129;
 		}
 	}
@@ -917,7 +915,7 @@ public class RALLEREXSerialBuffered : IDisposable
 		{
 			// A set-intensity command at the level already cached is dropped, unless forced. The
 			// cached level starts at 0, so an initial off command is dropped too.
-			if (intensity <= (byte)100 && (int)intensity == (int)this.channelArray[channelIndex].Intensity && !forceIntensityCommands)
+			if (intensity <= (byte)100 && intensity == this.channelArray[channelIndex].Intensity && !forceIntensityCommands)
 				return;
 			this.channelArray[channelIndex].Intensity = intensity;
 			this.channelArray[channelIndex].CommandBytes = commandBytes;
@@ -970,16 +968,16 @@ public class RALLEREXSerialBuffered : IDisposable
 			{
 				byte intensity = this.channelArray[channelIndex].Intensity;
 				// For the on/off shortcut, only cached levels of 0 or 100 are allowed.
-				if ((int)intensity == 100)
-					RALLEREXSerialBuffered.SetBit(setLightsBitmap, channelIndex);
-				else if ((int)intensity != 0)
+				if (intensity == 100)
+					SetBit(setLightsBitmap, channelIndex);
+				else if (intensity != 0)
 					setLightsOk = false;
 				if (this.channelArray[channelIndex].HasCommand)
 				{
 					++commandCount;
 					if (firstIndex < 0)
 						firstIndex = channelIndex;
-					if ((int)this.channelArray[channelIndex].Command != (int)this.channelArray[firstIndex].Command)
+					if (this.channelArray[channelIndex].Command != this.channelArray[firstIndex].Command)
 						moreThanOneCommandType = true;
 				}
 			}
@@ -998,7 +996,7 @@ public class RALLEREXSerialBuffered : IDisposable
 			// comparison, so commands that differ only by channel match.
 			if (firstChannelByte != 0 && firstChannelByte <= length - 2)
 			{
-				secondChannelByte = ((int)commandBytes1[firstChannelByte] & 192 /*0xC0*/) == 192 /*0xC0*/ ? firstChannelByte + 1 : -1;
+				secondChannelByte = (commandBytes1[firstChannelByte] & 0xC0) == 0xC0 ? firstChannelByte + 1 : -1;
 			}
 			else
 			{
@@ -1008,7 +1006,7 @@ public class RALLEREXSerialBuffered : IDisposable
 			bool same = true;
 			while (index < length && same)
 			{
-				if (index == firstChannelByte || index == secondChannelByte || (int)commandBytes1[index] == (int)commandBytes2[index])
+				if (index == firstChannelByte || index == secondChannelByte || commandBytes1[index] == commandBytes2[index])
 					++index;
 				else
 					same = false;
