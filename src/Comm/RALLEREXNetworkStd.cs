@@ -9,7 +9,7 @@ namespace ZenriVel.PlayerLib.Comm;
 internal class RALLEREXNetworkStd : RALLEREXNetworkBase
 {
     private readonly ILogger logger;
-    private readonly RALLEREXSerialBuffered serialPort;
+    private readonly RALLEREXSerialBuffered bufferedSerial;
     private readonly RALLEREXSerialBase serialBase;
 
     private DateTime lastHeartBeat = DateTime.UtcNow;
@@ -18,15 +18,15 @@ internal class RALLEREXNetworkStd : RALLEREXNetworkBase
     {
         logger = Global.LogFactory.CreateLogger<RALLEREXNetworkStd>();
         serialBase = new RALLEREXSerialBase();
-        serialPort = new RALLEREXSerialBuffered(serialBase, networkNumber, oldMCP);
-        serialPort.InputTrigger += SerialPort_InputTrigger;
+        bufferedSerial = new RALLEREXSerialBuffered(serialBase, networkNumber, oldMCP);
+        bufferedSerial.InputTrigger += SerialPort_InputTrigger;
     }
 
     public event EventHandler<Trigger>? InputTrigger;
 
     public override void Dispose()
     {
-        serialPort.InputTrigger -= SerialPort_InputTrigger;
+        bufferedSerial.InputTrigger -= SerialPort_InputTrigger;
         InputTrigger = null;
         base.Dispose();
     }
@@ -44,24 +44,24 @@ internal class RALLEREXNetworkStd : RALLEREXNetworkBase
         // Protocol timing is in hundredths of a second; e.g. 1234 ms becomes 123, the remainder is
         // dropped.
         var durationHundredthSec = (int)(durationMillisec / 10);
-        serialPort.SendLightingCommand(unit, circuit, effectType, durationHundredthSec, startIntensity, endIntensity);
+        bufferedSerial.SendLightingCommand(unit, circuit, effectType, durationHundredthSec, startIntensity, endIntensity);
     }
 
     public void ResetCachedIntensity(byte unitId, int circuit)
     {
-        serialPort.ResetCachedIntensity(unitId, circuit);
+        bufferedSerial.ResetCachedIntensity(unitId, circuit);
     }
 
     internal void SendCommands()
     {
-        serialPort.CmdBlockCommit();
+        bufferedSerial.CmdBlockCommit();
     }
 
     internal override void HandleAllOff()
     {
-        serialPort.LightsOff();
+        bufferedSerial.LightsOff();
         // Commits immediately so all off is sent without waiting for the next loop pass.
-        serialPort.CmdBlockCommit();
+        bufferedSerial.CmdBlockCommit();
     }
 
     public void SendHeartBeat(DateTime now)
@@ -72,29 +72,29 @@ internal class RALLEREXNetworkStd : RALLEREXNetworkBase
         {
             try
             {
-                serialPort.SendHeartBeat();
+                bufferedSerial.SendHeartBeat();
                 lastHeartBeat = now;
             }
             catch (Exception exc)
             {
-                logger.LogError(exc, "Error sending heartbeat to {port}", serialPort);
+                logger.LogError(exc, "Error sending heartbeat to {port}", bufferedSerial);
             }
         }
     }
 
     internal void ClearTriggers()
     {
-        serialPort.ClearTriggers();
+        bufferedSerial.ClearTriggers();
     }
 
     internal void ClearTrigger(byte unitId, short inputNumber)
     {
-        serialPort.ClearTrigger(unitId, inputNumber);
+        bufferedSerial.ClearTrigger(unitId, inputNumber);
     }
 
     internal void RegisterTrigger(byte unitId, short inputNumber, string? name)
     {
-        serialPort.RegisterTrigger(unitId, inputNumber, name);
+        bufferedSerial.RegisterTrigger(unitId, inputNumber, name);
     }
 
     private void SerialPort_InputTrigger(object? sender, Trigger e)
