@@ -203,8 +203,8 @@ internal class AdapterEnttecPro : IAdapterDMX
 
         try
         {
-            uint rxBytes = 0;
-            ZenriVel.FTDI.FTDI.FT_STATUS ftStatus = device.GetTxBytesWaiting(ref rxBytes);
+            uint txBytes = 0;
+            ZenriVel.FTDI.FTDI.FT_STATUS ftStatus = device.GetTxBytesWaiting(ref txBytes);
             if (ftStatus != ZenriVel.FTDI.FTDI.FT_STATUS.FT_OK)
             {
                 // Wait for all the USB stuff to complete and transmit
@@ -213,7 +213,7 @@ internal class AdapterEnttecPro : IAdapterDMX
 
             // Writes only when the transmit queue is empty. Otherwise the frame is dropped rather
             // than queued, and it counts neither as a packet nor as an error.
-            if (rxBytes == 0)
+            if (txBytes == 0)
             {
                 uint bytesWritten = 0;
                 // A failed or short write counts as a send error, not as a packet.

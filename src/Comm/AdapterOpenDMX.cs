@@ -244,8 +244,8 @@ internal class AdapterOpenDMX : IAdapterDMX
         stopwatch.Restart();
         try
         {
-            uint rxBytes = 0;
-            FTDI.FTDI.FT_STATUS ftStatus = device.GetTxBytesWaiting(ref rxBytes);
+            uint txBytes = 0;
+            FTDI.FTDI.FT_STATUS ftStatus = device.GetTxBytesWaiting(ref txBytes);
             if (ftStatus != FTDI.FTDI.FT_STATUS.FT_OK)
             {
                 // Wait for all the USB stuff to complete and transmit
@@ -254,7 +254,7 @@ internal class AdapterOpenDMX : IAdapterDMX
 
             // Writes only when the transmit queue is empty. Otherwise the frame is dropped; it
             // counts neither as a packet nor as an error.
-            if (rxBytes == 0)
+            if (txBytes == 0)
             {
                 const bool state = false;
                 uint bytesWritten = 0;

@@ -89,9 +89,9 @@ public class EnhancedProtocolBuilder
         }
 
         compressed.Add((byte)(type | 0x1F));
-        var num = (byte)Math.Min(numToHandleIfPossible, Byte.MaxValue);
-        compressed.Add(num);
-        return num;
+        var count = (byte)Math.Min(numToHandleIfPossible, Byte.MaxValue);
+        compressed.Add(count);
+        return count;
     }
 
     private static void FormatSkipBytes(int numToSkip, List<byte> compressed)

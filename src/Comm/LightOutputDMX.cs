@@ -184,17 +184,17 @@ public class LightOutputDMX : IDisposable
                     //update data
                     foreach (var (pixelBlockId, pixelBlockState) in pixelBlockStates)
                     {
-                        if (!universeDataByPixelBlockId.TryGetValue(pixelBlockId, out var universeDate))
+                        if (!universeDataByPixelBlockId.TryGetValue(pixelBlockId, out var universeData))
                         {
                             // One 512-byte DMX universe buffer per block, allocated once and
                             // reused every frame.
-                            universeDate = new byte[512];
-                            universeDataByPixelBlockId[pixelBlockId] = universeDate;
+                            universeData = new byte[512];
+                            universeDataByPixelBlockId[pixelBlockId] = universeData;
                         }
 
                         // When controlLights is off the states are still advanced, but the flag
                         // passed in is true.
-                        pixelBlockState.UpdateIntensitiesAndStates(now, false, !controlLights, universeDate, out _);
+                        pixelBlockState.UpdateIntensitiesAndStates(now, false, !controlLights, universeData, out _);
                     }
                 }
                 finally

@@ -28,15 +28,15 @@ internal class NetworkArtNet : INetworkDMX
 		logSource = string.Format("DMX Univ {0}", UnivNumber);
 		// With the adjust flag, universe numbers shown to users start at 1 and are sent starting
 		// at 0.
-		short num = (short)(adjustArtNetUniv ? (int) universeNumber - 1 : universeNumber);
+		short artNetUniverse = (short)(adjustArtNetUniv ? universeNumber - 1 : universeNumber);
 		ArtNetDmxPacket artNetDmxPacket = new()
 		{
-			Universe = num,
+			Universe = artNetUniverse,
 			DmxData = LightOutputDMX.EmptyUniverse
 		};
 		// The packet is built once; each Send copies in only the sequence byte and the DMX data.
 		packet = artNetDmxPacket.ToArray();
-		string artNetOffset = adjustArtNetUniv ? "/" + num.ToString() : string.Empty;
+		string artNetOffset = adjustArtNetUniv ? "/" + artNetUniverse.ToString() : string.Empty;
 		string message = $"Art-Net universe {universeNumber}{artNetOffset} opened on {remoteEndPoint}";
 		commLog.Add(logSource, message, LogLevel.Information, null);
 	}

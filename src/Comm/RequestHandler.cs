@@ -222,8 +222,8 @@ namespace ZenriVel.PlayerLib.Comm
 				int recvSize = client.Receive(messageHeader, startIndex, bytesRemaining, SocketFlags.None);
 				if (recvSize == 0)
 				{
-					var xx = "Socket " + ClientId + ", connection closed while reading msg header";
-					this.outputs.CommLog.Add(LogSource, xx, LogLevel.Information);
+					var message = "Socket " + ClientId + ", connection closed while reading msg header";
+					this.outputs.CommLog.Add(LogSource, message, LogLevel.Information);
 					// A zero-byte receive means the peer closed; throwing makes the listener loop
 					// exit.
 					throw new SocketException();
@@ -266,8 +266,8 @@ namespace ZenriVel.PlayerLib.Comm
 				int recvSize = client.Receive(buffer, startIndex, bytesRemaining, SocketFlags.None);
 				if (recvSize == 0)
 				{
-					var xx = "Socket " + ClientId + ", connection closed while reading message";
-					this.outputs.CommLog.Add(LogSource, xx, LogLevel.Error);
+					var message = "Socket " + ClientId + ", connection closed while reading message";
+					this.outputs.CommLog.Add(LogSource, message, LogLevel.Error);
 					throw new SocketException();
 				}
 
