@@ -39,7 +39,7 @@ public static class E131Packet
             syncUniverse, blind);
         // The root length is 22 root bytes plus the framing layer, which is everything from offset
         // 16 to the end.
-        var root = new E131Root((ushort)(22 + framing.Length), guid, false);
+        var root = new E131Root((ushort)(E131Root.PduSize + framing.Length), guid, false);
         var phyBuffer = new byte[FramingOffset + framing.Length];
         root.ToBuffer(phyBuffer, RootOffset);
         framing.ToBuffer(phyBuffer, FramingOffset);
@@ -60,7 +60,7 @@ public static class E131Packet
     {
         var framing = new E131FramingSync(sequence, syncUniverse);
         // Sync example: framing 11, root 33, buffer 38 + 11 = 49 bytes.
-        var root = new E131Root((ushort)(22 + framing.Length), guid, true);
+        var root = new E131Root((ushort)(E131Root.PduSize + framing.Length), guid, true);
         var phyBuffer = new byte[FramingOffset + framing.Length];
         root.ToBuffer(phyBuffer, RootOffset);
         framing.ToBuffer(phyBuffer, FramingOffset);

@@ -46,7 +46,7 @@ namespace ZenriVel.PlayerLib.Comm
         {
             Extensions.UInt16ToBfrSwapped(preambleSize, buffer, offset);
             Extensions.UInt16ToBfrSwapped(postambleSize, buffer, offset + PostamblesizeOffset);
-            Extensions.StringToBfr(acnPacketId, buffer, offset + 0x04, AcnpacketidSize);
+            Extensions.StringToBfr(acnPacketId, buffer, offset + AcnpacketidOffset, AcnpacketidSize);
             Extensions.UInt16ToBfrSwapped(flagsLength, buffer, offset + FlagslengthOffset);
             Extensions.UInt32ToBfrSwapped(vector, buffer, offset + VectorOffset);
             // The 16-byte sender Guid starts at 22 and ends at 38, which is PhybufferSize.

@@ -25,7 +25,7 @@ internal class NetworkArtNet : INetworkDMX
 		byte addressByte = remoteEndPoint.Address.GetAddressBytes()[0];
 		IsMulticast = addressByte >= 224 && addressByte <= 239;
 		// ReSharper disable once FormatStringProblem
-		logSource = string.Format("DMX Univ {0}", UnivNumber);
+		logSource = string.Format(LightOutputDMX.LogSourceFormat, UnivNumber);
 		// With the adjust flag, universe numbers shown to users start at 1 and are sent starting
 		// at 0.
 		short artNetUniverse = (short)(adjustArtNetUniv ? universeNumber - 1 : universeNumber);
@@ -55,7 +55,7 @@ internal class NetworkArtNet : INetworkDMX
 	public void Send(Socket socket, byte[] data, byte sequenceNumber)
 	{
 		// Frames that are not exactly 512 bytes are dropped without any log.
-		if (data.Length != 512 /*0x0200*/)
+		if (data.Length != NumChannels)
 			return;
 
 		try
