@@ -102,7 +102,7 @@ internal class AdapterEnttecPro : IAdapterDMX
     /// <summary>
     ///     The ftdi device for EnttecPro communications.
     /// </summary>
-    private ZenriVel.FTDI.FTDI device;
+    private FTDI.FTDI device;
 
     /// <summary>
     ///     Gets or sets the number of packets successfully written.
@@ -136,8 +136,8 @@ internal class AdapterEnttecPro : IAdapterDMX
         {
             // A new device object is made on every attempt. Any failure below ends in Close, which
             // leaves device null, so IsOpen reports false and Send does nothing.
-            device = new ZenriVel.FTDI.FTDI(Global.LogFactory.CreateLogger<ZenriVel.FTDI.FTDI>());
-            ZenriVel.FTDI.FTDI.FT_STATUS ftStatus = device.OpenBySerialNumber(adapterName);
+            device = new FTDI.FTDI(Global.LogFactory.CreateLogger<FTDI.FTDI>());
+            FTDI.FTDI.FT_STATUS ftStatus = device.OpenBySerialNumber(adapterName);
             if (ftStatus != 0)
             {
                 throw new IOException("Device open failed");
@@ -204,8 +204,8 @@ internal class AdapterEnttecPro : IAdapterDMX
         try
         {
             uint txBytes = 0;
-            ZenriVel.FTDI.FTDI.FT_STATUS ftStatus = device.GetTxBytesWaiting(ref txBytes);
-            if (ftStatus != ZenriVel.FTDI.FTDI.FT_STATUS.FT_OK)
+            FTDI.FTDI.FT_STATUS ftStatus = device.GetTxBytesWaiting(ref txBytes);
+            if (ftStatus != FTDI.FTDI.FT_STATUS.FT_OK)
             {
                 // Wait for all the USB stuff to complete and transmit
                 throw new IOException("FTDI status is: " + ftStatus);
@@ -220,7 +220,7 @@ internal class AdapterEnttecPro : IAdapterDMX
                 foreach (var part in new[] { messageHeader, data, messageFooter })
                 {
                     ftStatus = device.Write(part, part.Length, ref bytesWritten);
-                    if (ftStatus != ZenriVel.FTDI.FTDI.FT_STATUS.FT_OK || bytesWritten != part.Length)
+                    if (ftStatus != FTDI.FTDI.FT_STATUS.FT_OK || bytesWritten != part.Length)
                     {
                         throw new IOException("FTDI write status is: " + ftStatus);
                     }

@@ -102,7 +102,7 @@ internal class AdapterOpenDMX : IAdapterDMX
     /// <summary>
     ///     The ftdi device for open-dmx communications.
     /// </summary>
-    private ZenriVel.FTDI.FTDI device;
+    private FTDI.FTDI device;
 
     /// <summary>
     ///     Gets or sets the number of packets successfully written.
@@ -256,12 +256,11 @@ internal class AdapterOpenDMX : IAdapterDMX
             // counts neither as a packet nor as an error.
             if (txBytes == 0)
             {
-                const bool state = false;
                 uint bytesWritten = 0;
                 // Each frame starts with a break and its release, then the zero start code, then
                 // slot data; a DMX512 receiver uses the break to find the start of a packet.
                 device.SetBreak(true);
-                device.SetBreak(state);
+                device.SetBreak(false);
                 device.Write(StartCode, StartCode.Length, ref bytesWritten);
                 device.Write(data, data.Length, ref bytesWritten);
                 // Interlocked because GetPacketsWritten may reset the counter from another thread.

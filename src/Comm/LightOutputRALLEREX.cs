@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 using ZenriVel.DotNetShared;
-using ZenriVel.PlayerLib.Comm;
 using Microsoft.Extensions.Logging;
 using ZenriVel.DotNetShared.PlaybackFile;
 using ZenriVel.DotNetShared.OS.Interfaces;

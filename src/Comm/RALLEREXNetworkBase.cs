@@ -133,9 +133,7 @@ internal abstract class RALLEREXNetworkBase : IDisposable
         try
         {
             SerialPort.Connect(Port, speed);
-#pragma warning disable IDE0059 // Unnecessary assignment of a value
-            _ = lastConnectionErrorType = null;
-#pragma warning restore IDE0059 // Unnecessary assignment of a value
+            lastConnectionErrorType = null;
         }
         catch (Exception exc)
         {

@@ -1,6 +1,5 @@
 using ZenriVel.DotNetShared;
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 
 namespace ZenriVel.PlayerLib.Comm;

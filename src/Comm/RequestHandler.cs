@@ -32,7 +32,7 @@ namespace ZenriVel.PlayerLib.Comm
 		/// length digits are always "00000".
 		/// </summary>
 		private const char ReplyError = (char)0x30;
-		private const char ReplyAck = (char)0x31L;
+		private const char ReplyAck = (char)0x31;
 		/// <summary>
 		/// How long the loop may go without traffic before it polls the socket to detect a remote
 		/// close.
