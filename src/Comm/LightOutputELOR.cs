@@ -66,8 +66,8 @@ public class LightOutputELOR : IDisposable
                     }
                 }
 
-                // Same pacing as DMX: 30 ms while frames are requested, 200 ms after 10 idle
-                // passes.
+                // Same pacing as DMX: 200 ms waits while frames are requested, 30 ms after 10
+                // idle passes.
                 var wait = updated < 10 ? 200 : 30;
 
                 if (autoReset.WaitOne(wait))
