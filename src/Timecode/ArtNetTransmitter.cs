@@ -69,12 +69,12 @@ namespace ZenriVel.PlayerLib.Timecode
         int CalcTimerDelayMilliseconds()
         {
             artnetStopwatch.Stop();
-            var elapsedMilliseconds = artnetStopwatch.Elapsed;
+            var elapsed = artnetStopwatch.Elapsed;
             artnetStopwatch.Restart();
 
             // The measured interval is capped at two frames, so a single long stall cannot drive
             // the correction far negative.
-            var elapsedSeconds = Math.Min(elapsedMilliseconds.TotalSeconds, 2.0 * secondsPerFrame);
+            var elapsedSeconds = Math.Min(elapsed.TotalSeconds, 2.0 * secondsPerFrame);
             var deltaSeconds = secondsPerFrame - elapsedSeconds;
 
             // Errors add up across ticks. If a tick arrives 5 ms late at 40 ms per frame, the next

@@ -65,7 +65,7 @@ public class LtcDecoder
         ReceivedFrameRate = "Waiting for data";
 
         sampleCountGood = 0;
-        sampleCountUnnkown = 0;
+        sampleCountUnknown = 0;
         processCount = 0;
         countingWhat = ValueClass.Indeterminate;
 
@@ -73,16 +73,16 @@ public class LtcDecoder
 
         // These are samples per bit: 44100 / 2400 = 18.375 at 30 fps and 44100 / 1920 ≈ 22.97 at
         // 24 fps.
-        var samplesPerSecond30 = sampleRate / (double)BitsPerSecond30;
-        var samplesPerSecond24 = sampleRate / (double)BitsPerSecond24;
-        var samplesForBitOne30 = samplesPerSecond30 / 2;
-        var samplesForBitOne24 = samplesPerSecond24 / 2;
+        var samplesPerBit30 = sampleRate / (double)BitsPerSecond30;
+        var samplesPerBit24 = sampleRate / (double)BitsPerSecond24;
+        var samplesForBitOne30 = samplesPerBit30 / 2;
+        var samplesForBitOne24 = samplesPerBit24 / 2;
 
         // At 44100 Hz the shortest accepted run is 6 and the longest 31, and runs under 15 count
         // as short.
         minSamplesShort = Convert.ToInt32(samplesForBitOne30 * 0.66);
-        maxSamplesLong = Convert.ToInt32(samplesPerSecond24 * 1.33);
-        sampleCountBoundary = Convert.ToInt32((samplesForBitOne24 + samplesPerSecond30) / 2);
+        maxSamplesLong = Convert.ToInt32(samplesPerBit24 * 1.33);
+        sampleCountBoundary = Convert.ToInt32((samplesForBitOne24 + samplesPerBit30) / 2);
 
         IsRunning = true;
     }
@@ -110,7 +110,7 @@ public class LtcDecoder
 
     private ValueClass countingWhat;
     private int sampleCountGood;
-    private int sampleCountUnnkown;
+    private int sampleCountUnknown;
     private int minSamplesShort;
     private int maxSamplesLong;
     private int thresholdHi16;
@@ -127,7 +127,7 @@ public class LtcDecoder
 
             if (currentClass == ValueClass.Indeterminate)
             {
-                ++sampleCountUnnkown;
+                ++sampleCountUnknown;
             }
             else if (currentClass == countingWhat)
             {
@@ -135,10 +135,10 @@ public class LtcDecoder
             }
             else
             {
-                var totalCount = sampleCountGood + sampleCountUnnkown;
+                var totalCount = sampleCountGood + sampleCountUnknown;
                 // More than 3 in-between samples, or a length outside the accepted range, marks
                 // the period unknown. That later rejects any frame containing it.
-                var periodType = (sampleCountUnnkown > 3) || (sampleCountGood < minSamplesShort) || (sampleCountGood > maxSamplesLong)
+                var periodType = (sampleCountUnknown > 3) || (sampleCountGood < minSamplesShort) || (sampleCountGood > maxSamplesLong)
                                      ? PeriodType.UnknownPeriod
                                      : sampleCountGood < sampleCountBoundary
                                          ? PeriodType.ShortPeriod
@@ -148,7 +148,7 @@ public class LtcDecoder
                 // reflects real time.
                 periodList.Add(new(periodType, totalCount));
 
-                sampleCountUnnkown = 0;
+                sampleCountUnknown = 0;
                 // The sample that changed side starts the next run.
                 sampleCountGood = 1;
                 countingWhat = currentClass;

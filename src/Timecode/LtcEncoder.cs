@@ -18,7 +18,7 @@ public class LtcEncoder
     private double remainder;
 
     private double samplesPerClock;
-    private double samplesPerClock2;
+    private double samplesPerHalfClock;
 
     public void Start(double sampleRate, FrameRate frameRate)
     {
@@ -29,7 +29,7 @@ public class LtcEncoder
         // half bit.
         var samplesPerFrame = sampleRate / fps;
         samplesPerClock = sampleRate / (fps * LtcAudio.BitsPerFrame);
-        samplesPerClock2 = samplesPerClock / 2;
+        samplesPerHalfClock = samplesPerClock / 2;
 
         // Fractional sample counts carry between frames, so a frame can take one sample more than
         // the floor. The extra slot covers that.
@@ -54,8 +54,8 @@ public class LtcEncoder
         {
             if (bits[i])
             {
-                FillBuffer(ref bufferIndex, samplesPerClock2);
-                FillBuffer(ref bufferIndex, samplesPerClock2);
+                FillBuffer(ref bufferIndex, samplesPerHalfClock);
+                FillBuffer(ref bufferIndex, samplesPerHalfClock);
             }
             else
             {
@@ -120,19 +120,19 @@ public class LtcEncoder
                            [10] = timecode.FrameRate == FrameRate.Fps29_97_DF, // Set drop frame bit if needed
                        };
 
-        var bufferIndex = 0;
+        var oneCount = 0;
         for (var i = 0; i < bitArray.Length; i++)
         {
             if (bitArray[i])
             {
-                ++bufferIndex;
+                ++oneCount;
             }
         }
 
         // A frame makes 80 flips plus one per one bit, so with an even count of ones the level
         // ends where it began. The polarity bit (59 at 25 fps, else 27) is set when the count is
         // odd.
-        if (bufferIndex % 2 == 1)
+        if (oneCount % 2 == 1)
         {
             bitArray[timecode.FrameRate == FrameRate.Fps25 ? 59 : 27] = true;
         }
