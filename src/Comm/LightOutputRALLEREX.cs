@@ -45,7 +45,7 @@ public class LightOutputRALLEREX
             var continuousNoSend = 0;
             var stopwatch = new Stopwatch();
             var portChecker = new Queue<RALLEREXNetworkStd>();
-            var hearbeatNetworks = Array.Empty<RALLEREXNetworkStd>();
+            var networkSnapshot = Array.Empty<RALLEREXNetworkStd>();
             while (!cancellationToken.IsCancellationRequested)
             {
                 // Rebuilding happens on the loop thread so networks are never replaced while it is
@@ -56,7 +56,7 @@ public class LightOutputRALLEREX
                     CreateNetworks();
                     // Snapshot taken after the rebuild so the send loop can iterate without
                     // touching the dictionary that other callers read under the lock.
-                    hearbeatNetworks = networks.Values.ToArray();
+                    networkSnapshot = networks.Values.ToArray();
                     CheckPorts = false;
                 }
                 // Only one port is checked per pass, so a slow open does not delay every network
@@ -89,7 +89,7 @@ public class LightOutputRALLEREX
                 // so a frame's commands are not mixed with new ones mid-send.
                 bufferLock.EnterWriteLock();
                 var now = DateTime.UtcNow;
-                foreach (var networkStd in hearbeatNetworks)
+                foreach (var networkStd in networkSnapshot)
                 {
                     // Heartbeats are sent outside the try, so an exception here leaves the write
                     // lock held; SendHeartBeat catches its own errors to avoid that.
@@ -97,7 +97,7 @@ public class LightOutputRALLEREX
                 }
                 try
                 {
-                    foreach (var networkStd in hearbeatNetworks)
+                    foreach (var networkStd in networkSnapshot)
                     {
                         networkStd.SendCommands();
                     }
