@@ -359,14 +359,11 @@ public class RALLEREXSerialBuffered : IDisposable
 	/// </summary>
 	public byte[] GetCommandBlock()
 	{
-		int count = 0;
 		using MemoryStream memoryStream = new MemoryStream();
-		int pass = 0;
 		int lastUnitId = 0;
 		bool anotherPass;
 		do
 		{
-			++pass;
 			anotherPass = false;
 			foreach (ChannelGroup channelGroup in commandQueue)
 			{
@@ -377,7 +374,6 @@ public class RALLEREXSerialBuffered : IDisposable
 				int commandCount;
 				int firstIndex;
 				channelGroup.GetStats(setLightsBitmap, out setLightsOk, out moreThanOneCommandType, out commandCount, out firstIndex);
-				count += commandCount;
 				// Units 251-254 are never merged or bitmapped; their commands are sent one by one.
 				if (commandCount > 1 && (unitId < (byte) 251 || unitId == byte.MaxValue))
 				{
