@@ -102,7 +102,7 @@ internal class AdapterOpenDMX : IAdapterDMX
     /// <summary>
     ///     The ftdi device for open-dmx communications.
     /// </summary>
-    private ZenriVel.FTDI.FTDI device;
+    private FTDI.FTDI device;
 
     /// <summary>
     ///     Gets or sets the number of packets successfully written.
@@ -244,8 +244,8 @@ internal class AdapterOpenDMX : IAdapterDMX
         stopwatch.Restart();
         try
         {
-            uint rxBytes = 0;
-            FTDI.FTDI.FT_STATUS ftStatus = device.GetTxBytesWaiting(ref rxBytes);
+            uint txBytes = 0;
+            FTDI.FTDI.FT_STATUS ftStatus = device.GetTxBytesWaiting(ref txBytes);
             if (ftStatus != FTDI.FTDI.FT_STATUS.FT_OK)
             {
                 // Wait for all the USB stuff to complete and transmit
@@ -254,14 +254,13 @@ internal class AdapterOpenDMX : IAdapterDMX
 
             // Writes only when the transmit queue is empty. Otherwise the frame is dropped; it
             // counts neither as a packet nor as an error.
-            if (rxBytes == 0)
+            if (txBytes == 0)
             {
-                const bool state = false;
                 uint bytesWritten = 0;
                 // Each frame starts with a break and its release, then the zero start code, then
                 // slot data; a DMX512 receiver uses the break to find the start of a packet.
                 device.SetBreak(true);
-                device.SetBreak(state);
+                device.SetBreak(false);
                 device.Write(StartCode, StartCode.Length, ref bytesWritten);
                 device.Write(data, data.Length, ref bytesWritten);
                 // Interlocked because GetPacketsWritten may reset the counter from another thread.
