@@ -405,29 +405,29 @@ internal sealed class ShowPlayInfo : IShowPlayInfo, IDisposable
     }
 
     /// <summary>
-    /// This reads e.StartupTrigger directly, not the StartupTrigger property. A trigger with
+    /// This reads show.StartupTrigger directly, not the StartupTrigger property. A trigger with
     /// StartupType NotSpecified therefore reaches the last branch and starts fully. AfterStartup
     /// waits for the trigger for everything, while BackgroundStartup plays only the background
     /// until it fires.
     /// </summary>
-    private void DetermineStartupAbility(IShow e)
+    private void DetermineStartupAbility(IShow show)
     {
         if (!_rallerexActivation.SupportsShowInteractiveGroups)
         {
             CanStartBackground = true;
             CanStartNonBackground = true;
         }
-        else if (e.StartupTrigger == null)
+        else if (show.StartupTrigger == null)
         {
             CanStartBackground = true;
             CanStartNonBackground = true;
         }
-        else if (e.StartupType == ShowStartupType.AfterStartup)
+        else if (show.StartupType == ShowStartupType.AfterStartup)
         {
             CanStartBackground = false;
             CanStartNonBackground = false;
         }
-        else if (e.StartupType == ShowStartupType.BackgroundStartup)
+        else if (show.StartupType == ShowStartupType.BackgroundStartup)
         {
             CanStartBackground = true;
             CanStartNonBackground = false;
@@ -583,22 +583,22 @@ internal sealed class ShowPlayInfo : IShowPlayInfo, IDisposable
             }
             else
             {
-                var t = info.TriggerSequences;
-                var info1 = info.GroupSequences.ElementAtOrDefault(t.RoundRobinIndex);
-                if (info1 == null) continue;
+                var triggered = info.TriggerSequences;
+                var infoToAdd = info.GroupSequences.ElementAtOrDefault(triggered.RoundRobinIndex);
+                if (infoToAdd == null) continue;
 
-                info1.RoundRobinBumpee = t;
-                if (info1.AllowsMediaPlayback)
+                infoToAdd.RoundRobinBumpee = triggered;
+                if (infoToAdd.AllowsMediaPlayback)
                 {
                     // Media-capable items go to the top of the main queue. For an interruptible
                     // group, Next moves playback on to them right away.
-                    mainQueue.Queue(new[] { info1 }, QueueLocation.Top);
+                    mainQueue.Queue(new[] { infoToAdd }, QueueLocation.Top);
                     if (info.InteractiveGroup.Interruptible)
                         mainQueue.Next();
                 }
                 else
                 {
-                    backgroundQueue.Queue(new[] { info1 }, QueueLocation.Top);
+                    backgroundQueue.Queue(new[] { infoToAdd }, QueueLocation.Top);
                 }
             }
         }
