@@ -125,15 +125,12 @@ internal sealed class ShowPlayInfo : IShowPlayInfo, IDisposable
         };
         var progressSoFar = 0;
 
-        var syncProgress = new
-        {
-            So = 0
-        };
+        var backgroundSoFar = 0;
         // With no files at all, no progress reporter is created, which avoids dividing by
         // TotalCount when it is zero.
         var backgroundProgress = init.ReportProgress == null || init.TotalCount == 0
             ? null
-            : new Progress<int>(p => init.ReportProgress.Report((syncProgress.So + p) / init.TotalCount));
+            : new Progress<int>(p => init.ReportProgress.Report((backgroundSoFar + p) / init.TotalCount));
         await _backgroundPlay.InitializeAsync(backgroundProgress, cancelToken);
 
         progressSoFar += _backgroundPlay.FilenameCount;
