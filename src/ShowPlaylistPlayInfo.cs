@@ -63,16 +63,16 @@ namespace ZenriVel.PlayerLib
                 return Task.CompletedTask;
             }
 
-            // Background play and random animation ask the factory for an unbounded fill; every
+            // Background play and random animation ask the factory for unbounded run times; every
             // other source passes 1.
-            int FillToMaxFilenames =
+            int runTimes =
                 _sequenceSource == PlaySource.ShowBackground ||
                 (_sequenceSource == PlaySource.ShowAnimation &&
                  _playlist.AnimationType == Playlist.ANIMATION_TYPE.Random)
                     ? int.MaxValue
                     : 1;
 
-            const int restart = 1;
+            const int repeatTimes = 1;
 
             // The list is assigned only when the task finishes; until then GetSequences returns
             // nothing. ToList keeps a fixed list that can be indexed and disposed.
@@ -80,8 +80,8 @@ namespace ZenriVel.PlayerLib
                 _playlist.Filenames,
                 _sequenceSource,
                 _playlist.LightsOffAtEnd,
-                FillToMaxFilenames,
-                restart,
+                runTimes,
+                repeatTimes,
                 _showId,
                 interactiveGroup: null,
                 progress,
