@@ -220,10 +220,9 @@ namespace ZenriVel.PlayerLib
 
         public override PlayItemInfo Copy()
         {
-            var interactiveGroup = InteractiveGroup;
             // Passing the known playback path lets the copy skip the pre-check and build. If the
             // build has not finished, the path is null and the copy runs its own pre-check.
-            return new SequencePlayInfo(_mediaPlayer, _lightingTimer, PlayOptions, ShowId, interactiveGroup, _playbackFilepath!);
+            return new SequencePlayInfo(_mediaPlayer, _lightingTimer, PlayOptions, ShowId, InteractiveGroup, _playbackFilepath!);
         }
 
         public override bool IsPlaybackAtEnd()

@@ -53,9 +53,8 @@ namespace ZenriVel.PlayerLib
         /// </summary>
         internal SequencePlayInfoLegacy Copy()
         {
-            var copy = new SequencePlayInfoLegacy(Filepath ?? string.Empty, PlaybackFile, Section,
+            return new SequencePlayInfoLegacy(Filepath ?? string.Empty, PlaybackFile, Section,
                 LightsOffAtEnd, RunTimes, RepeatTimes, Group);
-            return copy;
         }
 
         #region statics
@@ -322,7 +321,7 @@ namespace ZenriVel.PlayerLib
             }
 
             //if it is known that we are talking to a enhanced controller, update using elor
-            if (Dts.NetworkPreferences.Instance.IsEnhanced((int)circCmd.NetworkNumber))
+            if (Dts.NetworkPreferences.Instance.IsEnhanced(circCmd.NetworkNumber))
             {
                 Outputs.Instance.OutputELOR?.UpdateAddress(circCmd.NetworkNumber, circCmd.UnitId,
                     circCmd.Circuit, circCmd.Effect, (byte)circ_intensity, (byte)circ_endIntensity,

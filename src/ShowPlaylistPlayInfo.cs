@@ -115,7 +115,7 @@ namespace ZenriVel.PlayerLib
 
                     return sequence == null
                         ? Enumerable.Empty<PlayItemInfo>()
-                        : (IEnumerable<PlayItemInfo>)new[] { sequence };
+                        : new[] { sequence };
                 }
 
                 return _playbackFiles;

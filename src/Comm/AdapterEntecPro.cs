@@ -76,8 +76,7 @@ class AdapterEntecPro : IAdapterDMX {
             } else if ((statusCode = Device.ResetDevice()) != FTDI.FT_STATUS.FT_OK) {
                 throw new IOException("Failed to reset FTDI device");
             } else {
-                var msg = ":Adapter " + AdapterSerialNumber + " Open";
-                CommLog.Instance.Add(LOGNAME, msg);
+                CommLog.Instance.Add(LOGNAME, ":Adapter " + AdapterSerialNumber + " Open");
                 this.LastExceptionType = null;
             }
         } catch (Exception ex) {
@@ -132,12 +131,10 @@ class AdapterEntecPro : IAdapterDMX {
             // With the default of 10, the eleventh failure in a row closes the device. Send then
             // does nothing until Open is called again.
             if (ConsecutiveSendErrors > MaxConsecutiveSendErrors) {
-                var msg = "Too many consecutive errors -- closing device";
-                CommLog.Instance.Add(LOGNAME, msg, Log.Level.Error, null);
+                CommLog.Instance.Add(LOGNAME, "Too many consecutive errors -- closing device", Log.Level.Error, null);
                 Close();
             } else {
-                var msg = "Error on packet: " + ex.Message;
-                CommLog.Instance.Add(LOGNAME, msg, Log.Level.Warning, null);
+                CommLog.Instance.Add(LOGNAME, "Error on packet: " + ex.Message, Log.Level.Warning, null);
             }
         }
     }
