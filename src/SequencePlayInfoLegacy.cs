@@ -155,10 +155,10 @@ namespace ZenriVel.PlayerLib
                     var nextSecondData = Seconds[_currentSecondIdx];
                     if (nextSecondData != null)
                     {
-                        int m = positionMSec % 1000;
+                        int millis = positionMSec % 1000;
                         while (_cmdIndex < nextSecondData.LightCommands.Count &&
                                nextSecondData.LightCommands[_cmdIndex].SendTime <
-                               m)
+                               millis)
                         {
                             _cmdIndex++; //keep skipping forwards til reach next command to send
                         }
@@ -359,13 +359,13 @@ namespace ZenriVel.PlayerLib
             }
 
             Dtsp.OneSecond? nextSecondData;
-            int mod = 0;
+            int commandsSent = 0;
             // MasterClock is split into a second index and an offset within it. For example, 2350
             // ms gives second 2 and offset 350.
-            int nextEntries = (int)(MasterClock / 1000);
+            int clockSecond = (int)(MasterClock / 1000);
             int millis = (int)(MasterClock % 1000);
             // Making sure that we go in this while loop AT LEAST once, but... not skip the whole second somehow OR go past the end...
-            while (_currentSecondIdx < nextEntries && _currentSecondIdx < Seconds.Count)
+            while (_currentSecondIdx < clockSecond && _currentSecondIdx < Seconds.Count)
             {
                 nextSecondData = Seconds[_currentSecondIdx];
                 if (nextSecondData != null)
@@ -374,7 +374,7 @@ namespace ZenriVel.PlayerLib
                     {
                         DoSendCommand(nextSecondData.LightCommands[_cmdIndex]);
                         _cmdIndex++;
-                        mod++;
+                        commandsSent++;
                     }
                 }
 
@@ -385,7 +385,7 @@ namespace ZenriVel.PlayerLib
             // In the current, partly elapsed second, only commands whose SendTime is below the
             // millisecond offset have fallen due. _cmdIndex then keeps the place for the next
             // call.
-            if (_currentSecondIdx == nextEntries && _currentSecondIdx < Seconds.Count)
+            if (_currentSecondIdx == clockSecond && _currentSecondIdx < Seconds.Count)
             {
                 nextSecondData = Seconds[_currentSecondIdx];
                 if (nextSecondData != null)
@@ -395,7 +395,7 @@ namespace ZenriVel.PlayerLib
                     {
                         DoSendCommand(nextSecondData.LightCommands[_cmdIndex]);
                         _cmdIndex++; //keep skipping forwards til reach next command to send
-                        mod++;
+                        commandsSent++;
                     }
                 }
             }
