@@ -66,14 +66,14 @@ namespace ZenriVel.PlayerLib
         /// </summary>
         public static int CacheSeconds { get; set; } = 5;
 
-        private static int _masterBrightness = 100;
+        private static int _masterBrightness = _cIntensityMax;
 
         public static int MasterBrightness
         {
             get => _masterBrightness;
             // Brightness is kept within 0 to 100, so scaling can only dim and never gives a
             // negative intensity.
-            set => _masterBrightness = Dts.MathUtils.Clamp(value, 0, 100);
+            set => _masterBrightness = Dts.MathUtils.Clamp(value, 0, _cIntensityMax);
         }
 
         #endregion
