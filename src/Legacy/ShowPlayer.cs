@@ -60,7 +60,7 @@ internal class ShowPlayer : IDisposable, IShowPlayer {
 	private int cleanupIdx;
 	private int musicalIdx;
 	private bool triggersEverRegistered;
-	private bool registerTriggers;
+	private bool triggersRegistered;
 
 	public ShowPlayer(IShow show, IRallerexMediaPlayer mediaPlayer) {
 		// Without full-screen video support, external full-screen playback falls back to windowed.
@@ -88,14 +88,14 @@ internal class ShowPlayer : IDisposable, IShowPlayer {
 	/// Gets a copy of the currently playing sequences.
 	/// </summary>
 	public SequencePlayInfoLegacy[] GetNowPlaying() {
-		SequencePlayInfoLegacy[] temp;
+		SequencePlayInfoLegacy[] nowPlaying;
 		lock (this.listLock)
 		{
-			temp = this.NowPlayingLightingSequences.ToArray();
+			nowPlaying = this.NowPlayingLightingSequences.ToArray();
 			// Reading the list consumes the update flag.
 			this.NowPlayingUpdated = false;
 		}
-		return temp;
+		return nowPlaying;
 	}
 
 	/// <summary>
@@ -466,14 +466,14 @@ internal class ShowPlayer : IDisposable, IShowPlayer {
 
 	private void UnregisterInteractiveGroups() {
 		// Logged only when interactive triggers were registered; ClearTriggers always runs.
-		if (this.registerTriggers)
+		if (this.triggersRegistered)
 		{
 			PlayerLog.Instance.Add($"ShowPlayer.UnregisterInteractiveGroups", $"Clearing Interactive Groups trigger registrations.");
 		}
 
 		Outputs.Instance.ClearTriggers();
 
-		this.registerTriggers = false;
+		this.triggersRegistered = false;
 	}
 
 	private void Load(IProgress<int>? progress, CancellationToken cancel) {
@@ -528,8 +528,8 @@ internal class ShowPlayer : IDisposable, IShowPlayer {
 		// Simultaneous main sequences are created with reverse set.
 		var playAllAtOnce = this.mainAnimationType == Playlist.ANIMATION_TYPE.Simultaneous;
 
-		var i1 = current * 100;
-		CreateSequenceListFromFiles(this.mainLightingSequences, Show.Main, ShowSection.Main, playAllAtOnce, new Progress<int>(p => progress?.Report((p + i1) / count)), cancel);
+		var mainOffset = current * 100;
+		CreateSequenceListFromFiles(this.mainLightingSequences, Show.Main, ShowSection.Main, playAllAtOnce, new Progress<int>(p => progress?.Report((p + mainOffset) / count)), cancel);
 		current += this.mainLightingSequences.Count;
 
 		if (cancel.IsCancellationRequested)
@@ -542,8 +542,8 @@ internal class ShowPlayer : IDisposable, IShowPlayer {
 		// delay.
 		this.delayWithMainSequences = (int)Show.Musical.Delay.TotalSeconds;
 
-		var i2 = current * 100;
-		CreateSequenceListFromFiles(this.musicalLightingSequences, Show.Musical, ShowSection.Musical, false, new Progress<int>(p => progress?.Report((p + i2) / count)), cancel);
+		var musicalOffset = current * 100;
+		CreateSequenceListFromFiles(this.musicalLightingSequences, Show.Musical, ShowSection.Musical, false, new Progress<int>(p => progress?.Report((p + musicalOffset) / count)), cancel);
 		current += this.musicalLightingSequences.Count;
 
 		if (cancel.IsCancellationRequested)
@@ -558,8 +558,8 @@ internal class ShowPlayer : IDisposable, IShowPlayer {
 			{
 				if (playback != null)
 				{
-					var f = new SequencePlayInfoLegacy(file, playback, ShowSection.MusicalCleanup, Show.Musical.LightsOffAtEnd, 1, 1);
-					this.musicalPostSequences.Add(f);
+					var sequence = new SequencePlayInfoLegacy(file, playback, ShowSection.MusicalCleanup, Show.Musical.LightsOffAtEnd, 1, 1);
+					this.musicalPostSequences.Add(sequence);
 				}
 			}
 
@@ -575,19 +575,19 @@ internal class ShowPlayer : IDisposable, IShowPlayer {
 			foreach (var playlist in this.Show.InteractiveGroups)
 			{
 				var group = new List<List<SequencePlayInfoLegacy>>();
-				foreach (var back in playlist.TriggeredSequences)
+				foreach (var triggered in playlist.TriggeredSequences)
 				{
 					var subgroup = new List<SequencePlayInfoLegacy>();
 					var i = current * 100;
-					foreach (var (file, playback) in CreatePlaybackList(back.Sequences, new Progress<int>(p => progress?.Report((p + i) / count)), cancel))
+					foreach (var (file, playback) in CreatePlaybackList(triggered.Sequences, new Progress<int>(p => progress?.Report((p + i) / count)), cancel))
 					{
 						if (!string.IsNullOrEmpty(playback))
 						{
-							var f = new SequencePlayInfoLegacy(file, playback, ShowSection.InteractiveGroup, playlist.LightsOffAtEnd, 1, 1, playlist);
-							subgroup.Add(f);
+							var sequence = new SequencePlayInfoLegacy(file, playback, ShowSection.InteractiveGroup, playlist.LightsOffAtEnd, 1, 1, playlist);
+							subgroup.Add(sequence);
 						}
 					}
-					current += back.Sequences.Count;
+					current += triggered.Sequences.Count;
 					// A subgroup is added for every triggered entry, even when none of its files
 					// loaded, so interactiveGroupSequences[i][j] stays aligned with
 					// Show.InteractiveGroups[i].TriggeredSequences[j] in the trigger handler.
@@ -814,9 +814,9 @@ internal class ShowPlayer : IDisposable, IShowPlayer {
 
 				// True for shuffle without replacement. The played sequence is then removed from
 				// the shuffle list until it is refilled.
-				var repeat = this.musicalType == Playlist.MUSICAL_TYPE.Shuffle && !Show.Musical.ShuffleWithReplacement;
+				var playOnce = this.musicalType == Playlist.MUSICAL_TYPE.Shuffle && !Show.Musical.ShuffleWithReplacement;
 
-				this.NowPlayingMusicalSequence = StartPlaySequence(this.musicalShuffleSequences, this.musicalIdx, repeat);
+				this.NowPlayingMusicalSequence = StartPlaySequence(this.musicalShuffleSequences, this.musicalIdx, playOnce);
 
 				//refill once every sequence has been played
 				if (musicalShuffleSequences.Count == 0)
@@ -913,7 +913,7 @@ internal class ShowPlayer : IDisposable, IShowPlayer {
 					{
 						PlayerLog.Instance.Add($"ShowPlayer.RegisterInteractiveGroups", $"Start Interactive Groups trigger registrations.");
 						this.triggersEverRegistered = true;
-						this.registerTriggers = true;
+						this.triggersRegistered = true;
 					}
 				}
 			}
