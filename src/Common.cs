@@ -62,8 +62,7 @@ namespace ZenriVel.PlayerLib
             // If there is no current event or it is shutting down, return the scheduled event
             if (currentEvent is null || currentEvent.ShuttingDown) { return scheduledEvent; }
             // While the current event runs, the next event is the one after it.
-            IMonitoredShowEvent? nextEvent = EventAfter(currentEvent, dtReference);
-            return nextEvent;
+            return EventAfter(currentEvent, dtReference);
         }
         public IMonitoredShowEvent? EventAfter(IMonitoredShowEvent? precedingEvent, DateTime dtReference)
         {

@@ -265,7 +265,7 @@ namespace ZenriVel.PlayerLib
                     endIntensity = (endIntensity * MasterBrightness) / _cIntensityMax;
                 }
 
-                Comm.Outputs.Instance.OutputDMX?.UpdateAddress(dmxCmd.Universe, dmxCmd.Channel, dmxCmd.Effect,
+                Outputs.Instance.OutputDMX?.UpdateAddress(dmxCmd.Universe, dmxCmd.Channel, dmxCmd.Effect,
                     (byte)intensity, (byte)endIntensity, (uint)dmxCmd.Duration);
                 return;
             }
@@ -285,7 +285,7 @@ namespace ZenriVel.PlayerLib
                     }
                 }
 
-                Comm.Outputs.Instance.OutputDMX?.UpdateUniverse(dmxIntCmd.Universe, intensityData, 0,
+                Outputs.Instance.OutputDMX?.UpdateUniverse(dmxIntCmd.Universe, intensityData, 0,
                     dmxIntCmd.FirstChannel, dmxIntCmd.IntensityData.Length);
                 return;
             }
@@ -303,7 +303,7 @@ namespace ZenriVel.PlayerLib
                     }
                 }
 
-                Comm.Outputs.Instance.OutputELOR?.UpdateIntensities(rallerexIntCmd.NetworkNumber,
+                Outputs.Instance.OutputELOR?.UpdateIntensities(rallerexIntCmd.NetworkNumber,
                     rallerexIntCmd.UnitId, intensityData, 0, rallerexIntCmd.FirstCircuit,
                     rallerexIntCmd.IntensityData.Length);
                 return;
