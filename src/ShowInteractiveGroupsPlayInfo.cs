@@ -9,7 +9,7 @@ using ZenriVel.DotNetShared.Shows;
 namespace ZenriVel.PlayerLib;
 
 /// <summary>
-/// A collection of <see cref="List{List}" /> of <see cref="PlayItemInfo" /> listed by interactive trigger for for show interactive groups.
+/// A collection of <see cref="List{List}" /> of <see cref="PlayItemInfo" /> listed by interactive trigger for show interactive groups.
 /// </summary>
 class ShowInteractiveGroupsPlayInfo
 {
@@ -236,7 +236,7 @@ class ShowInteractiveGroupsPlayInfo
 }
 
 /// <summary>
-/// Contains the an interactive group, trigger sequence settings, and the list of sequences for the group.
+/// Contains an interactive group, trigger sequence settings, and the list of sequences for the group.
 /// </summary>
 /// <param name="InteractiveGroup">The interactive group.</param>
 /// <param name="TriggerSequences">The trigger sequences.</param>
