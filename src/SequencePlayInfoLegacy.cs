@@ -53,9 +53,8 @@ namespace ZenriVel.PlayerLib
         /// </summary>
         internal SequencePlayInfoLegacy Copy()
         {
-            var copy = new SequencePlayInfoLegacy(Filepath ?? string.Empty, PlaybackFile, Section,
+            return new SequencePlayInfoLegacy(Filepath ?? string.Empty, PlaybackFile, Section,
                 LightsOffAtEnd, RunTimes, RepeatTimes, Group);
-            return copy;
         }
 
         #region statics
@@ -67,14 +66,14 @@ namespace ZenriVel.PlayerLib
         /// </summary>
         public static int CacheSeconds { get; set; } = 5;
 
-        private static int _masterBrightness = 100;
+        private static int _masterBrightness = _cIntensityMax;
 
         public static int MasterBrightness
         {
             get => _masterBrightness;
             // Brightness is kept within 0 to 100, so scaling can only dim and never gives a
             // negative intensity.
-            set => _masterBrightness = Dts.MathUtils.Clamp(value, 0, 100);
+            set => _masterBrightness = Dts.MathUtils.Clamp(value, 0, _cIntensityMax);
         }
 
         #endregion
@@ -156,10 +155,10 @@ namespace ZenriVel.PlayerLib
                     var nextSecondData = Seconds[_currentSecondIdx];
                     if (nextSecondData != null)
                     {
-                        int m = positionMSec % 1000;
+                        int millis = positionMSec % 1000;
                         while (_cmdIndex < nextSecondData.LightCommands.Count &&
                                nextSecondData.LightCommands[_cmdIndex].SendTime <
-                               m)
+                               millis)
                         {
                             _cmdIndex++; //keep skipping forwards til reach next command to send
                         }
@@ -266,7 +265,7 @@ namespace ZenriVel.PlayerLib
                     endIntensity = (endIntensity * MasterBrightness) / _cIntensityMax;
                 }
 
-                Comm.Outputs.Instance.OutputDMX?.UpdateAddress(dmxCmd.Universe, dmxCmd.Channel, dmxCmd.Effect,
+                Outputs.Instance.OutputDMX?.UpdateAddress(dmxCmd.Universe, dmxCmd.Channel, dmxCmd.Effect,
                     (byte)intensity, (byte)endIntensity, (uint)dmxCmd.Duration);
                 return;
             }
@@ -286,7 +285,7 @@ namespace ZenriVel.PlayerLib
                     }
                 }
 
-                Comm.Outputs.Instance.OutputDMX?.UpdateUniverse(dmxIntCmd.Universe, intensityData, 0,
+                Outputs.Instance.OutputDMX?.UpdateUniverse(dmxIntCmd.Universe, intensityData, 0,
                     dmxIntCmd.FirstChannel, dmxIntCmd.IntensityData.Length);
                 return;
             }
@@ -304,7 +303,7 @@ namespace ZenriVel.PlayerLib
                     }
                 }
 
-                Comm.Outputs.Instance.OutputELOR?.UpdateIntensities(rallerexIntCmd.NetworkNumber,
+                Outputs.Instance.OutputELOR?.UpdateIntensities(rallerexIntCmd.NetworkNumber,
                     rallerexIntCmd.UnitId, intensityData, 0, rallerexIntCmd.FirstCircuit,
                     rallerexIntCmd.IntensityData.Length);
                 return;
@@ -322,7 +321,7 @@ namespace ZenriVel.PlayerLib
             }
 
             //if it is known that we are talking to a enhanced controller, update using elor
-            if (Dts.NetworkPreferences.Instance.IsEnhanced((int)circCmd.NetworkNumber))
+            if (Dts.NetworkPreferences.Instance.IsEnhanced(circCmd.NetworkNumber))
             {
                 Outputs.Instance.OutputELOR?.UpdateAddress(circCmd.NetworkNumber, circCmd.UnitId,
                     circCmd.Circuit, circCmd.Effect, (byte)circ_intensity, (byte)circ_endIntensity,
@@ -360,13 +359,13 @@ namespace ZenriVel.PlayerLib
             }
 
             Dtsp.OneSecond? nextSecondData;
-            int mod = 0;
+            int commandsSent = 0;
             // MasterClock is split into a second index and an offset within it. For example, 2350
             // ms gives second 2 and offset 350.
-            int nextEntries = (int)(MasterClock / 1000);
+            int clockSecond = (int)(MasterClock / 1000);
             int millis = (int)(MasterClock % 1000);
             // Making sure that we go in this while loop AT LEAST once, but... not skip the whole second somehow OR go past the end...
-            while (_currentSecondIdx < nextEntries && _currentSecondIdx < Seconds.Count)
+            while (_currentSecondIdx < clockSecond && _currentSecondIdx < Seconds.Count)
             {
                 nextSecondData = Seconds[_currentSecondIdx];
                 if (nextSecondData != null)
@@ -375,7 +374,7 @@ namespace ZenriVel.PlayerLib
                     {
                         DoSendCommand(nextSecondData.LightCommands[_cmdIndex]);
                         _cmdIndex++;
-                        mod++;
+                        commandsSent++;
                     }
                 }
 
@@ -386,7 +385,7 @@ namespace ZenriVel.PlayerLib
             // In the current, partly elapsed second, only commands whose SendTime is below the
             // millisecond offset have fallen due. _cmdIndex then keeps the place for the next
             // call.
-            if (_currentSecondIdx == nextEntries && _currentSecondIdx < Seconds.Count)
+            if (_currentSecondIdx == clockSecond && _currentSecondIdx < Seconds.Count)
             {
                 nextSecondData = Seconds[_currentSecondIdx];
                 if (nextSecondData != null)
@@ -396,7 +395,7 @@ namespace ZenriVel.PlayerLib
                     {
                         DoSendCommand(nextSecondData.LightCommands[_cmdIndex]);
                         _cmdIndex++; //keep skipping forwards til reach next command to send
-                        mod++;
+                        commandsSent++;
                     }
                 }
             }
