@@ -7,7 +7,7 @@ namespace Haukcode.ArtNet.IO;
 
 public class ArtNetBinaryReader : BinaryReader
 {
-    public ArtNetBinaryReader(System.IO.Stream input)
+    public ArtNetBinaryReader(Stream input)
         : base(input)
     {
     }
@@ -28,7 +28,7 @@ public class ArtNetBinaryReader : BinaryReader
 
 public class ArtNetBinaryWriter : BinaryWriter
 {
-    public ArtNetBinaryWriter(System.IO.Stream output)
+    public ArtNetBinaryWriter(Stream output)
         : base(output)
     {
     }
