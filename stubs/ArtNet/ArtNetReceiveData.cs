@@ -29,5 +29,5 @@ public class ArtNetReceiveData
     public bool Valid => DataLength >= MinimumLength && Buffer.AsSpan(0, Id.Length).SequenceEqual(Id);
 
     /// <summary>The op code (little-endian on the wire); 0 when the data is not valid.</summary>
-    public ushort OpCode => Valid ? BinaryPrimitives.ReadUInt16LittleEndian(Buffer.AsSpan(8, 2)) : (ushort)0;
+    public ushort OpCode => Valid ? BinaryPrimitives.ReadUInt16LittleEndian(Buffer.AsSpan(Id.Length, 2)) : (ushort)0;
 }
